@@ -1,0 +1,13 @@
+namespace AldeRex.Disk;
+
+/// <summary>Dateibasierte Quellen.</summary>
+public static class DiskImage
+{
+    /// <summary>
+    /// Every file goes through VirtualDiskChain, which can supply the parent of a differencing
+    /// disk.
+    /// </summary>
+    public static IBlockSource Open(string path) => VirtualDiskChain.Open(path);
+
+    public static string Filter => Messages.bQ();
+}
