@@ -10,4 +10,8 @@ public static class DiskImage
     public static IBlockSource Open(string path) => VirtualDiskChain.Open(path);
 
     public static string Filter => Messages.bQ();
+
+    /// <summary>What the clone page writes: a fixed VHD (raw data and its footer), or a raw copy.</summary>
+    public const string Extension = ".vhd";
+    public const string RawExtension = ".dd";
 }

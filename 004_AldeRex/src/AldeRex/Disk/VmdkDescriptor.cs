@@ -53,7 +53,7 @@ public sealed record VmdkDescriptor(
         var createType = Field(Messages.br(), ref text) ?? Messages.i();
         if (extents.Count == 0 && createType.Length == 0) return null;
         return new VmdkDescriptor(createType, Field(Messages.bS(), ref text),
-            Field(Messages.bs(), ref text), Field(Messages.bT(), ref text), extents);
+            Field(Messages.bs(), ref text), Field(Messages.bT(), ref text), extents) { Text = text };
     }
 
     /// <summary>Read a .vmdk - a text descriptor, or the descriptor embedded in a sparse extent. null when the file holds none.</summary>
