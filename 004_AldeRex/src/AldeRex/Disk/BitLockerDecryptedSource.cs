@@ -7,8 +7,9 @@ namespace AldeRex.Disk;
 /// The plain view of a BitLocker volume, decrypted sector by sector with the FVEK. Methods:
 /// 0x8000/0x8001 AES-128/256-CBC with the Elephant diffuser, 0x8002/0x8003 AES-128/256-CBC,
 /// 0x8004/0x8005 AES-128/256-XTS. The first HeaderBackupSize bytes are read from their relocated
-/// copy at HeaderBackupOffset, the metadata blocks read as zeros, and data at or past EncryptedSize
-/// (a conversion still under way) is plain. Disposing it leaves the volume open.
+/// copy at HeaderBackupOffset, and data at or past EncryptedSize
+/// (a conversion still under way) is plain; the metadata blocks and the place of the relocated
+/// header read as zeros. Disposing it leaves the volume open.
 /// </summary>
 public sealed class BitLockerDecryptedSource : IBlockSource
 {
@@ -66,7 +67,9 @@ public sealed class BitLockerDecryptedSource : IBlockSource
 
     private void ReadSector(long logical, byte[] sector)
     {
-        if (volume.MetadataOffsets.Any(m => m > 0 && logical >= m && logical < m + BitLockerVolume.MetadataBlockSize))
+        // The metadata blocks and the relocated header's own place hold no volume data.
+        if (volume.MetadataOffsets.Any(m => m > 0 && logical >= m && logical < m + BitLockerVolume.MetadataBlockSize)
+            || (logical >= volume.HeaderBackupOffset && logical < volume.HeaderBackupOffset + volume.HeaderBackupSize))
         {
             Array.Clear(sector);
             return;
