@@ -209,15 +209,15 @@ public sealed class ExFatFileSystem : IFileSystem
             // contiguous from the first cluster.
             if (cs.Count < clusterCount && deleted) cs = Chain(cluster, clusterCount, true);
             foreach (var c in cs) e2.Extents.Add(new Extent(Cl(c), ClusterSize));
-            FatFileSystem.Merge(e2.Extents);
+            FatFileSystem.MergeExtents(e2.Extents);
             if (deleted && _bitmap != null)
             {
                 // A deleted file's clusters still marked allocated have likely been reused: all of
-                // them rates Fair, some rates Poor, none keeps the default.
+                // them rates Overwritten, some rates Partial, none keeps the default.
                 var alloc = cs.Count(Alloc);
                 if (alloc > 0)
                 {
-                    e2.Chance = alloc == cs.Count ? RecoveryChance.Fair : RecoveryChance.Poor;
+                    e2.Chance = alloc == cs.Count ? RecoveryChance.Overwritten : RecoveryChance.Partial;
                     e2.Note = $"{100.0 * alloc / Math.Max(1, cs.Count):F0}% vs metadata";
                 }
             }

@@ -279,8 +279,8 @@ public sealed class FatFileSystem : IFileSystem
             bool deletedDir = ent[0] == 0xE5 || deletedParent;
             if ((attr & 0x08) != 0) // volume label
             {
-                // The label entry is used only if the boot sector label is empty.
-                if (depth == 0 && !deletedDir && Label.Length == 0)
+                // The label entry is used only if the boot sector has no label of its own.
+                if (depth == 0 && !deletedDir && Label is "" or "(unlabeled)")
                 {
                     Label = Encoding.ASCII.GetString(ent.Slice(0, 11)).Trim();
                 }

@@ -51,8 +51,9 @@ public static class FileSystemExtensions
     }
 
     /// <summary>Writes the extents of a file (with optional truncation to <paramref name="size"/>).
-    /// Fills missing/unreadable ranges with zeroes; returns the number of "recovered" bytes.</summary>
-    public static long CopyExtents(IBlockSource vol, IEnumerable<Extent> extents, long size, Stream dest, CancellationToken ct)
+    /// Fills missing/unreadable ranges with zeroes; returns the number of bytes that could not be
+    /// read and were written as zeroes (sparse holes are not counted).</summary>
+    public static long CopyExtents(this IBlockSource vol, IEnumerable<Extent> extents, long size, Stream dest, CancellationToken ct)
     {
         var buf = new byte[1 << 20];
         long left = size, recovered = 0;
@@ -64,8 +65,9 @@ public static class FileSystemExtensions
                 ct.ThrowIfCancellationRequested();
                 var c = (int)Math.Min(buf.Length, n - done);
                 // Sparse holes and ranges past the end of the volume are written as zeroes; only
-                // the latter count as recovered.
-                if (sparse || off + done + c > vol.Length)
+                // the latter count as unreadable. A chunk that crosses the end is read up to it,
+                // and ReadTolerant zero-fills and counts the rest.
+                if (sparse || off + done >= vol.Length)
                 {
                     buf.AsSpan(0, c).Clear();
                     if (!sparse) recovered += c;
@@ -80,7 +82,7 @@ public static class FileSystemExtensions
             if (left <= 0) break;
         }
         // If the extents cover less than size, the remainder is zero-filled and counted as
-        // recovered so the output always has the stated length.
+        // unreadable so the output always has the stated length.
         if (left > 0)
         {
             recovered += left;

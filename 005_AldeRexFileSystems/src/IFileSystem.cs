@@ -11,7 +11,9 @@ public enum RecoveryChance
     Partial,
     Overwritten,
     Unsupported,
-    Unknown
+    Unknown,
+    // The names the readers, the report and the file list use for the same gradings.
+    Good = Excellent, Maybe = Partial, Poor = Partial, Gone = Overwritten, Fragmented = Unsupported,
 }
 
 /// <summary>
@@ -39,6 +41,6 @@ public interface IFileSystem
     /// Remarks gathered while the volume was read.
     /// </summary>
     IReadOnlyList<string> Notes { get; }
-    /// Returns the number of bytes written to dest.
+    /// <summary>Writes the content to dest; returns the number of bytes that could not be read and were written as zeros.</summary>
     long CopyContent(FsEntry e, Stream dest, CancellationToken ct = default);
 }

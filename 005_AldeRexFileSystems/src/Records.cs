@@ -34,8 +34,10 @@ public sealed class FsEntry
         get
         {
             var stack = new Stack<string>();
-            // The root has no parent, so its name is left out and paths begin with "/".
-            for (var e = this; e is { Parent: not null }; e = e.Parent) stack.Push(e.Name);
+            // The root has no parent and no name, so it is left out and paths begin with "/". The
+            // lost-files holder has no parent either, but its name leads the paths below it.
+            for (var e = this; e is not null; e = e.Parent)
+                if (e.Parent is not null || e.Name.Length > 0) stack.Push(e.Name);
             return "/" + string.Join("/", stack);
         }
     }
