@@ -34,7 +34,7 @@ public static class RecoveryReport
  .foot{color:#888;font-size:12px;margin-top:30px}
 </style></head><body>");
 
-        sb.Append($"<h1>{E(Branding.ReportTitle)}</h1><p>{E(Branding.CompanyName)} · {E(Branding.CompanyAddress)} · {E(Branding.CompanyPhone)} · {E(Branding.CompanyEmail)}</p>");
+        sb.Append($"<h1>{E(Branding.ReportTitle)}</h1><p>{E(Branding.Company)} · {E(Branding.CompanyAddress)} · {E(Branding.CompanyPhone)} · {E(Branding.SupportEmail)}</p>");
         sb.Append("<h2>Case</h2><table>");
         Row(sb, "Customer", c.Info.CustomerName);
         Row(sb, "Phone", c.Info.PhoneNumber);
@@ -52,10 +52,11 @@ public static class RecoveryReport
 
         // Materialised once because it is counted several times below.
         var all = r.AllFiles.ToList();
+        var withFolders = r.Volumes.SelectMany(v => v.FileSystem.AllEntries()).ToList();
         sb.Append("<h2>Result</h2><table>");
         Row(sb, "Files and folders found",
-            all.Count.ToString(Branding.NumberFormat),
-            $"{all.Count(d => !d.Deleted).ToString(Branding.NumberFormat)} present", "");
+            withFolders.Count.ToString(Branding.NumberFormat),
+            $"{withFolders.Count(d => !d.Deleted).ToString(Branding.NumberFormat)} present", "");
         Row(sb, "Recoverable (deleted, intact)",
             all.Count(d => d.Deleted).ToString(Branding.NumberFormat),
             $"{all.Count(d => d.Deleted && d.Chance == RecoveryChance.Good).ToString(Branding.NumberFormat)} intact", "deleted");
@@ -98,7 +99,7 @@ public static class RecoveryReport
         }
 
         sb.Append("<div class=\"foot\">Please retain this report with the recovered files.</div>");
-        sb.Append($"<div class=\"foot\">{E(Branding.CompanyLegalName)} · {E(Branding.CompanyPhone)} · {E(Branding.CompanyWebsite)}</div></body></html>");
+        sb.Append($"<div class=\"foot\">{E(Branding.Copyright)} · {E(Branding.CompanyPhone)} · {E(Branding.WebsiteDisplay)}</div></body></html>");
         // UTF-8 without a byte-order mark; the meta charset tag already declares the encoding.
         File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
     }

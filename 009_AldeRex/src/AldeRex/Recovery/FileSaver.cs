@@ -100,7 +100,7 @@ public static class FileSaver
                 try { File.SetLastWriteTime(path, t); }
                 catch (IOException) { /* 時刻が付けられないのは小さなことだ。ファイルは取回せている */ }
             }
-            return new SaveItem(relative, size, sha256, got, got > 0 ? Strings.CompleteStatus : Strings.PartialStatus);
+            return new SaveItem(relative, size, sha256, got, got > 0 ? Strings.PartialStatus : Strings.CompleteStatus);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -132,8 +132,9 @@ public static class FileSaver
     {
         // Full path so a relative destination compares correctly against the image folder.
         var dest = Path.GetFullPath(destination);
+        // The image's folder itself or one inside it: "D:\img2" is not inside "D:\img".
         if (sourceImagePath is not null &&
-            dest.StartsWith(Path.GetDirectoryName(Path.GetFullPath(sourceImagePath))!, StringComparison.OrdinalIgnoreCase) &&
+            (dest + Path.DirectorySeparatorChar).StartsWith(Path.TrimEndingDirectorySeparator(Path.GetDirectoryName(Path.GetFullPath(sourceImagePath))!) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
             Path.GetDirectoryName(Path.GetFullPath(sourceImagePath))!.Length > 3) // ルート以外
             return Strings.DestinationIsImageWarning;
 
@@ -176,7 +177,8 @@ public sealed class VolumeResult
 public sealed record CarvedFile(CarvedMedia Media, int Number)
 {
     /// <summary>
-    /// Number is padded to four digits, so 7 gives "_0007".
+    /// Number is padded to four digits, so 7 gives "_0007"; the category in the singular leads, so a
+    /// photo is "photo_0007.jpg" and an audio file "audio_0007.mp3".
     /// </summary>
-    public string Name => $"{Media.Category[..^1].ToLowerInvariant()}_{Number:0000}{Media.Extension}";
+    public string Name => $"{Media.Category.TrimEnd('s').ToLowerInvariant()}_{Number:0000}{Media.Extension}";
 }

@@ -13,4 +13,7 @@ public enum VolumeOrigin
 
     /// <summary>Volume inferred from formatted records.</summary>
     FormattedRecords,
+
+    /// <summary>The name the file list uses for a volume rebuilt from found records.</summary>
+    Imported = FormattedRecords,
 }
