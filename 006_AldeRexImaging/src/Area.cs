@@ -25,4 +25,7 @@ public enum Area
 
     /// <summary>Terminal: the region will not be read again.</summary>
     Bad,
+
+    // The names the clone page uses for the same states.
+    Done = Finished, Untried = Todo, Skipped = Scrape,
 }

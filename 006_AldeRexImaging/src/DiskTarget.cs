@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using AldeRex.Disk;
-using AldeRex.Text;
+using App.Text;
 using Microsoft.Win32.SafeHandles;
 
 namespace AldeRex.Imaging;

@@ -11,4 +11,7 @@ public enum ImageFormat
 
     /// <summary>A VHD container.</summary>
     Vhd,
+
+    /// <summary>The name the clone page uses for the VHD container.</summary>
+    Compressed = Vhd,
 }

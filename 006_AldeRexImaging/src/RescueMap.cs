@@ -134,6 +134,20 @@ public sealed class RescueMap
         File.Move(tmp, path, overwrite: true);
     }
 
+    /// <summary>The map saved for this source and size, or null when there is none, it is damaged,
+    /// or it belongs to another source or size.</summary>
+    public static RescueMap? Load(string path, string sourceId, long size)
+    {
+        if (!File.Exists(path)) return null;
+        RescueMapState? model;
+        try { model = JsonSerializer.Deserialize<RescueMapState>(File.ReadAllText(path)); }
+        catch (JsonException) { return null; }
+        if (model is not { Version: 1 } || model.Source != sourceId || model.Size2 != size) return null;
+        var map = new RescueMap(size);
+        foreach (var i in model.Intervals.Where(i => i.Length == 3)) map.Set(i[0], i[1], (Area)i[2]);
+        return map;
+    }
+
     private sealed class RescueMapState
     {
         [JsonPropertyName("version")] public int Version { get; set; }
