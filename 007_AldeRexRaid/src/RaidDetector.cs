@@ -16,6 +16,94 @@ namespace AldeRex.Raid;
 /// </summary>
 public static class RaidDetector
 {
+    /// <summary>
+    /// Finds the layout that members make: from md superblocks when they carry them; else a mirror
+    /// when all agree; else, with mirror pairs and XOR parity telling which levels to try, the
+    /// brute force over order, parity and stripe scored by in-place $MFT records, re-ranked by how
+    /// well the found record runs fit each layout and confirmed by opening the volume.
+    /// <paramref name="missing"/> is how many members are absent.
+    /// </summary>
+    public static RaidDetection Detect(IReadOnlyList<IBlockSource> members, int missing, Action<string> log, CancellationToken ct = default)
+    {
+        var det = new RaidDetection();
+        void Log(string line) { det.Log.Add(line); log(line); }
+        int n = members.Count;
+        if (n == 0) { Log("No members."); return det; }
+
+        var superblocks = members.Select(m => { try { return MdSuperblock.Read(m); } catch (IOException) { return null; } }).ToList();
+        if (superblocks.Any(s => s is not null) && MdSuperblock.ToLayout(superblocks, n) is { } md)
+        {
+            Log($"md superblocks on {superblocks.Count(s => s is not null)} of {n} members: {md.Describe()}.");
+            try
+            {
+                using var _ = new RaidSource(members, md);
+                det.Candidates.Add(new RaidCandidate(md with { Verified = true, Evidence = "md superblock" }, 1, "md superblock"));
+                return det;
+            }
+            catch (InvalidDataException e) { Log(e.Message); }
+        }
+
+        if (n >= 2 && missing == 0)
+        {
+            var c = Compatibility(members);
+            if (Enumerable.Range(0, n).All(i => Enumerable.Range(0, n).All(j => i == j || c[i][j])))
+            {
+                Log("Every member holds the same data: a mirror.");
+                det.Candidates.Add(new RaidCandidate(new RaidLayout
+                {
+                    Level = RaidLevel.Raid1, Order = Enumerable.Range(0, n).ToArray(), Verified = true, Evidence = "identical members",
+                }, 1, "identical members"));
+                return det;
+            }
+        }
+        var pairs = missing == 0 ? FindPairs(Compatibility(members), n) : null;
+        var parity = missing == 0 && XorIsZero(members);
+        Log((pairs is null ? "No mirror pairs" : $"Mirror pairs: {string.Join(" ", pairs.Select(p => $"{p.Item1 + 1}+{p.Item2 + 1}"))}")
+            + (parity ? "; the members XOR to zero (parity)." : "."));
+
+        // Parity that XORs to zero settles RAID5; without that evidence (or with too few samples
+        // to say) every level the member count allows is tried.
+        var levels = new List<RaidLevel>();
+        if (pairs is not null) levels.Add(RaidLevel.Raid10);
+        if (parity) levels.Add(RaidLevel.Raid5);
+        else
+        {
+            // A mirror whose samples were all empty is left to the brute force too.
+            if (missing == 0) levels.AddRange([RaidLevel.Raid0, RaidLevel.Raid1]);
+            if (missing <= 1 && n + missing >= 3) levels.Add(RaidLevel.Raid5);
+            if (missing <= 2 && n + missing >= 4) levels.Add(RaidLevel.Raid6);
+        }
+
+        var obs = Observe(members, ct, Log);
+        var stripe = Infer(obs);
+        var strides = stripe > 0 ? [stripe] : StripeSizes;
+        Log(stripe > 0 ? $"Stripe from the record runs: {stripe / 1024} KiB." : "Stripe not evident; trying every size.");
+        var found = EnumerateCandidates(members, levels, missing, pairs ?? [], strides, ct);
+        Log($"{found.Count} layout(s) share the best $MFT score.");
+
+        // The volume opened through each layout ranks them: records in place first, then how the
+        // record runs fit the layout, then the disk structure.
+        var ranked = new List<(RaidCandidate Cand, int InPlace, double Fit, double Structure)>();
+        foreach (var cand in found)
+        {
+            ct.ThrowIfCancellationRequested();
+            var l = cand.Layout;
+            var fit = Fit(l, Chunks(obs, l.StripeSize), l.StripeSize / 1024);
+            double structure;
+            using (var src = new RaidSource(members, l)) structure = Structure(src);
+            ranked.Add((cand, InPlaceRecords(members, l, ct), fit, structure));
+        }
+        var most = Math.Max(1, ranked.Select(r => r.InPlace).DefaultIfEmpty().Max());
+        foreach (var (cand, inPlace, fit, structure) in ranked)
+            det.Candidates.Add(new RaidCandidate(
+                cand.Layout with { Verified = inPlace == most, Evidence = $"{cand.Why}; {inPlace} records in place; fit {fit:P0}" },
+                2.0 * inPlace / most + fit + structure,
+                $"{inPlace} records in place, fit {fit:P0}, structure {structure:0.0}"));
+        det.Candidates.Sort((a, b) => b.Score.CompareTo(a.Score));
+        Log(det.Best is { } best ? $"Best: {best.Describe()}." : "No layout found.");
+        return det;
+    }
+
     public static readonly int[] StripeSizes = [4096, 8192, 16384, 32768, 65536, 131072, 262144, 524288, 1048576, 2097152];
 
     /// <summary>
