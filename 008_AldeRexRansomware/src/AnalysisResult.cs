@@ -84,7 +84,7 @@ public sealed class AnalysisResult
     public bool Stopped { get; set; }
 
     /// <summary>
-    /// Maps each encryption level to its display text; any value outside Level0 to Level4 gets the
+    /// Maps each encryption level to its display text; any value outside Level0 to Level5 gets the
     /// unknown-level text instead of throwing.
     /// </summary>
     public static string LevelName(EncryptionLevel l)
@@ -95,6 +95,7 @@ public sealed class AnalysisResult
             EncryptionLevel.Level2 => Strings.Level2,
             EncryptionLevel.Level3 => Strings.Level3,
             EncryptionLevel.Level4 => Strings.Level4,
+            EncryptionLevel.Level5 => Strings.Level5,
             _ => Strings.LevelUnknown
         };
 }

@@ -35,7 +35,7 @@ public static class Assessment
         }
 
         var renamed = r.Files.Where(h => h.Name.AppendedPart.Count(c => c == '.') >= 2 && h.Name.Pattern == Strings.DoubleExtensionPattern()).ToList();
-        var dupFamilies = r.Candidates.Where(h => h.Confidence >= Confidence.Moderate).Select(h => h.FamilyId).Distinct().ToList();
+        var dupFamilies = r.Candidates.Where(h => h.Confidence >= ConfidenceLevel.Moderate).Select(h => h.FamilyId).Distinct().ToList();
         // Level5 overrides any level set above. It needs at least three files renamed with a
         // double-extension pattern, or two distinct families with at least moderate confidence.
         if (renamed.Count >= 3 || dupFamilies.Count >= 2)
@@ -103,7 +103,7 @@ public static class Assessment
         if (distinct.Count > 0) r.TypeEvidence.Add(distinct.Count == 1 ? Strings.TrailerSizePrefix() + distinct[0].ToString(Strings.IntegerFormat()) + Strings.TrailerSizeSuffix() : Strings.TrailerSizesPrefix() + string.Join(Strings.ListSeparator(), distinct.Take(6).Select(h => h.ToString(Strings.IntegerFormat()))) + Strings.TrailerSizesSuffix());
 
         var family = r.FamilyId is null ? null : intel.Find(r.FamilyId);
-        if (family is not null && family.Algorithms.Length > 0 && r.ConfidenceLevel >= Confidence.Moderate)
+        if (family is not null && family.Algorithms.Length > 0 && r.ConfidenceLevel >= ConfidenceLevel.Moderate)
             r.TypeEvidence.Add(Strings.FamilyAlgorithmsPrefix() + family.Name + Strings.LabelSeparator() + family.Algorithms + Strings.FamilyAlgorithmsSuffix());
 
         var header = r.Files.Where(h => h.Level > 0).GroupBy(h => h.HeaderState).OrderByDescending(h => h.Count()).FirstOrDefault();
@@ -128,7 +128,7 @@ public static class Assessment
         int score = 0;
         if (xor is not null) { score += 3; recovery.Add(Strings.XorRecoveryReason()); }
         // A decryptor counts only with a known family at moderate confidence or better.
-        if (family is not null && family.Decryptors.Count > 0 && r.ConfidenceLevel >= Confidence.Moderate) { r.RecoveryMethods.AddRange(family.Decryptors); score++; recovery.Add(Strings.DecryptorReasonPrefix() + family.Name + Strings.DecryptorReasonSuffix()); }
+        if (family is not null && family.Decryptors.Count > 0 && r.ConfidenceLevel >= ConfidenceLevel.Moderate) { r.RecoveryMethods.AddRange(family.Decryptors); score++; recovery.Add(Strings.DecryptorReasonPrefix() + family.Name + Strings.DecryptorReasonSuffix()); }
         // A fraction between 0.6 and 0.95 adds nothing to the score. Below 0.6 adds one point, and
         // 0.95 or above subtracts two.
         if (flagged.Count > 0 && fraction < 0.6) { score++; recovery.Add(Strings.PartialEncryptionReasonPrefix() + fraction.ToString(Strings.PartialFractionFormat()) + Strings.PartialEncryptionReasonSuffix()); }

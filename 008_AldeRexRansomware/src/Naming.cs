@@ -22,16 +22,17 @@ public static partial class Names
 
     /// <summary>
     /// It is anchored at both ends and the name part is lazy, so the split comes at the first "_"
-    /// after at least one character.
+    /// after a name that has its own extension ("report.docx_x7"); "annual_report.docx" is left
+    /// alone.
     /// </summary>
-    [GeneratedRegex(@"^(?<name>.+?)_(?<part>[\w@.-]+)$", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
+    [GeneratedRegex(@"^(?<name>.+?\.[^._]+)_(?<part>[\w@.-]+)$", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
     private static partial Regex UnknownAppended();
 
     // ---------- parsing ----------
     public static NameInfo Parse(string fileName)
     {
         // The first pattern that matches wins. The unknown-text pattern goes last because it
-        // matches any name with an "_" followed by word characters, dots, @ or hyphens.
+        // matches any name with an extension, then "_" and word characters, dots, @ or hyphens.
         foreach ((Regex regex, string pattern) in new (Regex, string)[]
         {
             (IdName(), "id_email_appended"),
@@ -54,7 +55,7 @@ public static partial class Names
                 FileName: fileName,
                 OriginalName: name,
                 OriginalExtension: originalExtension,
-                AppendedExtension: ext.Length > 0 ? "." + ext : null,
+                AppendedExtension: ext.Length > 0 ? ext : null,
                 AppendedPart: fileName[name.Length..],
                 EmbeddedId: match.Groups["id"].Success ? match.Groups["id"].Value : null,
                 EmbeddedEmail: match.Groups["mail"].Value,

@@ -184,7 +184,7 @@ public static class SqlAnalysis
         // 500 pages at 100,000 pages.
         if (enc > 0.95) r.Damage = SqlDamage.FullyEncrypted;
         else if (r.Encrypted > 0 && r.Other > Math.Max(64, r.Pages / 200)) r.Damage = SqlDamage.Mixed;
-        else if (r.Encrypted > 0) r.Damage = headerDamaged || criticalDamaged ? SqlDamage.HeaderRecoverableData : SqlDamage.HeaderRecoverableData;
+        else if (r.Encrypted > 0) r.Damage = headerDamaged || criticalDamaged ? SqlDamage.EncryptedTables : SqlDamage.HeaderRecoverableData;
         else if (headerDamaged && r.Other <= 2) r.Damage = SqlDamage.HeaderRecoverable;
         else if (criticalDamaged) r.Damage = SqlDamage.EncryptedTables;
         else if (r.Other > Math.Max(64, r.Pages / 200)) r.Damage = SqlDamage.FormatLoss;

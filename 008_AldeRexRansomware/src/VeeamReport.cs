@@ -15,9 +15,9 @@ public sealed class VeeamReport
     public int StorageFormat { get; set; }
     public bool HeaderSane { get; set; }
     /// <summary>
-    /// Each slot records its position, whether it is live and a short description.
+    /// Each slot records its position, whether its CRC checks and a short description.
     /// </summary>
-    public List<(long Slot, bool Live, string What)> Slots { get; } = new();
+    public List<(long Slot, bool Crc, string What)> Slots { get; } = new();
     /// <summary>
     /// Block-header density over the sampled regions; SamplesWithBlocks counts how many of the
     /// Samples held any headers.

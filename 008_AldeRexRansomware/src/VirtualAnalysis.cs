@@ -79,7 +79,7 @@ public static class VirtualAnalysis
                 ? $"контейнер похож на зашифрованный, но FS гостя читается: томов {r.GuestVolumes.Count}, {anyFs:N0} файлов"
                 : encrypted ? "диск зашифрован — FS гостя не распознана" : "FS гостя не распознана";
         if (r.GuestVolumes.Count > 0)
-            r.Evidence.Add("Гостевые FS: " + string.Join(", ", r.GuestVolumes.Select(v => $"{v.File}: {v.Files:N0} файлов{(v.Origin == "Clean" ? "" : " (" + v.Origin + ")")}")) + ".");
+            r.Evidence.Add("Гостевые FS: " + string.Join(", ", r.GuestVolumes.Select(v => $"{v.File}: {v.Files:N0} файлов{(v.Origin == nameof(VolumeOrigin.Existing) ? "" : " (" + v.Origin + ")")}")) + ".");
         return r;
     }
 

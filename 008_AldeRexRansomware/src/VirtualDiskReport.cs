@@ -17,7 +17,7 @@ public sealed class VirtualDiskReport
     public List<string> Notes { get; } = new();
     public EncryptionMap ContainerMap { get; set; }
     /// <summary>Embedded filesystems found inside the logical disk.</summary>
-    public List<(string Fs, long Offset, string Vol)> GuestVolumes { get; } = new();
+    public List<(string File, long Files, string Origin)> GuestVolumes { get; } = new();
     public string Verdict { get; set; } = LangWords.lw.A();
     public List<string> Evidence { get; } = new();
 }

@@ -1,5 +1,3 @@
-using dnYara;
-
 namespace AldeRex.Ransomware;
 
 /// <summary>

@@ -7,7 +7,7 @@ namespace AldeRex.Tests;
 /// <summary>Small files of the kinds the carver knows, built by their formats.</summary>
 public static class Samples
 {
-    private static uint Crc(ReadOnlySpan<byte> data)
+    public static uint Crc(ReadOnlySpan<byte> data)
     {
         var c = 0xFFFFFFFFu;
         foreach (var b in data)
