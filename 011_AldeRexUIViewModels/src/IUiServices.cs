@@ -25,6 +25,8 @@ public interface IUiServices
     void OnUi(Action action);
     void CopyText(string text);
     void RestartAsAdministrator();
+    /// <summary>Shows a failure to the user.</summary>
+    void Report(string title, Exception ex);
 }
 
 public enum SourceKind

@@ -38,7 +38,7 @@ public sealed class LicenseViewModel : ObservableObject, IRefreshable
     public string SignedKey { get; set; } = "";
     public string Message { get => message; set => Set(ref message, value); }
     public string EditionsText => Products.Current.EditionsText ?? "";
-    public string KeyHint => "Anahtar " + Products.Current.KeyPrefix + "-… biçimindedir; kodla yazabilir veya geliştiriciden alıp yapıştırabilirsiniz.";
+    public string KeyHint => "Anahtar " + Products.Current.KeyPrefix + "… biçimindedir; kodla yazabilir veya geliştiriciden alıp yapıştırabilirsiniz.";
 
     public void Refresh()
     {
@@ -87,6 +87,7 @@ public sealed class LicenseViewModel : ObservableObject, IRefreshable
             {
                 session.License.Remove();
                 Message = "Lisans sunucu tarafından geçersiz kılındı; anahtar çıkarıldı.";
+                Refresh();
             });
     }
 }

@@ -27,9 +27,11 @@ public sealed class ScanViewModel : ObservableObject, IRefreshable {
     public bool Deep {
         get => _deep;
         set {
-            // Quick is the inverse of Deep, so its change is raised as well.
+            // Quick is the inverse of Deep, and the cancel text names the kind of scan, so their
+            // changes are raised as well.
             Set(ref _deep, value);
             OnPropertyChanged(nameof(Quick));
+            OnPropertyChanged(nameof(CancelText));
         }
     }
     public bool Quick {
@@ -75,8 +77,8 @@ public sealed class ScanViewModel : ObservableObject, IRefreshable {
             }
             // Decimal units throughout: 1e9 bytes per GB and 1e6 bytes per MB.
             double gigs = src.Block.Length / 1e9;
-            string quick = Eta(src.Block.Length, 100);
-            string deep = Eta(src.Block.Length, 400);
+            string quick = Eta(src.Block.Length, 400);
+            string deep = Eta(src.Block.Length, 100);
             return $"{gigs:0.0} GB - quick scan about {quick}, a full one about {deep}.";
         }
     }
@@ -161,7 +163,7 @@ public sealed class ScanViewModel : ObservableObject, IRefreshable {
             _session.Note(Status);
             // Only a completed or early-stopped scan moves on to the recover page; cancellation
             // and errors stay here.
-            _shell.Navigate("recover");
+            _shell.Navigate(ModuleNav.Results);
         } catch (OperationCanceledException) {
             Status = "Stopped.";
         } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException) {

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using AldeRex.Core;
 using AldeRex.Imaging;
 using AldeRex.Licensing;
-using AldeRex.UI.Cloning;
 
 namespace AldeRex.UI.ViewModels;
 

@@ -120,7 +120,7 @@ public sealed class SourceViewModel : ObservableObject, IRefreshable {
         try {
             _session.Source = open();
             _session.Note("Working on " + _session.Source.Title);
-            _shell.Navigate("scan");
+            _shell.Navigate(ModuleNav.DataRecovery);
         } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException) {
             _session.Ui.Error("Could not open that", ex.Message);
         }

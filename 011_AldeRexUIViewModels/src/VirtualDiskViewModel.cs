@@ -254,7 +254,7 @@ public sealed class VirtualDiskViewModel : ObservableObject, IRefreshable
         session.EnsureCase().Log.Info(Loc.VimLoad,
             Loc.VimOpenedLevel(chain.Top.FileName, row.File, row.Role));
 
-        shell.Navigate("Acquisition");
+        shell.Navigate(ModuleNav.DataRecovery);
     }
 
     private void SaveDescriptor()

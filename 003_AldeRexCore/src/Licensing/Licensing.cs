@@ -51,6 +51,9 @@ public sealed class LicenseManager
     public string MachineId { get; }
     public string? PurchaseCode { get; private set; }
 
+    /// <summary>Raised when a key is activated or removed.</summary>
+    public event Action? Changed;
+
     public LicenseStatus Status => edition is null
         ? new(false, TrialMessage, "Trial")
         : new(true, $"{Products.Current.Name} is licensed ({edition}).", edition);
@@ -77,6 +80,7 @@ public sealed class LicenseManager
         Directory.CreateDirectory(folder);
         File.WriteAllText(KeyFile, signedKey);
         edition = e;
+        Changed?.Invoke();
         return null;
     }
 
@@ -93,6 +97,7 @@ public sealed class LicenseManager
         File.Delete(CodeFile);
         edition = null;
         PurchaseCode = null;
+        Changed?.Invoke();
     }
 
     private string? Check(string key, out string editionName)
