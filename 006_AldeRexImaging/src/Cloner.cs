@@ -88,7 +88,7 @@ public static class Cloner
         var buffer = new byte[Block];
         var startFinished = map.Total(Area.Finished);
         var lastSave = clock.Elapsed;
-        var lastReport = TimeSpan.MinValue;
+        var lastReport = TimeSpan.FromSeconds(-1);
 
         void Report(string pass, bool force = false)
         {

@@ -30,7 +30,7 @@ public sealed class BitLockerRow : ObservableObject
     /// <summary>Just the ID prefix of each recovery-password protector.</summary>
     public string RecoveryKeyIds => string.Join(", ",
         Volume.Protectors.Where(c => c.Type == AldeRex.Disk.BitLockerProtection.RecoveryPassword)
-                         .Select(c => c.IdText.Split('-')[0]));
+                         .Select(c => c.IdText.TrimStart('{').Split('-')[0]));
 
     /// <summary>True when the volume has no clear key, startup key or password
     /// protector, so only the recovery password can open it.</summary>

@@ -191,10 +191,10 @@ public sealed class CloneViewModel : ObservableObject, IRefreshable
     {
         get
         {
-            string from = _sourceIsFile ? (_sourceFile != null ? Path.GetFileName(_sourceFile) : Strings.Clone_NoDest)
+            string from = _sourceIsFile ? (_sourceFile != null ? Path.GetFileName(_sourceFile) : Strings.Clone_NoSource)
                                         : (SourceDisk?.Display ?? Strings.Clone_NoSource);
             string to = !_destIsDisk ? (string.IsNullOrWhiteSpace(FileName) ? Strings.Clone_NoDest : FileName + Extension())
-                                     : (DestinationDisk?.Display ?? Strings.Clone_NoSource);
+                                     : (DestinationDisk?.Display ?? Strings.Clone_NoDest);
             return Strings.Clone_Summary(from, to);
         }
     }
@@ -497,7 +497,7 @@ public sealed class CloneViewModel : ObservableObject, IRefreshable
             // thread cannot overwrite the final figures below.
             _finished = true;
             PassText = result.Completed
-                ? verify?.Ok ?? false ? Strings.Clone_PassCloned : Strings.Clone_PassFailed
+                ? verify is not { Ok: false, Stopped: false } ? Strings.Clone_PassCloned : Strings.Clone_PassFailed
                 : Strings.Clone_PassStopped;
             Fraction = result.Size > 0 ? (double)result.BytesFinished / result.Size : 0;
             // Unreadable bytes are also shown as 512-byte sectors, matching the log line written

@@ -78,7 +78,7 @@ public class BitLockerTests
     private static bool InMeta(long p) => Meta.Any(m => p >= m && p < m + BitLockerVolume.MetadataBlockSize);
 
     /// <summary>Writes the volume and returns what its plain view must read.</summary>
-    private static byte[] Write(string path, string recovery)
+    internal static byte[] Write(string path, string recovery)
     {
         var plain = new byte[Size];
         new Random(3).NextBytes(plain);

@@ -70,7 +70,7 @@ public class ImageTests
 
     /// <summary>A differencing VHD over parent.vhd: footer, dynamic header with the parent's id and a
     /// relative W2ru locator, the BAT and one block holding the first half of its sectors.</summary>
-    private static void WriteChild(string path, byte[] parentId, long size, int blockIndex, byte fill)
+    internal static void WriteChild(string path, byte[] parentId, long size, int blockIndex, byte fill)
     {
         const int block = 64 * 1024, bitmap = 512;
         var entries = (int)(size / block);

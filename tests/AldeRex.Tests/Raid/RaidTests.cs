@@ -45,7 +45,7 @@ public class RaidTests(NtfsVolume volume) : IClassFixture<NtfsVolume>
 
     /// <summary>RAID5 left-symmetric: in row r parity sits in slot n-1-(r mod n) and the data
     /// follows it round the slots.</summary>
-    private static byte[][] Raid5(byte[] data, int n, long dataOffset = 0)
+    internal static byte[][] Raid5(byte[] data, int n, long dataOffset = 0)
     {
         var rows = data.Length / (Stripe * (n - 1));
         var members = Enumerable.Range(0, n).Select(_ => new byte[dataOffset + (long)rows * Stripe]).ToArray();

@@ -32,8 +32,9 @@ public sealed class Program : IDisposable
     public Session Session { get; }
     public ShellViewModel Shell { get; }
 
-    public Program()
+    public Program(AldeRex.Core.ProductInfo? product = null)
     {
+        AldeRex.Core.Products.Current = product ?? AldeRex.Core.Products.DataRecovery;
         var settings = AppSettings.Load(Dir["settings"]);
         settings.CasesRoot = Dir["cases"];
         Session = new Session(Ui, settings, new LicenseManager(Dir["licence"]));
@@ -51,5 +52,9 @@ public sealed class Program : IDisposable
         throw new InvalidOperationException(typeof(T).Name + " is not in the menu");
     }
 
-    public void Dispose() => Dir.Dispose();
+    public void Dispose()
+    {
+        AldeRex.Core.Products.Current = AldeRex.Core.Products.DataRecovery;
+        Dir.Dispose();
+    }
 }
