@@ -128,6 +128,8 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
     /// <summary>Reloads the case list and the active case's evidence.</summary>
     public void Refresh()
     {
+        // Cases are filed under the cases root of the Settings page.
+        State.CasesRoot = Sn.Settings.CasesRoot;
         Saved.Clear();
         foreach (var c in CaseStore.List(State.CasesRoot)) Saved.Add(c);
 

@@ -299,7 +299,7 @@ public sealed class RwFamilyViewModel : ObservableObject, IRefreshable
             // Static flag read by the intel screen after navigation, so it has to be set before
             // Navigate is called.
             RwIntelViewModel.PrefillFromCase = true;
-            shell.Navigate(Crypto.E.Get(681));
+            shell.Navigate(ia.lk.dT());
         }, () => RwState.Current.HasResult);
         RwState.Current.Changed += RwChanged;
         Refresh();

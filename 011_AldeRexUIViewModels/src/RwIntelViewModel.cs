@@ -159,6 +159,16 @@ public sealed class RwIntelViewModel : ObservableObject, IRefreshable
         // added, so "lock" and ".lock" end up the same. Footer values that fail to parse or are
         // zero or negative are dropped.
         FamilyProfile g = new() { Id = EId.Trim(), Name = EName.Trim(), Variants = Tokens(EVariant, ';'), Extensions = Tokens(EExtensions, ',').Select(v => v.StartsWith('/') && v.EndsWith('/') && v.Length > 2 ? new ExtensionPattern { Kind = UiStrings.Il(), Value = v[1..^1] } : new ExtensionPattern { Kind = UiStrings.Ew(), Value = v.StartsWith('.') ? v : UiStrings.Cj() + v }).ToList(), NoteNames = Tokens(ENoteNames, '\n', '\r'), NoteKeywords = Tokens(EKeywords, '\n', '\r'), Indicators = Tokens(EIndicators, '\n', '\r'), ObservedPattern = EPattern.Trim().Length > 0 ? EPattern.Trim() : null, FooterBytes = Tokens(EFooters, ',').Select(v => long.TryParse(v, out var x) ? x : -1L).Where(x => x > 0).ToList(), SampleHashes = Tokens(EHashes, '\n', '\r', ','), Notes = ENotes, Created = DateTime.Now.ToString(UiStrings.DD()) };
+        // What the editor does not show is kept from the profile saved under this id, so saving
+        // never drops it; extensions keep their kind and flags.
+        if (RwState.Current.Intel.Find(g.Id) is { } old)
+        {
+            (g.Aliases, g.FileNamePattern, g.Algorithms, g.Encryption, g.Decryptors, g.References, g.FirstSeen, g.Created)
+                = (old.Aliases, old.FileNamePattern, old.Algorithms, old.Encryption, old.Decryptors, old.References, old.FirstSeen, old.Created ?? g.Created);
+            foreach (var e in g.Extensions)
+                if (old.Extensions.FirstOrDefault(o => o.Value.Equals(e.Value, StringComparison.OrdinalIgnoreCase)) is { } o)
+                    (e.Kind, e.Specific, e.Note) = (o.Kind, o.Specific, o.Note);
+        }
         // Every note name must compile as a regular expression; the first one that does not stops
         // the save and is named in the status, so nothing invalid is written.
         foreach (string p in g.NoteNames) { try { _ = new Regex(p); } catch (ArgumentException) { Status = UiStrings.en() + p + UiStrings.eO(); return; } }

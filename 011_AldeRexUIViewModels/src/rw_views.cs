@@ -248,7 +248,7 @@ public sealed class RwRecoveryViewModel : ObservableObject, IRefreshable
         Lines.Add(new Line(Loc.L.KSystemDatabase, result.DatabaseState, Loc.L.KRowClean));
         Lines.Add(new Line(Loc.L.ReferenceStateLabel, result.ReferenceState, Loc.L.KRowClean));
         // Confidence is shown only once a family has been identified.
-        Lines.Add(new Line(Loc.L.ConfidenceLabel, result.FamilyId != null ? $"{result.Confidence:P0}{Loc.L.KEvidenceTotal}{AldeRex.Ransomware.Reports.Confidence(result)}{Loc.L.ConfidenceSuffix}" : Loc.L.KNo, Loc.L.KRowClean));
+        Lines.Add(new Line(Loc.L.ConfidenceLabel, result.FamilyId != null ? $"{result.Confidence:0}%{Loc.L.KEvidenceTotal}{AldeRex.Ransomware.Reports.Confidence(result)}{Loc.L.ConfidenceSuffix}" : Loc.L.KNo, Loc.L.KRowClean));
         foreach (var s in result.RecoveryReasons) Reasons.Add(s);
         foreach (var m in result.RecoveryMethods) Methods.Add(m);
         foreach (var s in result.NextSteps) Steps.Add(s);
