@@ -39,7 +39,8 @@ public partial class App : Application
         var win = new MainWindow { DataContext = shell };
         MainWindow = win;
         win.Show();
-        shell.NavigateCommand.Execute(null);
+        // The first page is the edition's first menu entry (Clone and Ransomware have no Home).
+        shell.NavigateCommand.Execute(shell.Nav[0]);
         _ = shell.License.RevalidateAsync();
         if (selfTest != null) await SelfTest.RunAsync(win, shell, selfTest, e.Args);
     }
