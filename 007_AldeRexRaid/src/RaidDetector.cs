@@ -43,20 +43,18 @@ public static class RaidDetector
             catch (InvalidDataException e) { Log(e.Message); }
         }
 
-        if (n >= 2 && missing == 0)
+        // Which members agree on their sampled blocks: all of them make a mirror, pairs a RAID10.
+        var c = missing == 0 ? Compatibility(members) : null;
+        if (n >= 2 && c is not null && Enumerable.Range(0, n).All(i => Enumerable.Range(0, n).All(j => i == j || c[i][j])))
         {
-            var c = Compatibility(members);
-            if (Enumerable.Range(0, n).All(i => Enumerable.Range(0, n).All(j => i == j || c[i][j])))
+            Log("Every member holds the same data: a mirror.");
+            det.Candidates.Add(new RaidCandidate(new RaidLayout
             {
-                Log("Every member holds the same data: a mirror.");
-                det.Candidates.Add(new RaidCandidate(new RaidLayout
-                {
-                    Level = RaidLevel.Raid1, Order = Enumerable.Range(0, n).ToArray(), Verified = true, Evidence = "identical members",
-                }, 1, "identical members"));
-                return det;
-            }
+                Level = RaidLevel.Raid1, Order = Enumerable.Range(0, n).ToArray(), Verified = true, Evidence = "identical members",
+            }, 1, "identical members"));
+            return det;
         }
-        var pairs = missing == 0 ? FindPairs(Compatibility(members), n) : null;
+        var pairs = c is null ? null : FindPairs(c, n);
         var parity = missing == 0 && XorIsZero(members);
         Log((pairs is null ? "No mirror pairs" : $"Mirror pairs: {string.Join(" ", pairs.Select(p => $"{p.Item1 + 1}+{p.Item2 + 1}"))}")
             + (parity ? "; the members XOR to zero (parity)." : "."));
