@@ -100,10 +100,10 @@ public static class EncryptionMapper
                 _ => Verdict.Plain,
             };
             map.Blocks.Add(new MapBlock(at, length, stats.Kind, verdict, markers, length > Window));
+            progress?.Report((double)(at + length) / body);
             if (verdict != Verdict.Encrypted) continue;
             if (encrypted.Count > 0 && encrypted[^1].End == at) encrypted[^1] = encrypted[^1] with { Length = encrypted[^1].Length + length };
             else encrypted.Add(new ByteRange(at, length));
-            progress?.Report((double)(at + length) / body);
         }
         // A plain block after an encrypted start is refined to 4 KiB, so the head run is exact.
         if (block > Window && encrypted is [{ Start: 0 } first, ..] && first.End < body)
