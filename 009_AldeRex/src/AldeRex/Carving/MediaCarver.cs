@@ -306,6 +306,7 @@ public static class MediaCarver
     private sealed class Reader(Stream s, long start, long sourceLength)
     {
         private readonly byte[] window = new byte[64 * 1024];
+        private byte[]? block;
         private long windowAt = -1;
         private int windowLength;
 
@@ -337,7 +338,7 @@ public static class MediaCarver
         /// <summary>The next place the pattern stands, from the given position, within MaxScan.</summary>
         public long IndexOf(ReadOnlySpan<byte> pattern, long from)
         {
-            var block = new byte[1 << 20];
+            block ??= new byte[1 << 20];
             for (var at = from; at < Math.Min(Limit, MaxScan); at += block.Length - pattern.Length)
             {
                 s.Position = start + at;
