@@ -8,7 +8,8 @@ using AldeRex.Recovery;
 namespace AldeRex.UI.ViewModels;
 
 /// <summary>What the program works on now: the source, the last scan, the case, the ticked files,
-/// the licence and the settings. Changed fires when any of them changes, possibly off the UI thread.</summary>
+/// the licence and the settings. Changed fires when the source, the scan, the case, the notes or the
+/// licence change, possibly off the UI thread; the results page tells of new ticks itself.</summary>
 public sealed class Session
 {
     private RecoverySource? source;
@@ -22,7 +23,6 @@ public sealed class Session
         Settings = settings;
         License = license;
         license.Changed += () => Changed?.Invoke();
-        Selection.Changed += () => Changed?.Invoke();
     }
 
     public event Action? Changed;
@@ -107,8 +107,6 @@ public sealed class Selection
     private readonly Dictionary<FsEntry, (IFileSystem fs, FsEntry entry, string relative)> files = [];
     private readonly HashSet<CarvedFile> carved = [];
 
-    public event Action? Changed;
-
     public int Count => files.Count + carved.Count;
     public long Bytes => files.Values.Sum(f => f.entry.Size) + carved.Sum(c => c.Media.Length);
     public IEnumerable<(IFileSystem fs, FsEntry entry, string relative)> Files => files.Values;
@@ -121,21 +119,18 @@ public sealed class Selection
     {
         if (on) files[entry] = (fs, entry, relative);
         else files.Remove(entry);
-        Changed?.Invoke();
     }
 
     public void Set(CarvedFile file, bool on)
     {
         if (on) carved.Add(file);
         else carved.Remove(file);
-        Changed?.Invoke();
     }
 
     public void Clear()
     {
         files.Clear();
         carved.Clear();
-        Changed?.Invoke();
     }
 }
 
