@@ -71,11 +71,12 @@ public static partial class Names
         // second is a recognised format, goes straight to the plain result at the end.
         if (parts.Length >= 3 || (parts.Length == 2 && Formats.ForExtension(parts[1]) == Formats.Unknown))
         {
-            // The scan runs right to left, so the rightmost recognised format or listed token
-            // marks where the original name ends. Segment 0 is never tested.
+            // The scan runs right to left, so the rightmost recognised format marks where the
+            // original name ends; a listed token never does, so "photo.png.locky" keeps ".locky"
+            // as its appended extension. Segment 0 is never tested.
             for (int index = parts.Length - 1; index >= 1; index--)
             {
-                if (Formats.ForExtension(parts[index]) != Formats.Unknown || UnknownAppendedTokens.Contains(parts[index]))
+                if (Formats.ForExtension(parts[index]) != Formats.Unknown && !UnknownAppendedTokens.Contains(parts[index]))
                 {
                     // If that is the last segment, nothing is treated as appended.
                     if (index == parts.Length - 1)

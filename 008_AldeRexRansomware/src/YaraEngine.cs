@@ -97,14 +97,14 @@ public sealed class YaraEngine : IDisposable
             // string identifiers, and none if no identifier is in SigSeverity.
             if (sev == "unknown")
                 foreach (var sig in strings.Where(SigSeverity.ContainsKey).Select(s => SigSeverity[s]).Distinct())
-                    hits.Add(new YaraHit(res.MatchingRule.Identifier, path, sig,
+                    hits.Add(new YaraHit(res.MatchingRule.Identifier, path, Find("malware_association", meta),
                         Find("attack_type", meta), Find("description_ar", meta),
-                        Find("retention_action_recommended_ar", meta), Find("malware_association", meta),
+                        Find("retention_action_recommended_ar", meta), sig,
                         Find("mitre_technique_id", meta), Find("applicable_platforms", meta), strings));
             else if (!hits.Any(h => h.Rule == res.MatchingRule.Identifier))
-                hits.Add(new YaraHit(res.MatchingRule.Identifier, path, sev,
+                hits.Add(new YaraHit(res.MatchingRule.Identifier, path, Find("malware_association", meta),
                     Find("attack_type", meta), Find("description_ar", meta),
-                    Find("retention_action_recommended_ar", meta), Find("malware_association", meta),
+                    Find("retention_action_recommended_ar", meta), sev,
                     Find("mitre_technique_id", meta), Find("applicable_platforms", meta), strings));
         }
         return hits;

@@ -8,7 +8,8 @@ namespace AldeRex.Tests.Ransomware;
 /// <summary>
 /// A case as the analyst builds it: an original PDF and its copy XORed with a 4-byte key (".xyz"
 /// appended), a ransom note, a small .mdf with pages overwritten, a PE sample (this project's own
-/// dll) and a VMDK holding a FAT volume; with an intel folder of the test's own family.
+/// dll) and a VMDK holding a FAT volume; with an intel folder of the test's own family and a YARA
+/// rule for it.
 /// </summary>
 public sealed class RansomCaseFixture : IDisposable
 {
@@ -40,6 +41,7 @@ public sealed class RansomCaseFixture : IDisposable
               "NoteKeywords": [ "YOUR FILES ARE ENCRYPTED", "xyzlock" ],
               "Decryptors": [ { "Name": "XyzLock decryptor", "Source": "test" } ] } ] }
             """);
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(intel, "Rules")).FullName, "note.yar"), YaraTests.Rule);
         Intel = new IntelDb(intel, Dir["user-intel"]);
 
         Case = CaseStore.Create(Dir["cases"], new RansomCase { Customer = "Ada" });
@@ -102,6 +104,8 @@ public class AnalysisTests(RansomCaseFixture fx) : IClassFixture<RansomCaseFixtu
         Assert.True(sample.Pe is { IsPe: true, IsDotNet: true, IsDll: true });
 
         Assert.Equal(("XyzLock", "xyzlock"), (r.Family, r.FamilyId));
+        // The rule's malware_association names the family, so its hit on the note is evidence.
+        Assert.Contains("ransomware_yara", r.Candidates.Single(c => c.FamilyId == "xyzlock").EvidenceKinds);
         Assert.True(r.ConfidenceLevel >= ConfidenceLevel.Medium);
         Assert.Contains(r.RecoveryMethods, d => d.Name == "XyzLock decryptor");
         Assert.Equal(AnalysisResult.LevelName(r.Level), r.LevelText);
@@ -133,6 +137,17 @@ public class NamingTests
         Assert.Equal(("photo.jpg", ".xyz"), (id.OriginalName, id.AppendedExtension));
         var plain = Names.Parse("annual_report.docx");
         Assert.Equal(("annual_report.docx", ".docx", null), (plain.OriginalName, plain.OriginalExtension, plain.AppendedExtension));
+    }
+
+    [Fact]
+    public void A_listed_ransom_token_after_a_known_format_is_the_appended_extension()
+    {
+        var locky = Names.Parse("photo.png.locky");
+        Assert.Equal(("photo.png", ".png", ".locky"), (locky.OriginalName, locky.OriginalExtension, locky.AppendedExtension));
+        var locked = Names.Parse("ledger.csv.locked");
+        Assert.Equal(("ledger.csv", ".locked"), (locked.OriginalName, locked.AppendedExtension));
+        var plain = Names.Parse("report.docx");
+        Assert.Equal(("no_appended_extension", null), (plain.Pattern, plain.AppendedExtension));
     }
 }
 
@@ -194,10 +209,11 @@ public class EncryptionMapTests
 
 public class YaraTests
 {
-    private const string Rule = """
+    internal const string Rule = """
         rule xyz_note {
           meta:
-            severity_level = "xyzlock"
+            malware_association = "xyzlock"
+            severity_level = "high"
             attack_type = "note"
             description_ar = "ransom note"
           strings:
@@ -219,7 +235,7 @@ public class YaraTests
         Assert.Empty(yara.CompileErrors);
 
         var hit = Assert.Single(yara.Scan(dir["note.txt"]));
-        Assert.Equal(("xyz_note", "xyzlock", "note", "ransom note"), (hit.Rule, hit.Family, hit.Variant, hit.Description));
+        Assert.Equal(("xyz_note", "xyzlock", "high", "note", "ransom note"), (hit.Rule, hit.Family, hit.Kind, hit.Variant, hit.Description));
         Assert.Equal(new[] { "$a", "$b" }, hit.Strings.Order());
         Assert.Empty(yara.Scan(dir["clean.txt"]));
     }
