@@ -92,9 +92,11 @@ public static class RaidDetector
             ranked.Add((cand, InPlaceRecords(members, l, ct), fit, structure));
         }
         var most = Math.Max(1, ranked.Select(r => r.InPlace).DefaultIfEmpty().Max());
+        // Only a layout alone at the top count is verified; layouts that tie there are not told apart.
+        var alone = ranked.Count(r => r.InPlace == most) == 1;
         foreach (var (cand, inPlace, fit, structure) in ranked)
             det.Candidates.Add(new RaidCandidate(
-                cand.Layout with { Verified = inPlace == most, Evidence = $"{cand.Why}; {inPlace} records in place; fit {fit:P0}" },
+                cand.Layout with { Verified = alone && inPlace == most, Evidence = $"{cand.Why}; {inPlace} records in place; fit {fit:P0}" },
                 2.0 * inPlace / most + fit + structure,
                 $"{inPlace} records in place, fit {fit:P0}, structure {structure:0.0}"));
         det.Candidates.Sort((a, b) => b.Score.CompareTo(a.Score));

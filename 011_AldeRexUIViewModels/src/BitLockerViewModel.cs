@@ -131,6 +131,7 @@ public sealed partial class BitLockerViewModel : ObservableObject
             row.Contents = FileSystemDetector.Identify(plain) ?? "no known file system";
             row.Changed();
             UseCommand.Refresh();
+            if (ReferenceEquals(row, Selected)) Status = row.State;
             return;
         }
         if (ReferenceEquals(row, Selected) && tries.Count > 0) Status = "None of the keys opens this volume.";

@@ -185,13 +185,13 @@ internal static class Loc
     public const string VimLoad = "virtual disk";
     public static string VimLoadDetail(string path, string chain) => $"Opened {path}: {chain}";
     public const string DetailSep = ": ";
-    public const string VisibleToTheApp = "What the program sees";
+    public const string VisibleToTheApp = " as the program sees it";
     public const string EntireImage = "The whole image";
     /// <summary>The partition type text PartitionTable gives an encrypted partition.</summary>
     public static string EncryptedPartition => AldeRex.Disk.Messages.BQ();
     public const string IsNotReadable = "is not readable";
     public const string FsCouldNotIdentify = "no known file system";
-    public const string FsRecognized = "file system: ";
+    public const string FsRecognized = " file system";
     public const string FsCouldNotRead = "could not be read: ";
     public const string VisibleFileSystems = "file system(s) visible";
     public const string LevelOpenPrefix = "Level ";

@@ -90,6 +90,20 @@ public class RaidTests(NtfsVolume volume) : IClassFixture<NtfsVolume>
     }
 
     [Fact]
+    public void Layouts_that_tie_at_the_top_are_not_verified()
+    {
+        // A fresh volume's $MFT lies in the first stripe row, where several layouts agree.
+        using var dir = new TempDir();
+        Tool.Run("truncate", "-s", "24M", dir["v.img"]);
+        Tool.Run("mkntfs", "-F", "-q", "-Q", "-c", "4096", dir["v.img"]);
+        var det = RaidDetector.Detect(Sources(Raid5(File.ReadAllBytes(dir["v.img"]), 3)), 0, _ => { });
+        var top = det.Candidates.Where(c => c.Score == det.Candidates[0].Score).ToList();
+        Assert.True(top.Count > 1);
+        Assert.DoesNotContain(det.Candidates, c => c.Layout.Verified);
+        Assert.Equal((RaidLevel.Raid5, Stripe), (det.Best!.Level, det.Best.StripeSize));
+    }
+
+    [Fact]
     public void A_raid0_and_a_mirror_are_told_apart()
     {
         var data = volume.Bytes;

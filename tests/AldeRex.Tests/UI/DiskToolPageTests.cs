@@ -187,6 +187,16 @@ public class BitLockerPageTests
         Assert.Equal(protector.ToString().ToUpperInvariant()[..8], row.RecoveryKeyIds);
         Assert.False(row.IsUnlocked);
 
+        // A wrong typed password, then the right one: the status tells of the unlock.
+        page.RecoveryPassword = "1";
+        page.UnlockCommand.Execute(null);
+        page.RecoveryPassword = recovery;
+        page.UnlockCommand.Execute(null);
+        Assert.Equal((true, row.State), (row.IsUnlocked, page.Status));
+        page.RecoveryPassword = "";
+        page.Open(p.Dir["bl.img"]);
+        row = Assert.Single(page.Volumes);
+
         page.FindKeys(p.Dir["keys"]);
         var key = Assert.Single(page.Keys);
         Assert.Contains(row.RecoveryKeyIds, key.Text);
