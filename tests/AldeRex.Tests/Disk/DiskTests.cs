@@ -178,3 +178,34 @@ public class ReadHelperTests
         Assert.Throws<EndOfStreamException>(() => src.Read(4096 - 512, 1024));
     }
 }
+
+public class DiskListTests
+{
+    [Fact]
+    public void Disks_take_their_number_from_a_text_identifier_and_gather_their_own_volumes()
+    {
+        using var dir = new TempDir();
+        File.WriteAllText(dir["diskutil"], """
+            #!/bin/sh
+            cat <<'EOF'
+            {"AllDisksAndPartitions": [
+              {"DeviceIdentifier": "disk2", "MediaName": "Stick", "Size": 16000000000, "DeviceNode": 7, "Removable": true},
+              {"DeviceIdentifier": "disk0", "MediaName": "System SSD", "Size": 512000000000, "DeviceNode": 12}],
+             "VolumesFromDisks": [
+              {"DeviceIdentifier": "E:", "VolumeName": "STICK", "Size": 15000000000, "DiskNumber": 2},
+              {"DeviceIdentifier": "C:", "VolumeName": "OS", "Size": 500000000000, "DiskNumber": 0}]}
+            EOF
+            """);
+        File.SetUnixFileMode(dir["diskutil"], UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dir.Path + ":" + path);
+        try
+        {
+            var (physical, logical) = Disks.List();
+            Assert.Equal(new[] { (0, "System SSD", "C:", "Internal / NVMe", false), (2, "Stick", "E:", "USB", false) },
+                physical.Select(p => (p.Number, p.Model, p.Letters, p.Bus, p.IsSystem)));
+            Assert.Equal("CE", string.Concat(logical.Select(l => l.Letter)));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+}

@@ -46,15 +46,19 @@ public static class Disks
 
         foreach (var d in doc.RootElement.GetProperty("AllDisksAndPartitions").EnumerateArray())
         {
-            // Int yields 0 for a non-numeric DeviceIdentifier, so such disks share number 0 and
-            // collect the volumes of disk 0.
-            int number = (int)Int(d, "DeviceIdentifier");
+            // DeviceIdentifier is text such as "disk2" (or a bare number); its first run of digits
+            // is the disk number.
+            string id = d.TryGetProperty("DeviceIdentifier", out var idv) ? idv.ToString() : "";
+            int.TryParse(string.Concat(id.SkipWhile(c => !char.IsAsciiDigit(c)).TakeWhile(char.IsAsciiDigit)), out int number);
             // A numeric DeviceNode is a bus code mapped to a label by Hex; a string is used as is;
             // a missing one gives an empty path.
             string path = d.TryGetProperty("DeviceNode", out var node)
                 ? node.ValueKind == JsonValueKind.Number ? Hex(node.GetInt32()) : node.ToString()
                 : "";
             bool removable = B(d, "Removable") || B(d, "Ejectable");
+            // The system disk holds the Windows folder's drive; a removable disk is never it.
+            bool system = !removable && volumes.Any(v => v.DiskNumber == number
+                && v.Letter == Environment.GetFolderPath(Environment.SpecialFolder.Windows).FirstOrDefault());
             string letters = string.Join(" ", volumes
                 .Where(v => v.DiskNumber == number)
                 .Select(v => $"{v.Letter}:"));
@@ -65,7 +69,7 @@ public static class Disks
                 Int(d, "Size"),
                 path,
                 (int)Math.Max(512, Int(d, "LogicalBlockSize")),
-                removable,
+                system,
                 letters));
         }
 

@@ -84,36 +84,41 @@ public sealed class VhdSource : IBlockSource
     {
         Name = Path.GetFileName(path);
         fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, FileOptions.RandomAccess);
-        byte[] f = Footer(fs);
-        // Length is the virtual disk size, not the file size.
-        Length = (long)BinaryPrimitives.ReadUInt64BigEndian(f.AsSpan(48)); // current_size
-        uint type = BinaryPrimitives.ReadUInt32BigEndian(f.AsSpan(60));
-        if (type == 4 && parent == null) throw new NotSupportedException(Name + " ist Differencing");
-        // Parent nur im Differencing-Zweig gebraucht; Differencing ohne Parent wird abgelehnt.
-        this.parent = type == 4 ? parent : null;
-        dynamic = type is 3 or 4;
-        if (!dynamic) return;
-        long off = (long)BinaryPrimitives.ReadUInt64BigEndian(f.AsSpan(16));
-        byte[] dh = new byte[1024];
-        fs.Position = off; fs.ReadExactly(dh);
-        if (!dh.AsSpan(0, 8).SequenceEqual("cxsparse"u8))
-            throw new InvalidDataException(Name + " beschädigt");
-        long batOff = (long)BinaryPrimitives.ReadUInt64BigEndian(dh.AsSpan(16));
-        uint entryCount = BinaryPrimitives.ReadUInt32BigEndian(dh.AsSpan(28));
-        uint blockSize = BinaryPrimitives.ReadUInt32BigEndian(dh.AsSpan(32));
-        // These checks keep the casts to int and the BAT read inside the file: entryCount times 4
-        // must fit behind batOff.
-        if (blockSize == 0 || blockSize % 512 != 0 || blockSize > int.MaxValue
-            || batOff < 0 || batOff > fs.Length || entryCount > (fs.Length - batOff) / 4)
-            throw new InvalidDataException(Name + " beschädigt");
-        int entries = (int)entryCount;
-        block = (int)blockSize;
-        // bitmap = BlockSize/512/8 Bytes, auf volle 512-Byte-Sektoren aufgerundet.
-        bitmap = ((block / 512 + 7) / 8 + 511) / 512 * 512;
-        byte[] be = new byte[entries * 4];
-        fs.Position = batOff; fs.ReadExactly(be);
-        bat = new uint[entries];
-        for (int i = 0; i < entries; i++) bat[i] = BinaryPrimitives.ReadUInt32BigEndian(be.AsSpan(i * 4));
+        try
+        {
+            byte[] f = Footer(fs);
+            // Length is the virtual disk size, not the file size.
+            Length = (long)BinaryPrimitives.ReadUInt64BigEndian(f.AsSpan(48)); // current_size
+            uint type = BinaryPrimitives.ReadUInt32BigEndian(f.AsSpan(60));
+            if (type == 4 && parent == null) throw new NotSupportedException(Name + " ist Differencing");
+            // Parent nur im Differencing-Zweig gebraucht; Differencing ohne Parent wird abgelehnt.
+            this.parent = type == 4 ? parent : null;
+            dynamic = type is 3 or 4;
+            if (!dynamic) return;
+            long off = (long)BinaryPrimitives.ReadUInt64BigEndian(f.AsSpan(16));
+            byte[] dh = new byte[1024];
+            fs.Position = off; fs.ReadExactly(dh);
+            if (!dh.AsSpan(0, 8).SequenceEqual("cxsparse"u8))
+                throw new InvalidDataException(Name + " beschädigt");
+            long batOff = (long)BinaryPrimitives.ReadUInt64BigEndian(dh.AsSpan(16));
+            uint entryCount = BinaryPrimitives.ReadUInt32BigEndian(dh.AsSpan(28));
+            uint blockSize = BinaryPrimitives.ReadUInt32BigEndian(dh.AsSpan(32));
+            // These checks keep the casts to int and the BAT read inside the file: entryCount times 4
+            // must fit behind batOff.
+            if (blockSize == 0 || blockSize % 512 != 0 || blockSize > int.MaxValue
+                || batOff < 0 || batOff > fs.Length || entryCount > (fs.Length - batOff) / 4)
+                throw new InvalidDataException(Name + " beschädigt");
+            int entries = (int)entryCount;
+            block = (int)blockSize;
+            // bitmap = BlockSize/512/8 Bytes, auf volle 512-Byte-Sektoren aufgerundet.
+            bitmap = ((block / 512 + 7) / 8 + 511) / 512 * 512;
+            byte[] be = new byte[entries * 4];
+            fs.Position = batOff; fs.ReadExactly(be);
+            bat = new uint[entries];
+            for (int i = 0; i < entries; i++) bat[i] = BinaryPrimitives.ReadUInt32BigEndian(be.AsSpan(i * 4));
+        }
+        // A file that is refused is closed again.
+        catch { fs.Dispose(); throw; }
     }
 
     public int ReadAt(long offset, Span<byte> into)

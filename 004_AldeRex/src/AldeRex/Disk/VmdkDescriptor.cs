@@ -91,37 +91,42 @@ public sealed record VmdkDescriptor(
 
         var parts = new List<(IBlockSource src, long start, long length)>();
         long pos = 0;
-        foreach (var e in Extents)
+        try
         {
-            // Sectors are 512 bytes, so an extent of 2048 sectors spans 1048576 bytes of the disk.
-            var length = e.Sectors * 512;
-            IBlockSource src;
-            if (e.Kind == Messages.bV()) { src = new ZeroSource(length); }
-            else
+            foreach (var e in Extents)
             {
-                if (e.File is null) throw new InvalidDataException(Path.GetFileName(descriptorPath) + Messages.bv());
-                var file = Path.GetFullPath(Path.Combine(dir, e.File));
-                var relative = Path.GetRelativePath(dir, file);
-                // GetRelativePath yields ".." or a "../" prefix when the extent escapes the
-                // directory, and a rooted path when it sits on another drive; any of these is
-                // refused.
-                if (relative == ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relative))
-                    throw new InvalidDataException(Path.GetFileName(descriptorPath) + ": extent file is outside the descriptor's directory: " + e.File);
-                if (!File.Exists(file)) throw new FileNotFoundException(Messages.bW() + e.File, file);
-                // The parent is wrapped as borrowed so each sparse extent can read through its own
-                // window of it without disposing it; the window is clipped to what the parent has
-                // past pos, so 0 when pos is beyond its end.
-                var poured = parent is null ? null : new SubSource(new BorrowedSource(parent),
-                    pos, Math.Min(length, Math.Max(0, parent.Length - pos)));
-                // Sparse extents get the parent window so unallocated grains read from the parent;
-                // flat extents are a plain slice of their file.
-                src = e.Kind == Messages.bw() || e.Kind == Messages.bX()
-                    ? new VmdkSparseSource(file, poured)
-                    : With(file, e.Offset * 512, length);
+                // Sectors are 512 bytes, so an extent of 2048 sectors spans 1048576 bytes of the disk.
+                var length = e.Sectors * 512;
+                IBlockSource src;
+                if (e.Kind == Messages.bV()) { src = new ZeroSource(length); }
+                else
+                {
+                    if (e.File is null) throw new InvalidDataException(Path.GetFileName(descriptorPath) + Messages.bv());
+                    var file = Path.GetFullPath(Path.Combine(dir, e.File));
+                    var relative = Path.GetRelativePath(dir, file);
+                    // GetRelativePath yields ".." or a "../" prefix when the extent escapes the
+                    // directory, and a rooted path when it sits on another drive; any of these is
+                    // refused.
+                    if (relative == ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relative))
+                        throw new InvalidDataException(Path.GetFileName(descriptorPath) + ": extent file is outside the descriptor's directory: " + e.File);
+                    if (!File.Exists(file)) throw new FileNotFoundException(Messages.bW() + e.File, file);
+                    // The parent is wrapped as borrowed so each sparse extent can read through its own
+                    // window of it without disposing it; the window is clipped to what the parent has
+                    // past pos, so 0 when pos is beyond its end.
+                    var poured = parent is null ? null : new SubSource(new BorrowedSource(parent),
+                        pos, Math.Min(length, Math.Max(0, parent.Length - pos)));
+                    // Sparse extents get the parent window so unallocated grains read from the parent;
+                    // flat extents are a plain slice of their file.
+                    src = e.Kind == Messages.bw() || e.Kind == Messages.bX()
+                        ? new VmdkSparseSource(file, poured)
+                        : With(file, e.Offset * 512, length);
+                }
+                parts.Add((src, pos, length));
+                pos += length;
             }
-            parts.Add((src, pos, length));
-            pos += length;
         }
+        // When a later extent is refused, the ones already opened are closed again.
+        catch { foreach (var p in parts) p.src.Dispose(); throw; }
         // A descriptor with no extents would give an empty disk, so it is rejected.
         if (parts.Count == 0) throw new InvalidDataException(Messages.bx());
         // The returned source owns the parent as well, so disposing the disk disposes the whole

@@ -55,51 +55,56 @@ public sealed class VmdkSparseSource : IBlockSource
         name = Path.GetFileName(path);
         parentSource = parent;
         file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, FileOptions.RandomAccess);
-        var h = new byte[2048];
-        file.ReadExactly(h.AsSpan(0, 512));
-        uint magic = BinaryPrimitives.ReadUInt32LittleEndian(h);
-
-        if (magic == CowdMagic)
+        try
         {
-            isCowd = true;
-            length = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(12)) * 512L;
-            grainBytes = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(16)) * 512L;
-            long bmOff = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(20)) * 512L;
-            int nGrains = (int)BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(24));
-            // COWD has no table-size field in its header, so a fixed 4096 entries per table is
-            // used.
-            tableEntries = 4096;
-            if (grainBytes <= 0 || grainBytes > Array.MaxLength || nGrains <= 0 || bmOff <= 0) throw new InvalidDataException(Name + Messages.cm());
-            directory = ReadTable(bmOff, nGrains);
-            return;
-        }
-        if (magic != SparseMagic)
-            throw new InvalidDataException(Name + Messages.cN());
-
-        uint flags = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(8));
-        ulong gdOff = BinaryPrimitives.ReadUInt64LittleEndian(h.AsSpan(56));
-        // When the header's directory offset is all ones, the real values are in the footer copy
-        // 1024 bytes before the end of the file. Flags and the directory offset are read again
-        // from that copy.
-        if (gdOff == ulong.MaxValue) // footer present: the real header is the second-to-last sector
-        {
-            file.Position = file.Length - 1024;
+            var h = new byte[2048];
             file.ReadExactly(h.AsSpan(0, 512));
-            flags = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(8));
-            gdOff = BinaryPrimitives.ReadUInt64LittleEndian(h.AsSpan(56));
-        }
-        length = (long)BinaryPrimitives.ReadUInt64LittleEndian(h.AsSpan(12)) * 512;
-        grainBytes = (long)BinaryPrimitives.ReadUInt64LittleEndian(h.AsSpan(20)) * 512;
-        tableEntries = (int)BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(44));
-        compressed = (flags & 0x10000) != 0;
-        if (grainBytes <= 0 || grainBytes > Array.MaxLength || tableEntries <= 0 || length < 0) throw new InvalidDataException(Name + Messages.cn());
+            uint magic = BinaryPrimitives.ReadUInt32LittleEndian(h);
 
-        long span = grainBytes * tableEntries;
-        // The directory gets one entry per table span, rounded up. For example, 64 KiB grains and
-        // 512 entries cover 32 MiB per table, so a 100 MiB disk needs 4 entries.
-        long nLvl1 = length / span + (length % span != 0 ? 1 : 0);
-        if (nLvl1 > int.MaxValue) throw new InvalidDataException(Name + Messages.cn());
-        directory = ReadTable((long)gdOff * 512, (int)nLvl1);
+            if (magic == CowdMagic)
+            {
+                isCowd = true;
+                length = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(12)) * 512L;
+                grainBytes = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(16)) * 512L;
+                long bmOff = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(20)) * 512L;
+                int nGrains = (int)BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(24));
+                // COWD has no table-size field in its header, so a fixed 4096 entries per table is
+                // used.
+                tableEntries = 4096;
+                if (grainBytes <= 0 || grainBytes > Array.MaxLength || nGrains <= 0 || bmOff <= 0) throw new InvalidDataException(Name + Messages.cm());
+                directory = ReadTable(bmOff, nGrains);
+                return;
+            }
+            if (magic != SparseMagic)
+                throw new InvalidDataException(Name + Messages.cN());
+
+            uint flags = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(8));
+            ulong gdOff = BinaryPrimitives.ReadUInt64LittleEndian(h.AsSpan(56));
+            // When the header's directory offset is all ones, the real values are in the footer copy
+            // 1024 bytes before the end of the file. Flags and the directory offset are read again
+            // from that copy.
+            if (gdOff == ulong.MaxValue) // footer present: the real header is the second-to-last sector
+            {
+                file.Position = file.Length - 1024;
+                file.ReadExactly(h.AsSpan(0, 512));
+                flags = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(8));
+                gdOff = BinaryPrimitives.ReadUInt64LittleEndian(h.AsSpan(56));
+            }
+            length = (long)BinaryPrimitives.ReadUInt64LittleEndian(h.AsSpan(12)) * 512;
+            grainBytes = (long)BinaryPrimitives.ReadUInt64LittleEndian(h.AsSpan(20)) * 512;
+            tableEntries = (int)BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(44));
+            compressed = (flags & 0x10000) != 0;
+            if (grainBytes <= 0 || grainBytes > Array.MaxLength || tableEntries <= 0 || length < 0) throw new InvalidDataException(Name + Messages.cn());
+
+            long span = grainBytes * tableEntries;
+            // The directory gets one entry per table span, rounded up. For example, 64 KiB grains and
+            // 512 entries cover 32 MiB per table, so a 100 MiB disk needs 4 entries.
+            long nLvl1 = length / span + (length % span != 0 ? 1 : 0);
+            if (nLvl1 > int.MaxValue) throw new InvalidDataException(Name + Messages.cn());
+            directory = ReadTable((long)gdOff * 512, (int)nLvl1);
+        }
+        // A file that is refused is closed again.
+        catch { file.Dispose(); throw; }
     }
 
     uint[] ReadTable(long at, int count)
