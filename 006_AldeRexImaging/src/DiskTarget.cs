@@ -61,9 +61,11 @@ public sealed class DiskTarget : IWriteTarget
         var si = new ProcessStartInfo(StringTable.GetString44(), StringTable.GetString45() + script + StringTable.GetString46())
             { RedirectStandardError = true, RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true };
         using var p = Process.Start(si)!;
-        // Both streams are read to the end before waiting, so a full pipe cannot stall diskpart.
-        string err = p.StandardError.ReadToEnd();
+        // The error stream is read in the background while the output is read to the end, so
+        // neither full pipe can stall diskpart.
+        var error = p.StandardError.ReadToEndAsync();
         p.StandardOutput.ReadToEnd();
+        string err = error.Result;
         // If the wait times out, ExitCode throws, because the process has not exited.
         p.WaitForExit(120_000);
         // A zero exit code is not enough on its own: any error text naming the Virtual Disk

@@ -25,10 +25,12 @@ public sealed class ImageFileTarget : IWriteTarget
             throw new InvalidOperationException("VHD unterstützt maximal 2040 GB — für größere Datenträger ein Rohabbild (.dd) wählen.");
         Path = path;
         this.format = format;
-        // Bei "Fortsetzen" die Datei NICHT abschneiden
-        stream = new FileStream(path, resume ? FileMode.OpenOrCreate : FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read, 1024 * 1024, FileOptions.RandomAccess);
-        // The file is sized up front, so writes at any offset land inside it.
-        stream.SetLength(size);
+        // Bei "Fortsetzen" die Datei NICHT abschneiden; ein neues Abbild ersetzt eine vorhandene Datei
+        stream = new FileStream(path, resume ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 1024 * 1024, FileOptions.RandomAccess);
+        // The file is sized up front, so writes at any offset land inside it; a file that can't be
+        // sized is closed again.
+        try { stream.SetLength(size); }
+        catch { stream.Dispose(); throw; }
     }
 
     public void Write(long offset, ReadOnlySpan<byte> data)

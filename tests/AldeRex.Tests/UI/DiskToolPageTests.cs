@@ -119,6 +119,11 @@ public class ClonePageTests
         var report = File.ReadAllText(page.ReportPath!);
         Assert.Contains("verified", report);
         Assert.Contains(Fs.Sha(data).ToLowerInvariant(), report);
+
+        // A second run onto the finished image writes it anew.
+        await page.StartCommand.ExecuteAsync();
+        Assert.Equal("Done", page.PassText);
+        Assert.Empty(p.Ui.Messages);
     }
 
     [Fact]
