@@ -14,7 +14,7 @@ public sealed record NameInfo(string FileName, string OriginalName, string? Orig
 public static partial class Names
 {
     // ---------- the three naming patterns ----------
-    [GeneratedRegex(@"^(?<name>.+?)_id-[A-Fa-f0-9]+(?<mail>@[^\s@]+\.[A-Za-z]{2,})?(?<ext>\..+)?$", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
+    [GeneratedRegex(@"^(?<name>.+?)_id-(?<id>[A-Fa-f0-9]+)(?<mail>@[^\s@]+\.[A-Za-z]{2,})?(?<ext>\..+)?$", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
     private static partial Regex IdName();
 
     [GeneratedRegex(@"^(?<name>.+?)_(?<known>\w+-(ReadMeToDecrypt|DECRYPT|Readme))(?<ext>\..+)?$", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
@@ -58,7 +58,7 @@ public static partial class Names
                 AppendedExtension: ext.Length > 0 ? ext : null,
                 AppendedPart: fileName[name.Length..],
                 EmbeddedId: match.Groups["id"].Success ? match.Groups["id"].Value : null,
-                EmbeddedEmail: match.Groups["mail"].Value,
+                EmbeddedEmail: match.Groups["mail"].Success ? match.Groups["mail"].Value : null,
                 Pattern: pattern);
         }
 
@@ -151,6 +151,6 @@ public static partial class Names
         "TheTrumps", "zzzzz", "CTB", "ExpediterCrypt", "CHIP", "cry", "crypto", "SerbianCrypt", "KenCrypt",
         "ZULCrypt", "NBACrypt", "NullCrypt",
         "alfa", "ctbl", "ctb2", "CRYPTOSHIELD", "Alpha2019", "Haha", "lokked", "locklock", "suppppp",
-        "hacked", "Stygian", "taotao", "dhjfg", "DXXD", "nuoa", "Wbdk", "8lock8", "Locker", "russia.", "smtp.",
+        "hacked", "Stygian", "taotao", "dhjfg", "DXXD", "nuoa", "Wbdk", "8lock8", "Locker", "russia", "smtp",
     };
 }

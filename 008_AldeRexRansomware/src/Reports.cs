@@ -304,6 +304,7 @@ public static class Reports
                 sb.Append("<tr><th>Критичные страницы</th><td>")
                     .Append(Encode(string.Join(", ", crit.Select(k => $"p.{k.Page} {k.Role}={k.State}"))))
                     .Append("</td></tr>");
+            sb.Append("</table>");
         }
 
         // Comparison with a reference file.

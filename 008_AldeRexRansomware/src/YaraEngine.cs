@@ -94,9 +94,9 @@ public sealed class YaraEngine : IDisposable
             var strings = res.Matches.Keys.ToList();
             string sev = Find("severity_level", meta);
             // A rule with severity unknown yields one hit per distinct severity of its matched
-            // string identifiers, and none if no identifier is in SigSeverity.
+            // texts, and none if no matched text is in SigSeverity.
             if (sev == "unknown")
-                foreach (var sig in strings.Where(SigSeverity.ContainsKey).Select(s => SigSeverity[s]).Distinct())
+                foreach (var sig in res.Matches.Values.SelectMany(m => m).Select(m => m.Data).Where(SigSeverity.ContainsKey).Select(s => SigSeverity[s]).Distinct())
                     hits.Add(new YaraHit(res.MatchingRule.Identifier, path, Find("malware_association", meta),
                         Find("attack_type", meta), Find("description_ar", meta),
                         Find("retention_action_recommended_ar", meta), sig,
@@ -110,7 +110,7 @@ public sealed class YaraEngine : IDisposable
         return hits;
     }
 
-    /// <summary>الخطورة المستنتجة من معرّفات السلاسل المطابقة حين تكون خطورة القاعدة <c>unknown</c>.</summary>
+    /// <summary>الخطورة المستنتجة من نصوص السلاسل المطابقة حين تكون خطورة القاعدة <c>unknown</c>.</summary>
     static readonly Dictionary<string, string> SigSeverity = new()
     {
         ["WannaCry!ready"] = "confirmed_malicious", [".onion"] = "confirmed_malicious",

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using System.Text.RegularExpressions;
 using AldeRex.Ransomware;
 using AldeRex.Tests.FileSystems;
 
@@ -48,6 +49,8 @@ public sealed class RansomCaseFixture : IDisposable
         Case.Evidence.Add(new EvidenceRef { Path = ev, IsFolder = true });
         Case.Evidence.Add(new EvidenceRef { Path = Dir["HOW_TO_RESTORE.txt"], Role = EvidenceRole.Note });
         Case.Evidence.Add(new EvidenceRef { Path = Dir["sample.dll"], Role = EvidenceRole.Sample });
+        File.CreateSymbolicLink(Dir["unreadable.exe"], Dir["gone.exe"]);
+        Case.Evidence.Add(new EvidenceRef { Path = Dir["unreadable.exe"], Role = EvidenceRole.Sample });
         Result = Analyzer.Run(Case, Intel, new AnalysisOptions());
     }
 
@@ -102,6 +105,8 @@ public class AnalysisTests(RansomCaseFixture fx) : IClassFixture<RansomCaseFixtu
 
         var sample = Assert.Single(r.Samples);
         Assert.True(sample.Pe is { IsPe: true, IsDotNet: true, IsDll: true });
+        // A sample that can't be read is a warning, and the analysis goes on.
+        Assert.Contains(r.Warnings, w => w.StartsWith(fx.Dir["unreadable.exe"]));
 
         Assert.Equal(("XyzLock", "xyzlock"), (r.Family, r.FamilyId));
         // The rule's malware_association names the family, so its hit on the note is evidence.
@@ -134,7 +139,7 @@ public class NamingTests
         var locked = Names.Parse("report.docx.lockedxyz");
         Assert.Equal((".docx", ".lockedxyz"), (locked.OriginalExtension, locked.AppendedExtension));
         var id = Names.Parse("photo.jpg_id-1A2B3C.xyz");
-        Assert.Equal(("photo.jpg", ".xyz"), (id.OriginalName, id.AppendedExtension));
+        Assert.Equal(("photo.jpg", ".xyz", "1A2B3C"), (id.OriginalName, id.AppendedExtension, id.EmbeddedId));
         var plain = Names.Parse("annual_report.docx");
         Assert.Equal(("annual_report.docx", ".docx", null), (plain.OriginalName, plain.OriginalExtension, plain.AppendedExtension));
     }
@@ -148,6 +153,33 @@ public class NamingTests
         Assert.Equal(("ledger.csv", ".locked"), (locked.OriginalName, locked.AppendedExtension));
         var plain = Names.Parse("report.docx");
         Assert.Equal(("no_appended_extension", null), (plain.Pattern, plain.AppendedExtension));
+    }
+}
+
+public class PeTests
+{
+    [Fact]
+    public void A_section_whose_raw_end_passes_4_GiB_is_listed_unmeasured()
+    {
+        using var dir = new TempDir();
+        var pe = new byte[1024];
+        "MZ"u8.CopyTo(pe);
+        BinaryPrimitives.WriteInt32LittleEndian(pe.AsSpan(60), 64);
+        "PE\0\0"u8.CopyTo(pe.AsSpan(64));
+        BinaryPrimitives.WriteUInt16LittleEndian(pe.AsSpan(68), 0x14C);
+        BinaryPrimitives.WriteUInt16LittleEndian(pe.AsSpan(70), 1);
+        BinaryPrimitives.WriteUInt16LittleEndian(pe.AsSpan(84), 224);
+        BinaryPrimitives.WriteUInt16LittleEndian(pe.AsSpan(88), 0x10B);
+        var section = pe.AsSpan(64 + 24 + 224, 40);
+        ".text"u8.CopyTo(section);
+        BinaryPrimitives.WriteUInt32LittleEndian(section[16..], 0x200);      // raw size
+        BinaryPrimitives.WriteUInt32LittleEndian(section[20..], 0xFFFFFF00); // raw offset
+        File.WriteAllBytes(dir["odd.exe"], pe);
+
+        var info = PeAnalyzer.Analyze(dir["odd.exe"]);
+        Assert.True(info.IsPe);
+        var text = Assert.Single(info.Sections);
+        Assert.Equal((".text", 0.0), (text.Name, text.Entropy));
     }
 }
 
@@ -238,6 +270,13 @@ public class YaraTests
         Assert.Equal(("xyz_note", "xyzlock", "high", "note", "ransom note"), (hit.Rule, hit.Family, hit.Kind, hit.Variant, hit.Description));
         Assert.Equal(new[] { "$a", "$b" }, hit.Strings.Order());
         Assert.Empty(yara.Scan(dir["clean.txt"]));
+
+        // A rule of unknown severity takes the severity of the text it matched.
+        File.WriteAllText(dir["unknown.yar"], "rule shadows { meta: severity_level = \"unknown\" strings: $s = \"vssadmin delete shadows\" condition: $s }");
+        File.WriteAllText(dir["wipe.bat"], "vssadmin delete shadows /all /quiet");
+        using var unknown = new YaraEngine([dir["unknown.yar"]]);
+        var inferred = Assert.Single(unknown.Scan(dir["wipe.bat"]));
+        Assert.Equal(("shadows", "confirmed_malicious"), (inferred.Rule, inferred.Kind));
     }
 
     [Fact]
@@ -276,6 +315,8 @@ public class ReportTests(RansomCaseFixture fx) : IClassFixture<RansomCaseFixture
         foreach (var ext in new[] { ".html", ".json", ".csv", ".pdf" }) Assert.True(File.Exists(stem + ext), ext);
         Assert.False(File.Exists(stem + ".pdf-error.txt"));
         Assert.Contains("XyzLock", File.ReadAllText(html));
+        // Every table is closed, so no section is pulled in front of the database's table.
+        Assert.Equal(Regex.Count(File.ReadAllText(html), "<table"), Regex.Count(File.ReadAllText(html), "</table>"));
 
         var text = Tool.Run("pdftotext", stem + ".pdf", "-");
         Assert.Contains(fx.Case.Id, text);
