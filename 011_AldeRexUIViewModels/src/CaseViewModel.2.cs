@@ -24,8 +24,8 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
     {
         Sn = s;
         Sh = shell;
-        // Create is enabled only when the customer has non-blank text. Customer raises no change
-        // notice, so its state is re-checked when Refresh runs.
+        // Create is enabled only when the customer has non-blank text; a change of Customer
+        // re-checks it.
         CreateCommand = new(New, () => Customer.Trim().Length > 0);
         OpenCommand = new(() => { if (SelectedCase is { } c) Open(c); }, () => SelectedCase != null);
         DeleteCommand = new(Delete, () => SelectedCase != null && !Busy);
@@ -81,7 +81,7 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
     private string Cust = Str.None;
 
     /// <summary>Customer of the new case.</summary>
-    public string Customer { get => Cust; set => Cust = value; }
+    public string Customer { get => Cust; set { Set(ref Cust, value); CreateCommand.Refresh(); } }
     private string Comp = Str.None;
 
     /// <summary>Company of the new case.</summary>
@@ -112,9 +112,8 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
     public bool Busy
     {
         get => Bzy;
-        // Every command whose enablement reads Busy is re-evaluated here. Delete and Remove also
-        // test Busy, but they are refreshed only when their selection changes.
-        private set { Set(ref Bzy, value); AnalyzeCommand.Refresh(); StopCommand.Refresh(); AddFilesCommand.Refresh(); AddFolderCommand.Refresh(); }
+        // Every command whose enablement reads Busy is re-evaluated here.
+        private set { Set(ref Bzy, value); AnalyzeCommand.Refresh(); StopCommand.Refresh(); AddFilesCommand.Refresh(); AddFolderCommand.Refresh(); DeleteCommand.Refresh(); RemoveCommand.Refresh(); }
     }
     private double Frac;
 
@@ -234,6 +233,7 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
         State.Case!.Evidence.Remove(SelectedEvidence.Ref);
         Evidence.Remove(SelectedEvidence);
         Save();
+        AnalyzeCommand.Refresh();
     }
 
     private void Save()

@@ -270,8 +270,12 @@ public sealed class VirtualDiskViewModel : ObservableObject, IRefreshable
         var outer = chain.Links.First(static l => l.Descriptor?.Text is not null).FileName;
         // UniquePath is used so that an existing file in the chosen folder is not overwritten.
         var output = PathSafety.UniquePath(Path.Combine(folder, outer));
-        File.WriteAllText(output,
-            descriptor.Replace("CID=fffffffe", "CID=00000000"));
+        try
+        {
+            File.WriteAllText(output,
+                descriptor.Replace("CID=fffffffe", "CID=00000000"));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Status = e.Message; return; }
 
         Status = Loc.DescriptorSavedTo + output;
         session.EnsureCase().Log.Info(Loc.VimLoad, Status);
@@ -308,6 +312,7 @@ public sealed class VirtualDiskViewModel : ObservableObject, IRefreshable
             session.EnsureCase().Log.Info(Loc.VimLoad, Status);
         }
         catch (OperationCanceledException) { Status = Loc.LevelWriteStopped; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Status = e.Message; }
         finally { Busy = false; cts = null; }
     }
 

@@ -69,12 +69,14 @@ public sealed class RwYaraViewModel : ObservableObject, IRefreshable
             // The rule file must exist on disk before the engine is built from its path, and the
             // engine is disposed before the delete below; files that no longer exist are skipped
             // without counting as matches.
-            using (var engine = new YaraEngine(new[] { path }))
-                foreach (var f in files)
-                    if (File.Exists(f)) matches += engine.Scan(f, false).Count;
-            // An exception thrown by the scan jumps to the catch and skips this delete, leaving
-            // the temp rule file behind.
-            File.Delete(path);
+            try
+            {
+                using (var engine = new YaraEngine(new[] { path }))
+                    foreach (var f in files)
+                        if (File.Exists(f)) matches += engine.Scan(f, false).Count;
+            }
+            // The temp rule file is deleted even when the scan throws.
+            finally { File.Delete(path); }
             RuleStatus = Loc.L.KTestedRuleural + matches + Loc.L.KInFilesCheckedFor + files.Count + Loc.L.KScanningLimit;
         }
         catch (Exception e) { RuleStatus = Loc.L.KRulerror + e.Message; }

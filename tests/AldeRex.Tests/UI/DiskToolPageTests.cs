@@ -57,6 +57,10 @@ public class VirtualDiskPageTests
         var page = p.Page<VirtualDiskViewModel>();
         page.Load(p.Dir["d.vmdk"]);
         Assert.NotNull(page.RebuiltDescriptor);
+        // A folder that can't be written to is told on the status line.
+        p.Ui.Picks.Enqueue(p.Dir["gone"]);
+        page.SaveDescriptorCommand.Execute(null);
+        Assert.Contains(p.Dir["gone"], page.Status);
         p.Ui.Picks.Enqueue(Directory.CreateDirectory(p.Dir["out"]).FullName);
         page.SaveDescriptorCommand.Execute(null);
         Assert.Contains("createType", File.ReadAllText(Assert.Single(Directory.GetFiles(p.Dir["out"]))));

@@ -19,13 +19,25 @@ public class RansomwarePageTests(RansomCaseFixture fx) : IClassFixture<RansomCas
 
         var cases = p.Page<RwCaseViewModel>();
         Assert.Equal(p.Session.Settings.CasesRoot, RwState.Current.CasesRoot);
+        // The buttons ask again whether they may run when what they depend on changes.
+        var asked = new List<(object?, bool)>();
+        EventHandler ask = (c, _) => asked.Add((c, ((System.Windows.Input.ICommand)c!).CanExecute(null)));
+        cases.CreateCommand.CanExecuteChanged += ask;
         cases.Customer = "Ada";
+        Assert.Contains((cases.CreateCommand, true), asked);
         cases.CreateCommand.Execute(null);
         Assert.StartsWith(p.Dir["cases"], RwState.Current.Case!.Folder);
         cases.Add(fx.Dir["evidence"], true);
         cases.Add(fx.Dir["HOW_TO_RESTORE.txt"], false, EvidenceRole.Note);
         cases.Add(fx.Dir["sample.dll"], false, EvidenceRole.Sample);
+        cases.SelectedCase = cases.Cases.Single();
+        cases.SelectedEvidence = cases.Evidence[0];
+        cases.DeleteCommand.CanExecuteChanged += ask;
+        cases.RemoveCommand.CanExecuteChanged += ask;
         await cases.AnalyzeAsync();
+        // While the analysis ran, the case and its evidence could be neither deleted nor removed.
+        Assert.Contains((cases.DeleteCommand, false), asked);
+        Assert.Contains((cases.RemoveCommand, false), asked);
 
         var dashboard = Assert.IsType<RwDashboardViewModel>(p.Shell.Current);
         Assert.Equal("XyzLock", dashboard.Headline);
