@@ -44,6 +44,8 @@ public static class Disks
             .Where(v => v.Letter != '?')
             .ToList();
 
+        // The system disk is the one holding the Windows folder's drive.
+        char windowsDrive = Environment.GetFolderPath(Environment.SpecialFolder.Windows).FirstOrDefault();
         foreach (var d in doc.RootElement.GetProperty("AllDisksAndPartitions").EnumerateArray())
         {
             // DeviceIdentifier is text such as "disk2" (or a bare number); its first run of digits
@@ -56,9 +58,8 @@ public static class Disks
                 ? node.ValueKind == JsonValueKind.Number ? Hex(node.GetInt32()) : node.ToString()
                 : "";
             bool removable = B(d, "Removable") || B(d, "Ejectable");
-            // The system disk holds the Windows folder's drive; a removable disk is never it.
-            bool system = !removable && volumes.Any(v => v.DiskNumber == number
-                && v.Letter == Environment.GetFolderPath(Environment.SpecialFolder.Windows).FirstOrDefault());
+            // A removable disk is never the system disk.
+            bool system = !removable && volumes.Any(v => v.DiskNumber == number && v.Letter == windowsDrive);
             string letters = string.Join(" ", volumes
                 .Where(v => v.DiskNumber == number)
                 .Select(v => $"{v.Letter}:"));
