@@ -23,12 +23,12 @@ public static class SelfTest
     {
         Directory.CreateDirectory(outDir);
         var s = shell.Session;
-        var ok = new List<string>();
+        var log = new List<string>();
         try
         {
             if (App.Arg(args, "--activate") is string lic)
             {
-                ok.Add($"license.activate: {s.License.Activate(File.ReadAllText(lic).Trim()) ?? s.License.Status.Message}");
+                log.Add($"license.activate: {s.License.Activate(File.ReadAllText(lic).Trim()) ?? s.License.Status.Message}");
             }
             var image = App.Arg(args, "--image") ?? App.Arg(args, "--seed-chain");
             if (image != null && shell.Nav.Any(n => n.Key == ModuleNav.VirtualDisk))
@@ -45,11 +45,11 @@ public static class SelfTest
                 vc.Load(image);
                 // Only the upper bound is checked. A negative index throws, and the catch block
                 // below records it in the error file.
-                if (App.Arg(args, "--seed-chain-select") is string si && int.TryParse(si, out var six) && six < vc.Chain.Count)
-                    vc.SelectedRow = vc.Chain[six];
+                if (App.Arg(args, "--seed-chain-select") is string selected && int.TryParse(selected, out var index) && index < vc.Chain.Count)
+                    vc.SelectedRow = vc.Chain[index];
                 await WaitForRender();
                 SaveShot(win, Path.Combine(outDir, "alderex-01-chain.png"));
-                ok.Add($"stack.chain: {vc.ChainTitle} / {vc.Status} / {string.Join(" | ", vc.Preview)} / notes: {string.Join(" | ", vc.Notes)}");
+                log.Add($"stack.chain: {vc.ChainTitle} / {vc.Status} / {string.Join(" | ", vc.Preview)} / notes: {string.Join(" | ", vc.Notes)}");
                 if (vc.UseCommand.CanExecute(null))
                 {
                     // Executing Use switches the shell to the scan module, which the cast below
@@ -61,29 +61,29 @@ public static class SelfTest
                     await sc.StartCommand.ExecuteAsync();
                     await WaitForRender();
                     SaveShot(win, Path.Combine(outDir, "alderex-02-run.png"));
-                    ok.Add($"scan.run: {sc.Status}");
+                    log.Add($"scan.run: {sc.Status}");
                 }
             }
-            var member = Args(args, "--aswr");
-            if (member.Count > 0 && shell.Nav.Any(n => n.Key == ModuleNav.RaidSet))
+            var members = Args(args, "--aswr");
+            if (members.Count > 0 && shell.Nav.Any(n => n.Key == ModuleNav.RaidSet))
             {
                 shell.Navigate(ModuleNav.RaidSet);
                 var raid = (RaidViewModel)shell.Current!;
-                foreach (var m in member) raid.AddMember(DiskImage.Open(m), Path.GetFileName(m));
+                foreach (var m in members) raid.AddMember(DiskImage.Open(m), Path.GetFileName(m));
                 // int.Parse throws on a non-numeric value. The run then stops and writes the error
                 // file.
                 if (App.Arg(args, "--missing") is string miss) raid.Missing = int.Parse(miss);
                 await raid.DetectCommand.ExecuteAsync();
                 await WaitForRender();
                 SaveShot(win, Path.Combine(outDir, "alderex-03-raid.png"));
-                ok.Add($"raid.detect: {raid.CurrentText} / {string.Join(" | ", raid.Preview)}");
+                log.Add($"raid.detect: {raid.CurrentText} / {string.Join(" | ", raid.Preview)}");
                 if (raid.UseCommand.CanExecute(null))
                 {
                     raid.UseCommand.Execute(null);
                     var sc = (ScanViewModel)shell.Current!;
                     sc.Deep = args.Contains("--deep-test");
                     await sc.StartCommand.ExecuteAsync();
-                    ok.Add($"scan.run: {sc.Status}");
+                    log.Add($"scan.run: {sc.Status}");
                 }
             }
             if (App.Arg(args, "--scan") is string direct)
@@ -93,7 +93,7 @@ public static class SelfTest
                 var sc = (ScanViewModel)shell.Current!;
                 sc.Deep = args.Contains("--deep-test");
                 await sc.StartCommand.ExecuteAsync();
-                ok.Add($"scan.run: {sc.Status}");
+                log.Add($"scan.run: {sc.Status}");
             }
             foreach (var n in shell.Nav)
             {
@@ -116,12 +116,12 @@ public static class SelfTest
                     // SelectMany expands every volume node as a side effect. Prepend keeps each
                     // volume itself as a candidate. The ordering puts first the node whose folder
                     // holds the most non-directory entries.
-                    var firstFile = rc.Tree.Where(n => n.Volume != null)
+                    var folders = rc.Tree.Where(n => n.Volume != null)
                         .SelectMany(n => { n.IsExpanded = true; return n.Children.Prepend(n); })
                         .Where(n => n.Folder != null)
                         .OrderByDescending(n => n.Folder!.Children.Count(c => !c.IsDirectory))
                         .ToList();
-                    rc.SelectedNode = firstFile.FirstOrDefault() ?? folder;
+                    rc.SelectedNode = folders.FirstOrDefault() ?? folder;
                     foreach (var r in rc.Rows.Take(10)) r.IsChecked = true;
                     rc.SelectedRow = rc.Rows.FirstOrDefault(r => !r.IsDirectory);
                     // Previews load asynchronously, so this polls for up to 15 × 150 ms = 2.25 s.
@@ -134,7 +134,7 @@ public static class SelfTest
                     }
                     await WaitForRender();
                     SaveShot(win, Path.Combine(outDir, "alderex-09-results-selected.png"));
-                    ok.Add($"results.selection: {rc.Summary} / {rc.CheckedText}");
+                    log.Add($"results.selection: {rc.Summary} / {rc.CheckedText}");
                 }
                 var carvedFolder = rc.Tree.FirstOrDefault(n => n.Title.StartsWith("FILE"));
                 if (carvedFolder != null)
@@ -169,15 +169,15 @@ public static class SelfTest
                     await sv.SaveCommand.ExecuteAsync();
                     await WaitForRender();
                     SaveShot(win, Path.Combine(outDir, "alderex-11-save.png"));
-                    ok.Add($"save.run: {sv.Status}");
+                    log.Add($"save.run: {sv.Status}");
                 }
                 shell.Navigate(ModuleNav.Report);
                 if (shell.Current is CaseViewModel cv)
                 cv.ReportCommand.Execute(null);
             }
             // The cast throws if the session's UI service is of another type.
-            ok.AddRange(((WpfUiServices)s.Ui).Messages);
-            File.WriteAllLines(Path.Combine(outDir, "alderex-self-test.txt"), ok);
+            log.AddRange(((WpfUiServices)s.Ui).Messages);
+            File.WriteAllLines(Path.Combine(outDir, "alderex-self-test.txt"), log);
             // The done marker is written only after the log succeeds. Its absence means the run
             // failed or did not finish.
             File.WriteAllText(Path.Combine(outDir, "alderex-self-test-done.txt"), "completed");
@@ -213,7 +213,7 @@ public static class SelfTest
         {
             // CurrentDispatcher is the calling thread's dispatcher, so this must run on the UI
             // thread to wait for its idle state.
-            await Dispatcher.CurrentDispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+            await Dispatcher.CurrentDispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
             await Task.Delay(120);
         }
     }
