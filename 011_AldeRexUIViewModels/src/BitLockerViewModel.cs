@@ -57,8 +57,8 @@ public sealed partial class BitLockerViewModel : ObservableObject
             foreach (var (offset, length, where) in parts)
                 if (BitLockerVolume.Detect(disk.Read(offset, 512))) Add(disk, offset, length, where);
             if (Volumes.Count == 0)
-                foreach (var next in BitLockerVolume.SearchBlocks(disk).Select(b => b.Next).Distinct())
-                    Add(disk, next, disk.Length - next, $"{Path.GetFileName(path)} at {next:N0}");
+                foreach (var volumeStart in BitLockerVolume.SearchBlocks(disk).Select(b => b.VolumeStart).Distinct())
+                    Add(disk, volumeStart, disk.Length - volumeStart, $"{Path.GetFileName(path)} at {volumeStart:N0}");
             Status = $"{Volumes.Count} BitLocker volume(s) found.";
             Selected = Volumes.FirstOrDefault();
         }

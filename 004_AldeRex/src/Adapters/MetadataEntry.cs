@@ -14,7 +14,7 @@ namespace Adapters
         public ushort Version;
         public ushort Extra;
 
-        public static List<MetadataEntry> ParseEntries(System.ReadOnlySpan<byte> data)
+        public static List<MetadataEntry> ParseEntries(ReadOnlySpan<byte> data)
         {
             var entries = new List<MetadataEntry>();
             var offset = 0;
@@ -22,8 +22,7 @@ namespace Adapters
             // buffer; leftover bytes shorter than a header are ignored.
             while (offset + 8 <= data.Length)
             {
-                ushort length;
-                length = BinaryPrimitives.ReadUInt16LittleEndian(data[offset..]);
+                var length = BinaryPrimitives.ReadUInt16LittleEndian(data[offset..]);
                 // A length below 8 would never advance the offset past the header, so it ends the
                 // loop.
                 if (length < 8 || offset + length > data.Length)
@@ -46,6 +45,6 @@ namespace Adapters
             return entries;
         }
 
-        public byte[] Payload = System.Array.Empty<byte>();
+        public byte[] Payload = Array.Empty<byte>();
     }
 }

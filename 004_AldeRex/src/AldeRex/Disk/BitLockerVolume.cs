@@ -104,11 +104,11 @@ public sealed class BitLockerVolume
         foreach (var off in offsets)
             if (off > 0 && off + MetadataBlockSize <= volume.Length && vol.TryParseMetadata(off))
                 return vol;
-        foreach (var (start, next) in SearchBlocks(volume, ct))
+        foreach (var (start, volumeStart) in SearchBlocks(volume, ct))
         {
             // Only blocks that imply a volume start of 0 are parsed, because TryParseMetadata
             // reads offsets relative to this source.
-            if (next != 0 || !vol.TryParseMetadata(start)) continue;
+            if (volumeStart != 0 || !vol.TryParseMetadata(start)) continue;
             vol.FoundBySearch = true;
             vol.Notes.Add($"{Messages.N()}{start.ToString(Messages.n())}{Messages.O()}");
             return vol;
@@ -120,7 +120,7 @@ public sealed class BitLockerVolume
     /// Валидный блок — «-FVE-FS-» с версией 2; для него подбирается начало тома, при котором
     /// подтверждается наибольшее число других копий метаданных.</summary>
     /// <returns>Смещение блока метаданных и предполагаемое начало тома.</returns>
-    public static IEnumerable<(long Start, long Next)> SearchBlocks(
+    public static IEnumerable<(long Start, long VolumeStart)> SearchBlocks(
         IBlockSource src, CancellationToken ct = default, IProgress<double>? fraction = null)
     {
         var chunk = new byte[8 << 20];
@@ -142,32 +142,32 @@ public sealed class BitLockerVolume
                 var offs = new long[3];
                 for (var j = 0; j < 3; j++)
                     offs[j] = BinaryPrimitives.ReadInt64LittleEndian(s[(32 + 8 * j)..]);
-                long bestNext = -1; var bestScore = -1;
+                long bestStart = -1; var bestScore = -1;
                 foreach (var off in offs)
                 {
                     // If the found block is the copy at offset off, the volume would start at
                     // start - off; each candidate start is scored by how many of the other
                     // recorded copies also show the signature there.
-                    var next = start - off;
-                    if (off <= 0 || next < 0) continue;
+                    var volumeStart = start - off;
+                    if (off <= 0 || volumeStart < 0) continue;
                     var score = 0;
                     foreach (var o2 in offs)
                     {
                         // Skipping o2 == off avoids counting the block itself; read failures count
                         // as unconfirmed rather than stopping the scan.
-                        if (o2 == off || o2 <= 0 || next + o2 + 8 > src.Length) continue;
+                        if (o2 == off || o2 <= 0 || volumeStart + o2 + 8 > src.Length) continue;
                         try
                         {
-                            if (src.Read(next + o2, 512).AsSpan(0, 8).SequenceEqual(BitLockerFsSignature)) score++;
+                            if (src.Read(volumeStart + o2, 512).AsSpan(0, 8).SequenceEqual(BitLockerFsSignature)) score++;
                         }
                         catch (IOException) { }
                     }
                     // Ties keep the first candidate, and a start with zero confirmations is still
                     // accepted when nothing scores higher.
-                    if (score > bestScore) { bestNext = next; bestScore = score; }
+                    if (score > bestScore) { bestStart = volumeStart; bestScore = score; }
                 }
-                if (bestNext < 0) continue;
-                yield return (start, bestNext);
+                if (bestStart < 0) continue;
+                yield return (start, bestStart);
             }
             fraction?.Report((origin + n) / (double)src.Length);
         }

@@ -52,12 +52,12 @@ public static class Disks
             // is the disk number.
             string id = d.TryGetProperty("DeviceIdentifier", out var idv) ? idv.ToString() : "";
             int.TryParse(string.Concat(id.SkipWhile(c => !char.IsAsciiDigit(c)).TakeWhile(char.IsAsciiDigit)), out int number);
-            // A numeric DeviceNode is a bus code mapped to a label by Hex; a string is used as is;
+            // A numeric DeviceNode is a bus code mapped to a label by BusName; a string is used as is;
             // a missing one gives an empty path.
             string path = d.TryGetProperty("DeviceNode", out var node)
-                ? node.ValueKind == JsonValueKind.Number ? Hex(node.GetInt32()) : node.ToString()
+                ? node.ValueKind == JsonValueKind.Number ? BusName(node.GetInt32()) : node.ToString()
                 : "";
-            bool removable = B(d, "Removable") || B(d, "Ejectable");
+            bool removable = Bool(d, "Removable") || Bool(d, "Ejectable");
             // A removable disk is never the system disk.
             bool system = !removable && volumes.Any(v => v.DiskNumber == number && v.Letter == windowsDrive);
             string letters = string.Join(" ", volumes
@@ -82,9 +82,9 @@ public static class Disks
         e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
     private static long Int(JsonElement e, string k) =>
         e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt64() : 0;
-    private static bool B(JsonElement e, string k) =>
+    private static bool Bool(JsonElement e, string k) =>
         e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.True;
-    private static string Hex(int t) => t switch
+    private static string BusName(int t) => t switch
     {
         7 => "USB", 12 => "Internal / NVMe", 13 => "Virtual",
         11 => "RAID", 17 => "Thunderbolt", 8 => "FireWire", 10 => "Virtual", 15 => "Disk image",

@@ -15,9 +15,9 @@ public static class PartitionTable
         // The boot sector is always read as 512 bytes even on 4K disks, since the MBR fields sit
         // in the first 512.
         byte[] boot = disk.Read(0, 512);
-        // The parameter is unused; the check always looks at offset 0 for NTFS/exFAT OEM IDs or
-        // FAT type strings at the FAT12/16 and FAT32 positions.
-        bool nts(int o) => boot.AsSpan(3, 8).SequenceEqual("NTFS    "u8)
+        // The check looks at offset 0 for NTFS/exFAT OEM IDs or FAT type strings at the FAT12/16
+        // and FAT32 positions.
+        bool IsVolumeBootSector() => boot.AsSpan(3, 8).SequenceEqual("NTFS    "u8)
             || boot.AsSpan(3, 8).SequenceEqual("EXFAT   "u8)
             || boot.AsSpan(54, 3).SequenceEqual("FAT"u8)
             || boot.AsSpan(82, 3).SequenceEqual("FAT"u8);
@@ -37,7 +37,7 @@ public static class PartitionTable
         }
         // A volume boot sector at LBA 0 means the whole image is one file system, so no partitions
         // are listed.
-        if (nts(0)) return parts;               // 整盘文件系统（VHD/IMG/USB 无分区表）
+        if (IsVolumeBootSector()) return parts;               // 整盘文件系统（VHD/IMG/USB 无分区表）
 
         // If GPT probing fails here, the four MBR entries are still parsed below.
         if (gptHinted)
@@ -73,18 +73,18 @@ public static class PartitionTable
         if (depth > 128 || start + 512 > d.Length) return;
         byte[] b = d.Read(start, 512);
         if (b[510] != 0x55 || b[511] != 0xAA) return;
-        var ent = b.AsSpan(446, 16);
-        var nextE = b.AsSpan(462, 16);
+        var entry = b.AsSpan(446, 16);
+        var next = b.AsSpan(462, 16);
         // The logical partition start is relative to this EBR, while the next link below is
         // relative to the extended partition start.
-        if (ent[4] != 0 && BinaryPrimitives.ReadUInt32LittleEndian(ent[12..]) > 0)
+        if (entry[4] != 0 && BinaryPrimitives.ReadUInt32LittleEndian(entry[12..]) > 0)
             parts.Add(new PartitionInfo(parts.Count + 1,
-                start + BinaryPrimitives.ReadUInt32LittleEndian(ent[8..]) * ss,
-                BinaryPrimitives.ReadUInt32LittleEndian(ent[12..]) * ss,
-                "逻辑分区", MbrType(ent[4]), ""));
-        byte nt = nextE[4];
-        if (nt == 5 || nt == 0x0F || nt == 0x85)
-            Ebr(d, relBase + BinaryPrimitives.ReadUInt32LittleEndian(nextE[8..]) * ss, relBase,
+                start + BinaryPrimitives.ReadUInt32LittleEndian(entry[8..]) * ss,
+                BinaryPrimitives.ReadUInt32LittleEndian(entry[12..]) * ss,
+                "逻辑分区", MbrType(entry[4]), ""));
+        byte nextType = next[4];
+        if (nextType == 5 || nextType == 0x0F || nextType == 0x85)
+            Ebr(d, relBase + BinaryPrimitives.ReadUInt32LittleEndian(next[8..]) * ss, relBase,
                 parts, ss, depth + 1);
     }
 
@@ -101,22 +101,22 @@ public static class PartitionTable
         }
         long entryLba = (long)BinaryPrimitives.ReadUInt64LittleEndian(hdr.AsSpan(72));
         // Entry count is capped at 1024 to bound the read size.
-        int n = (int)Math.Min(BinaryPrimitives.ReadUInt32LittleEndian(hdr.AsSpan(80)), 1024);
-        int esz = (int)BinaryPrimitives.ReadUInt32LittleEndian(hdr.AsSpan(84));
-        if (esz < 128 || esz > 4096) return false;
-        byte[] arr = d.Read(entryLba * ss, n * esz);
-        for (int i = 0; i < n; i++)
+        int count = (int)Math.Min(BinaryPrimitives.ReadUInt32LittleEndian(hdr.AsSpan(80)), 1024);
+        int entrySize = (int)BinaryPrimitives.ReadUInt32LittleEndian(hdr.AsSpan(84));
+        if (entrySize < 128 || entrySize > 4096) return false;
+        byte[] entries = d.Read(entryLba * ss, count * entrySize);
+        for (int i = 0; i < count; i++)
         {
-            var e = arr.AsSpan(i * esz, esz);
-            var tg = new Guid(e[..16]);
-            if (tg == Guid.Empty) continue;
-            long s = (long)BinaryPrimitives.ReadUInt64LittleEndian(e[32..]);
-            long en = (long)BinaryPrimitives.ReadUInt64LittleEndian(e[40..]);
+            var e = entries.AsSpan(i * entrySize, entrySize);
+            var typeGuid = new Guid(e[..16]);
+            if (typeGuid == Guid.Empty) continue;
+            long startLba = (long)BinaryPrimitives.ReadUInt64LittleEndian(e[32..]);
+            long endLba = (long)BinaryPrimitives.ReadUInt64LittleEndian(e[40..]);
             string name = System.Text.Encoding.Unicode.GetString(e.Slice(56, 72)).TrimEnd('\0');
-            // End LBA is inclusive, so size is (en - s + 1) sectors.
-            if (s > 0 && en >= s && (en + 1) * ss <= d.Length)
-                parts.Add(new PartitionInfo(parts.Count + 1, s * ss, (en - s + 1) * ss,
-                    Messages.Bd(), GptType(tg), name));
+            // End LBA is inclusive, so size is (endLba - startLba + 1) sectors.
+            if (startLba > 0 && endLba >= startLba && (endLba + 1) * ss <= d.Length)
+                parts.Add(new PartitionInfo(parts.Count + 1, startLba * ss, (endLba - startLba + 1) * ss,
+                    Messages.Bd(), GptType(typeGuid), name));
         }
         // Returns true once a header was found, even if no entry passed.
         return true;

@@ -31,7 +31,7 @@ public sealed class VhdSource : IBlockSource
     public static Info Probe(string path)
     {
         using var fs = File.OpenRead(path);
-        byte[] f = VhdSource.Footer(fs);
+        byte[] f = Footer(fs);
         string own = Convert.ToHexString(f.AsSpan(68, 16));
         // Disk type 4 is differencing; any other type returns right after the footer.
         if (BinaryPrimitives.ReadUInt32BigEndian(f.AsSpan(60)) != 4)
@@ -96,13 +96,13 @@ public sealed class VhdSource : IBlockSource
             dynamic = type is 3 or 4;
             if (!dynamic) return;
             long off = (long)BinaryPrimitives.ReadUInt64BigEndian(f.AsSpan(16));
-            byte[] dh = new byte[1024];
-            fs.Position = off; fs.ReadExactly(dh);
-            if (!dh.AsSpan(0, 8).SequenceEqual("cxsparse"u8))
+            byte[] dynamicHeader = new byte[1024];
+            fs.Position = off; fs.ReadExactly(dynamicHeader);
+            if (!dynamicHeader.AsSpan(0, 8).SequenceEqual("cxsparse"u8))
                 throw new InvalidDataException(Name + " beschädigt");
-            long batOff = (long)BinaryPrimitives.ReadUInt64BigEndian(dh.AsSpan(16));
-            uint entryCount = BinaryPrimitives.ReadUInt32BigEndian(dh.AsSpan(28));
-            uint blockSize = BinaryPrimitives.ReadUInt32BigEndian(dh.AsSpan(32));
+            long batOff = (long)BinaryPrimitives.ReadUInt64BigEndian(dynamicHeader.AsSpan(16));
+            uint entryCount = BinaryPrimitives.ReadUInt32BigEndian(dynamicHeader.AsSpan(28));
+            uint blockSize = BinaryPrimitives.ReadUInt32BigEndian(dynamicHeader.AsSpan(32));
             // These checks keep the casts to int and the BAT read inside the file: entryCount times 4
             // must fit behind batOff.
             if (blockSize == 0 || blockSize % 512 != 0 || blockSize > int.MaxValue
@@ -112,10 +112,10 @@ public sealed class VhdSource : IBlockSource
             block = (int)blockSize;
             // bitmap = BlockSize/512/8 Bytes, auf volle 512-Byte-Sektoren aufgerundet.
             bitmap = ((block / 512 + 7) / 8 + 511) / 512 * 512;
-            byte[] be = new byte[entries * 4];
-            fs.Position = batOff; fs.ReadExactly(be);
+            byte[] batBytes = new byte[entries * 4];
+            fs.Position = batOff; fs.ReadExactly(batBytes);
             bat = new uint[entries];
-            for (int i = 0; i < entries; i++) bat[i] = BinaryPrimitives.ReadUInt32BigEndian(be.AsSpan(i * 4));
+            for (int i = 0; i < entries; i++) bat[i] = BinaryPrimitives.ReadUInt32BigEndian(batBytes.AsSpan(i * 4));
         }
         // A file that is refused is closed again.
         catch { fs.Dispose(); throw; }
@@ -165,19 +165,19 @@ public sealed class VhdSource : IBlockSource
                     int bit = (inside + sub) / 512;         // Sektor im Block
                     // Bit set means the sector is stored in this file; bits are MSB-first per
                     // byte.
-                    bool bothOwn = (bitmapCache![bit >> 3] & (0x80 >> (bit & 7))) != 0;
+                    bool stored = (bitmapCache![bit >> 3] & (0x80 >> (bit & 7))) != 0;
                     // The first run ends at the next sector boundary, so a read starting
                     // mid-sector stays aligned.
                     int run = Math.Min(want - sub, 512 - (inside + sub) % 512);
                     while (sub + run < want)                // Lauf gleichartiger Sektoren verlängern
                     {
-                        int b2 = (inside + sub + run) / 512;
-                        if (((bitmapCache[b2 >> 3] & (0x80 >> (b2 & 7))) != 0) != bothOwn) break;
+                        int nextBit = (inside + sub + run) / 512;
+                        if (((bitmapCache[nextBit >> 3] & (0x80 >> (nextBit & 7))) != 0) != stored) break;
                         // Each extension adds one whole sector, capped at the bytes still wanted.
                         run = Math.Min(want - sub, run + 512);
                     }
                     var runSpan = slice.Slice(sub, run);
-                    if (bothOwn) { fs.Position = (long)sector * 512 + bitmap + inside + sub; fs.ReadExactly(runSpan); }
+                    if (stored) { fs.Position = (long)sector * 512 + bitmap + inside + sub; fs.ReadExactly(runSpan); }
                     else parent.ReadExactly(at + sub, runSpan);
                     sub += run;
                 }

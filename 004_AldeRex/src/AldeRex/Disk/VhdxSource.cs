@@ -28,8 +28,8 @@ public sealed class VhdxSource : IBlockSource
     public int SectorSize => _logicalSector;
     public bool LogPending { get; }
 
-    private sealed record ImageParams(long BatOffset, int BatLength, uint BlockSize, ulong VirtualSize, uint SectorSize2,
-        bool Differencing2, Guid DiskId, bool LogPending2, Dictionary<string, string> ParentLocators);
+    private sealed record ImageParams(long BatOffset, int BatLength, uint BlockSize, ulong VirtualSize, uint SectorSize,
+        bool Differencing, Guid DiskId, bool LogPending, Dictionary<string, string> ParentLocators);
 
     /// <summary>Walk the VHDX metadata tree: signature, double-buffered header pick, region table, metadata items.</summary>
     private static ImageParams Parse(FileStream fs, string path)
@@ -120,7 +120,7 @@ public sealed class VhdxSource : IBlockSource
         foreach (var key in new[] { Messages.cH(), Messages.ch(), Messages.cI() })
             if (h.ParentLocators.TryGetValue(key, out var v) && v.Length > 0) hints.Add(v);
         string? parentId = h.ParentLocators.TryGetValue(Messages.ci(), out var p) && Guid.TryParse(p, out var g) ? g.ToString() : null;
-        return new Info(h.Differencing2, h.DiskId.ToString(), parentId, hints, h.LogPending2);
+        return new Info(h.Differencing, h.DiskId.ToString(), parentId, hints, h.LogPending);
     }
 
     public VhdxSource(string path, IBlockSource? parent = null)
@@ -130,12 +130,12 @@ public sealed class VhdxSource : IBlockSource
         ImageParams h;
         try { h = Parse(_fs, Name); }
         catch { _fs.Dispose(); throw; }
-        if (h.Differencing2 && parent is null) { _fs.Dispose(); throw new NotSupportedException(Name + Messages.cJ()); }
-        _parent = h.Differencing2 ? parent : null;
-        _blockSize = h.BlockSize; Length = (long)h.VirtualSize; _logicalSector = (int)h.SectorSize2;
-        LogPending = h.LogPending2;
+        if (h.Differencing && parent is null) { _fs.Dispose(); throw new NotSupportedException(Name + Messages.cJ()); }
+        _parent = h.Differencing ? parent : null;
+        _blockSize = h.BlockSize; Length = (long)h.VirtualSize; _logicalSector = (int)h.SectorSize;
+        LogPending = h.LogPending;
         // payload blocks interleaved with one sector-bitmap block per chunk
-        _chunkRatio = (long)(((ulong)1 << 23) * h.SectorSize2) / h.BlockSize;
+        _chunkRatio = (long)(((ulong)1 << 23) * h.SectorSize) / h.BlockSize;
         var raw = new byte[(int)Math.Min(h.BatLength, Math.Max(0L, _fs.Length - h.BatOffset))];
         _fs.Position = h.BatOffset; int got = _fs.Read(raw);
         _bat = new ulong[got / 8];

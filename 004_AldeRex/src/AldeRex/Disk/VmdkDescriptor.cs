@@ -50,10 +50,10 @@ public sealed record VmdkDescriptor(
                 m.Groups[6].Success ? long.Parse(m.Groups[6].Value) : 0));
         // A missing create type becomes an empty string, which together with no extents means the
         // text is not a descriptor.
-        var createType = Field(Messages.br(), ref text) ?? Messages.i();
+        var createType = Field(Messages.br(), text) ?? Messages.i();
         if (extents.Count == 0 && createType.Length == 0) return null;
-        return new VmdkDescriptor(createType, Field(Messages.bS(), ref text),
-            Field(Messages.bs(), ref text), Field(Messages.bT(), ref text), extents) { Text = text };
+        return new VmdkDescriptor(createType, Field(Messages.bS(), text),
+            Field(Messages.bs(), text), Field(Messages.bT(), text), extents) { Text = text };
     }
 
     /// <summary>Read a .vmdk - a text descriptor, or the descriptor embedded in a sparse extent. null when the file holds none.</summary>
@@ -73,7 +73,7 @@ public sealed record VmdkDescriptor(
         return Parse(text);
     }
 
-    static string? Field(string key, ref string text)
+    static string? Field(string key, string text)
     {
         var m = Regex.Match(text, Messages.CN() + key + Messages.Cn(),
             RegexOptions.IgnoreCase | RegexOptions.Multiline);
@@ -113,13 +113,13 @@ public sealed record VmdkDescriptor(
                     // The parent is wrapped as borrowed so each sparse extent can read through its own
                     // window of it without disposing it; the window is clipped to what the parent has
                     // past pos, so 0 when pos is beyond its end.
-                    var poured = parent is null ? null : new SubSource(new BorrowedSource(parent),
+                    var parentWindow = parent is null ? null : new SubSource(new BorrowedSource(parent),
                         pos, Math.Min(length, Math.Max(0, parent.Length - pos)));
                     // Sparse extents get the parent window so unallocated grains read from the parent;
                     // flat extents are a plain slice of their file.
                     src = e.Kind == Messages.bw() || e.Kind == Messages.bX()
-                        ? new VmdkSparseSource(file, poured)
-                        : With(file, e.Offset * 512, length);
+                        ? new VmdkSparseSource(file, parentWindow)
+                        : FlatExtent(file, e.Offset * 512, length);
                 }
                 parts.Add((src, pos, length));
                 pos += length;
@@ -134,7 +134,7 @@ public sealed record VmdkDescriptor(
         return new OwnedSource(new ConcatSource(Path.GetFileName(descriptorPath), parts), parent);
     }
 
-    static IBlockSource With(string file, long offset, long length)
+    static IBlockSource FlatExtent(string file, long offset, long length)
     {
         var image = new ImageFileSource(file);
         // The slice owns the image file, so disposing the extent closes the file.

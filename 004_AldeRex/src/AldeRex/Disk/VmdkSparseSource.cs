@@ -66,13 +66,13 @@ public sealed class VmdkSparseSource : IBlockSource
                 isCowd = true;
                 length = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(12)) * 512L;
                 grainBytes = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(16)) * 512L;
-                long bmOff = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(20)) * 512L;
-                int nGrains = (int)BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(24));
+                long directoryOffset = BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(20)) * 512L;
+                int directoryEntries = (int)BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(24));
                 // COWD has no table-size field in its header, so a fixed 4096 entries per table is
                 // used.
                 tableEntries = 4096;
-                if (grainBytes <= 0 || grainBytes > Array.MaxLength || nGrains <= 0 || bmOff <= 0) throw new InvalidDataException(Name + Messages.cm());
-                directory = ReadTable(bmOff, nGrains);
+                if (grainBytes <= 0 || grainBytes > Array.MaxLength || directoryEntries <= 0 || directoryOffset <= 0) throw new InvalidDataException(Name + Messages.cm());
+                directory = ReadTable(directoryOffset, directoryEntries);
                 return;
             }
             if (magic != SparseMagic)
@@ -179,26 +179,26 @@ public sealed class VmdkSparseSource : IBlockSource
                     // without reading the file again.
                     if (cachedSector != sector) // single-grain cache: compressed grains, cluster-sequential workload
                     {
-                        var lba = new byte[12];
+                        var marker = new byte[12];
                         file.Position = (long)sector * 512;
-                        file.ReadExactly(lba);
+                        file.ReadExactly(marker);
                         // Every compressed grain starts with a 12-byte marker, and its last four
                         // bytes give the size of the packed data that follows.
-                        uint rawSz = BinaryPrimitives.ReadUInt32LittleEndian(lba.AsSpan(8));
+                        uint packedSize = BinaryPrimitives.ReadUInt32LittleEndian(marker.AsSpan(8));
                         // The size is checked against the bytes left in the file before any buffer
                         // is made, so a bad size raises EndOfStreamException instead of a huge
                         // allocation.
-                        if (rawSz > file.Length - file.Position) throw new EndOfStreamException();
-                        int sz = (int)rawSz;
-                        var comp = new byte[sz];
-                        file.ReadExactly(comp);
-                        using var z = new ZLibStream(new MemoryStream(comp), CompressionMode.Decompress);
-                        var g = new byte[grainBytes];
+                        if (packedSize > file.Length - file.Position) throw new EndOfStreamException();
+                        int size = (int)packedSize;
+                        var packed = new byte[size];
+                        file.ReadExactly(packed);
+                        using var z = new ZLibStream(new MemoryStream(packed), CompressionMode.Decompress);
+                        var unpacked = new byte[grainBytes];
                         int got = 0;
                         // Short reads are looped until the grain is full or the stream ends. A
                         // grain that unpacks short keeps zeros at its tail.
-                        for (int r; got < g.Length && (r = z.Read(g, got, g.Length - got)) > 0; got += r) { }
-                        cachedGrain = g; cachedSector = sector;
+                        for (int r; got < unpacked.Length && (r = z.Read(unpacked, got, unpacked.Length - got)) > 0; got += r) { }
+                        cachedGrain = unpacked; cachedSector = sector;
                     }
                     cachedGrain!.AsSpan((int)inGrain, n).CopyTo(slice);
                 }
