@@ -24,34 +24,34 @@ public sealed class ExFatFileSystem : IFileSystem
 
     public static bool Detect(ReadOnlySpan<byte> b) => b.Length >= 512 && b.Slice(3, 8).SequenceEqual("EXFAT   "u8);
 
-    long _fid = 1;
-    private ExFatFileSystem(IBlockSource v, byte[] br)
+    long _nextId = 1;
+    private ExFatFileSystem(IBlockSource v, byte[] boot)
     {
         Volume = v;
         // Sector shift is limited to 9..12 (512 to 4096 bytes) and sector plus cluster shift to
         // 25, so a cluster is at most 32 MiB and fits the int spans used when reading.
-        if (br[108] is < 9 or > 12 || br[108] + br[109] > 25)
+        if (boot[108] is < 9 or > 12 || boot[108] + boot[109] > 25)
             throw new InvalidDataException("Unsupported exFAT sector or cluster size.");
-        var bps = 1 << br[108];
-        ClusterSize = (long)bps << br[109];
-        _fatOffset = BinaryPrimitives.ReadUInt32LittleEndian(br.AsSpan(80)) * bps;
-        var fatLen = BinaryPrimitives.ReadUInt32LittleEndian(br.AsSpan(84)) * bps;
-        _heap = BinaryPrimitives.ReadUInt32LittleEndian(br.AsSpan(88)) * bps;
-        _heapClusters = BinaryPrimitives.ReadUInt32LittleEndian(br.AsSpan(92));
-        _rootCluster = BinaryPrimitives.ReadUInt32LittleEndian(br.AsSpan(96));
+        var bytesPerSector = 1 << boot[108];
+        ClusterSize = (long)bytesPerSector << boot[109];
+        _fatOffset = BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(80)) * bytesPerSector;
+        var fatLen = BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(84)) * bytesPerSector;
+        _heap = BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(88)) * bytesPerSector;
+        _heapClusters = BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(92));
+        _rootCluster = BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(96));
         // The FAT read is capped by its stated length, by the entries the heap can use (two
         // reserved plus one per cluster, 4 bytes each) and by 512 MiB, so a corrupt boot sector
         // cannot force a huge allocation.
-        var f = v.Read(_fatOffset, (int)Math.Min(fatLen, Math.Min((_heapClusters + 2L) * 4, 512L * 1024 * 1024)));
-        _fat = new uint[f.Length / 4];
-        for (var i = 0; i < _fat.Length; i++) _fat[i] = BinaryPrimitives.ReadUInt32LittleEndian(f.AsSpan(i * 4));
+        var fatBytes = v.Read(_fatOffset, (int)Math.Min(fatLen, Math.Min((_heapClusters + 2L) * 4, 512L * 1024 * 1024)));
+        _fat = new uint[fatBytes.Length / 4];
+        for (var i = 0; i < _fat.Length; i++) _fat[i] = BinaryPrimitives.ReadUInt32LittleEndian(fatBytes.AsSpan(i * 4));
     }
 
     public static ExFatFileSystem Open(IBlockSource vol, IProgress<string>? progress = null, CancellationToken ct = default)
     {
-        var br = vol.Read(0, 512);
-        if (!Detect(br)) throw new InvalidDataException("Not exFAT.");
-        var fs = new ExFatFileSystem(vol, br);
+        var boot = vol.Read(0, 512);
+        if (!Detect(boot)) throw new InvalidDataException("Not exFAT.");
+        var fs = new ExFatFileSystem(vol, boot);
         progress?.Report("Traversing the directory tree…");
         fs.Collect(fs.Root, fs.ReadStream(fs._rootCluster, 0, false), false, 0, ct);
         return fs;
@@ -60,7 +60,7 @@ public sealed class ExFatFileSystem : IFileSystem
     /// <summary>
     /// Data clusters are numbered from 2; cluster 2 starts at the heap offset.
     /// </summary>
-    long Cl(long c) => _heap + (c - 2) * ClusterSize;
+    long ClusterOffset(long c) => _heap + (c - 2) * ClusterSize;
     bool ValidCluster(long c) => c >= 2 && c < _heapClusters + 2;
 
     // Without a FAT chain the clusters are taken as contiguous.
@@ -101,14 +101,14 @@ public sealed class ExFatFileSystem : IFileSystem
         var want = length > 0 ? (length + ClusterSize - 1) / ClusterSize : 4096;
         // Keeps the buffer below the largest array length .NET allows.
         want = Math.Min(want, Array.MaxLength / ClusterSize);
-        var cs = Chain(cluster, want, noFat);
-        var buf = new byte[cs.Count * ClusterSize];
-        for (var i = 0; i < cs.Count; i++)
-            Volume.ReadTolerant(Cl(cs[i]), buf.AsSpan((int)(i * ClusterSize), (int)ClusterSize));
+        var clusters = Chain(cluster, want, noFat);
+        var buf = new byte[clusters.Count * ClusterSize];
+        for (var i = 0; i < clusters.Count; i++)
+            Volume.ReadTolerant(ClusterOffset(clusters[i]), buf.AsSpan((int)(i * ClusterSize), (int)ClusterSize));
         return buf;
     }
 
-    static DateTime? Dt(uint v)
+    static DateTime? DosTime(uint v)
     {
         if (v == 0) return null;
         try
@@ -127,7 +127,7 @@ public sealed class ExFatFileSystem : IFileSystem
     /// Bit (c - 2) of the Allocation Bitmap; with no bitmap, or a cluster past its end, the cluster
     /// counts as allocated.
     /// </summary>
-    bool Alloc(long c) => _bitmap == null || (c - 2) >> 3 >= _bitmap.Length || (_bitmap[(c - 2) >> 3] & (1 << (int)((c - 2) & 7))) != 0;
+    bool IsAllocated(long c) => _bitmap == null || (c - 2) >> 3 >= _bitmap.Length || (_bitmap[(c - 2) >> 3] & (1 << (int)((c - 2) & 7))) != 0;
 
     void Collect(FsEntry d, byte[] dir, bool noFat, int depth, CancellationToken ct)
     {
@@ -143,10 +143,10 @@ public sealed class ExFatFileSystem : IFileSystem
             {
                 var cl = BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(i + 20));
                 var sz = (long)BinaryPrimitives.ReadUInt64LittleEndian(dir.AsSpan(i + 24));
-                var bm = ReadStream(cl, sz, false);
+                var bitmapBytes = ReadStream(cl, sz, false);
                 // The bitmap is trimmed to its recorded size because ReadStream returns whole
                 // clusters.
-                _bitmap = bm[..(int)Math.Min(Math.Max(sz, 0), bm.Length)];
+                _bitmap = bitmapBytes[..(int)Math.Min(Math.Max(sz, 0), bitmapBytes.Length)];
                 continue;
             }
             if (t == 0x83 && depth == 0) // label
@@ -184,14 +184,14 @@ public sealed class ExFatFileSystem : IFileSystem
             var cluster = BinaryPrimitives.ReadUInt32LittleEndian(stream[20..]);
             var size = (long)BinaryPrimitives.ReadUInt64LittleEndian(stream[24..]);
             var isDir = (attr & 0x10) != 0;
-            var e2 = new FsEntry
+            var entry = new FsEntry
             {
-                Id = _fid++, Name = name, IsDirectory = isDir, Deleted = deleted, Size = isDir ? 0 : size,
-                Parent = d, Created = Dt(BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(i + 8))),
-                Modified = Dt(BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(i + 12))),
-                Accessed = Dt(BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(i + 16)))
+                Id = _nextId++, Name = name, IsDirectory = isDir, Deleted = deleted, Size = isDir ? 0 : size,
+                Parent = d, Created = DosTime(BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(i + 8))),
+                Modified = DosTime(BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(i + 12))),
+                Accessed = DosTime(BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(i + 16)))
             };
-            d.Children.Add(e2);
+            d.Children.Add(entry);
             // Skips the secondary entries; the loop step then moves past the primary entry.
             i += secondary * 32;
             if (name.Length == 0) continue;
@@ -200,25 +200,25 @@ public sealed class ExFatFileSystem : IFileSystem
             {
                 // A deleted directory's FAT chain may already be freed, so its clusters are read
                 // as contiguous.
-                if (ValidCluster(cluster)) Collect(e2, ReadStream(cluster, size, noChainFlag || deleted), deleted, depth + 1, ct);
+                if (ValidCluster(cluster)) Collect(entry, ReadStream(cluster, size, noChainFlag || deleted), deleted, depth + 1, ct);
                 continue;
             }
             if (size == 0) continue;
-            var cs = Chain(cluster, clusterCount, noChainFlag);
+            var clusters = Chain(cluster, clusterCount, noChainFlag);
             // If the FAT chain is too short for a deleted file, its clusters are assumed
             // contiguous from the first cluster.
-            if (cs.Count < clusterCount && deleted) cs = Chain(cluster, clusterCount, true);
-            foreach (var c in cs) e2.Extents.Add(new Extent(Cl(c), ClusterSize));
-            FatFileSystem.MergeExtents(e2.Extents);
+            if (clusters.Count < clusterCount && deleted) clusters = Chain(cluster, clusterCount, true);
+            foreach (var c in clusters) entry.Extents.Add(new Extent(ClusterOffset(c), ClusterSize));
+            FatFileSystem.MergeExtents(entry.Extents);
             if (deleted && _bitmap != null)
             {
                 // A deleted file's clusters still marked allocated have likely been reused: all of
                 // them rates Overwritten, some rates Partial, none keeps the default.
-                var alloc = cs.Count(Alloc);
-                if (alloc > 0)
+                var allocated = clusters.Count(IsAllocated);
+                if (allocated > 0)
                 {
-                    e2.Chance = alloc == cs.Count ? RecoveryChance.Overwritten : RecoveryChance.Partial;
-                    e2.Note = $"{100.0 * alloc / Math.Max(1, cs.Count):F0}% vs metadata";
+                    entry.Chance = allocated == clusters.Count ? RecoveryChance.Overwritten : RecoveryChance.Partial;
+                    entry.Note = $"{100.0 * allocated / Math.Max(1, clusters.Count):F0}% vs metadata";
                 }
             }
         }

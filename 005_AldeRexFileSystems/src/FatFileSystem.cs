@@ -38,7 +38,7 @@ public sealed class FatFileSystem : IFileSystem
     {
         Volume = vol;
         int bytesPerSec = _bytesPerSector = BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(11));
-        int spc = boot[13];
+        int sectorsPerCluster = boot[13];
         int reserved = BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(14));
         int fats = boot[16];
         _rootEntryCount = BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(17));
@@ -54,7 +54,7 @@ public sealed class FatFileSystem : IFileSystem
             sectorsPerFat = BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(36));
         }
 
-        ClusterSize = (long)bytesPerSec * spc;
+        ClusterSize = (long)bytesPerSec * sectorsPerCluster;
         _fatOffset = (long)reserved * bytesPerSec;
         // Rounded up to whole sectors. With 512 root entries and 512-byte sectors this gives 16384
         // / 512 = 32 sectors. FAT32 stores 0 entries here, which gives 0.
@@ -91,8 +91,8 @@ public sealed class FatFileSystem : IFileSystem
         }
 
         // FAT32 keeps the volume label at offset 71, FAT12/16 at offset 43.
-        string l = Encoding.ASCII.GetString(boot, _fatBits == 32 ? 71 : 43, 11).Trim();
-        Label = l == "NO NAME" ? "(unlabeled)" : l;
+        string label = Encoding.ASCII.GetString(boot, _fatBits == 32 ? 71 : 43, 11).Trim();
+        Label = label == "NO NAME" ? "(unlabeled)" : label;
     }
 
     /// <summary>Whether the boot sector has the characteristics of a FAT volume.</summary>
@@ -104,10 +104,10 @@ public sealed class FatFileSystem : IFileSystem
         }
 
         int bytesPerSec = BinaryPrimitives.ReadUInt16LittleEndian(b[11..]);
-        int spc = b[13];
+        int sectorsPerCluster = b[13];
         // A zero cluster size, or one that is not a power of two, would make the cluster
         // arithmetic in the constructor meaningless.
-        if (bytesPerSec is not (512 or 1024 or 2048 or 4096) || spc == 0 || (spc & (spc - 1)) != 0)
+        if (bytesPerSec is not (512 or 1024 or 2048 or 4096) || sectorsPerCluster == 0 || (sectorsPerCluster & (sectorsPerCluster - 1)) != 0)
         {
             return false;
         }
@@ -144,33 +144,33 @@ public sealed class FatFileSystem : IFileSystem
         return fs;
     }
 
-    private bool IsEndOfChain(uint d)
+    private bool IsEndOfChain(uint value)
     {
         // Values at or above these limits mark the end of the chain for each width.
-        return _fatBits switch { 16 => d >= 0xFFF8, 32 => d >= 0x0FFFFFF8, _ => d >= 0xFF8 };
+        return _fatBits switch { 16 => value >= 0xFFF8, 32 => value >= 0x0FFFFFF8, _ => value >= 0xFF8 };
     }
 
-    private long ClusterOffset(long d)
+    private long ClusterOffset(long cluster)
     {
         // Cluster numbering starts at 2, so cluster 2 lies at _dataOffset.
-        return _dataOffset + ((d - 2) * ClusterSize);
+        return _dataOffset + ((cluster - 2) * ClusterSize);
     }
 
-    private bool IsValidCluster(long d)
+    private bool IsValidCluster(long cluster)
     {
-        return d >= 2 && d < _clusterCount + 2;
+        return cluster >= 2 && cluster < _clusterCount + 2;
     }
 
     /// <summary>Cluster chain, stopping early if it is corrupted or contradictory.</summary>
-    private List<long> GetChain(uint d, long e = long.MaxValue)
+    private List<long> GetChain(uint start, long maxClusters = long.MaxValue)
     {
-        var r = new List<long>();
+        var chain = new List<long>();
         var seen = new HashSet<long>();
-        long c = d;
-        // The seen set stops loops in a corrupted FAT. The limit e caps the chain length.
-        while (IsValidCluster(c) && seen.Add(c) && r.Count < e)
+        long c = start;
+        // The seen set stops loops in a corrupted FAT. The limit maxClusters caps the chain length.
+        while (IsValidCluster(c) && seen.Add(c) && chain.Count < maxClusters)
         {
-            r.Add(c);
+            chain.Add(c);
             // Clusters beyond the loaded table are still returned, but the chain cannot continue
             // past them.
             if (c >= _fat.Length)
@@ -188,14 +188,14 @@ public sealed class FatFileSystem : IFileSystem
             c = next;
         }
 
-        return r;
+        return chain;
     }
 
-    private byte[] ReadChain(uint d)
+    private byte[] ReadChain(uint start)
     {
         // Directories are capped at 65536 clusters so a corrupt chain cannot cause a huge
         // allocation.
-        var cs = GetChain(d, 64 << 10);
+        var cs = GetChain(start, 64 << 10);
         var data = new byte[cs.Count * ClusterSize];
         for (int i = 0; i < cs.Count; i++)
         {
@@ -205,10 +205,10 @@ public sealed class FatFileSystem : IFileSystem
         return data;
     }
 
-    private static DateTime? DosDateTime(ushort d, ushort e)
+    private static DateTime? DosDateTime(ushort date, ushort time)
     {
         // A zero date means the field was never set.
-        if (d == 0)
+        if (date == 0)
         {
             return null;
         }
@@ -217,7 +217,7 @@ public sealed class FatFileSystem : IFileSystem
         {
             // Year counts from 1980 and seconds are stored in 2-second units. An invalid day or
             // month throws and is caught below.
-            return new DateTime(1980 + (d >> 9), (d >> 5) & 15, d & 31, e >> 11, (e >> 5) & 63, (e & 31) * 2);
+            return new DateTime(1980 + (date >> 9), (date >> 5) & 15, date & 31, time >> 11, (time >> 5) & 63, (time & 31) * 2);
         }
         catch (ArgumentOutOfRangeException)
         {
@@ -225,14 +225,14 @@ public sealed class FatFileSystem : IFileSystem
         }
     }
 
-    private static byte LfnChecksum(ReadOnlySpan<byte> d)
+    private static byte LfnChecksum(ReadOnlySpan<byte> shortName)
     {
         byte s = 0;
         for (int i = 0; i < 11; i++)
         {
             // Each step rotates the sum right by one bit and then adds the next name byte, over
             // all 11 bytes of the short name.
-            s = (byte)(((s & 1) << 7) + (s >> 1) + d[i]);
+            s = (byte)(((s & 1) << 7) + (s >> 1) + shortName[i]);
         }
 
         return s;
@@ -289,8 +289,8 @@ public sealed class FatFileSystem : IFileSystem
                 continue;
             }
 
-            var s = ent.Slice(0, 11).ToArray();
-            if (s[0] == '.')
+            var shortName = ent.Slice(0, 11).ToArray();
+            if (shortName[0] == '.')
             {
                 lfn.Clear();
                 continue; // '.' and '..'
@@ -298,75 +298,75 @@ public sealed class FatFileSystem : IFileSystem
 
             // Only when every pending LFN record has the same checksum can that checksum be used
             // to find the lost first byte.
-            if (s[0] == 0xE5 && lfn.Count > 0 && lfn.All(l => l.Sum == lfn[0].Sum))
+            if (shortName[0] == 0xE5 && lfn.Count > 0 && lfn.All(l => l.Sum == lfn[0].Sum))
             {
                 // Since the first letter of the name was destroyed, we recover it making the checksum match
                 for (int c = 0x20; c < 256; c++)
                 {
-                    s[0] = (byte)c;
-                    if (c != 0xE5 && c != '.' && LfnChecksum(s) == lfn[0].Sum)
+                    shortName[0] = (byte)c;
+                    if (c != 0xE5 && c != '.' && LfnChecksum(shortName) == lfn[0].Sum)
                     {
                         break;
                     }
 
                     // If no candidate matches, the byte goes back to E5 and is later replaced with
                     // '_'.
-                    s[0] = 0xE5;
+                    shortName[0] = 0xE5;
                 }
             }
 
-            byte sum = LfnChecksum(s);
-            string? nm = null;
-            var m = lfn.Where(l => l.Sum == sum).ToList();
+            byte sum = LfnChecksum(shortName);
+            string? longName = null;
+            var matching = lfn.Where(l => l.Sum == sum).ToList();
             // Long names are used only when every pending record matches this entry. Partial sets
             // are ignored.
-            if (m.Count > 0 && m.Count == lfn.Count)
+            if (matching.Count > 0 && matching.Count == lfn.Count)
             {
-                nm = string.Concat(Enumerable.Reverse(m).Select(l => l.Name));
+                longName = string.Concat(Enumerable.Reverse(matching).Select(l => l.Name));
             }
 
             lfn.Clear();
 
-            if (s[0] == 0xE5)
+            if (shortName[0] == 0xE5)
             {
-                s[0] = (byte)'_';
+                shortName[0] = (byte)'_';
             }
 
-            if (s[0] == 0x05)
+            if (shortName[0] == 0x05)
             {
-                s[0] = 0xE5; // 0x05 stands for a real 0xE5 (KANJI)
+                shortName[0] = 0xE5; // 0x05 stands for a real 0xE5 (KANJI)
             }
 
-            string ext = Encoding.Latin1.GetString(s, 0, 8).TrimEnd();
-            string ex = Encoding.Latin1.GetString(s, 8, 3).TrimEnd();
+            string baseName = Encoding.Latin1.GetString(shortName, 0, 8).TrimEnd();
+            string extension = Encoding.Latin1.GetString(shortName, 8, 3).TrimEnd();
             // These NT case flags mark a base name or extension that was stored in all lowercase.
             if ((ent[12] & 0x08) != 0)
             {
-                ext = ext.ToLowerInvariant();
+                baseName = baseName.ToLowerInvariant();
             }
 
             if ((ent[12] & 0x10) != 0)
             {
-                ex = ex.ToLowerInvariant();
+                extension = extension.ToLowerInvariant();
             }
 
-            string name = nm ?? (ex.Length > 0 ? ext + "." + ex : ext);
+            string name = longName ?? (extension.Length > 0 ? baseName + "." + extension : baseName);
             if (name.Length == 0 || name.Any(c => c < ' '))
             {
                 continue; // invalid name; it might be an LFN fragment of a damaged directory
             }
 
-            uint clus = ((uint)BinaryPrimitives.ReadUInt16LittleEndian(ent[20..]) << 16) |
+            uint cluster = ((uint)BinaryPrimitives.ReadUInt16LittleEndian(ent[20..]) << 16) |
                         BinaryPrimitives.ReadUInt16LittleEndian(ent[26..]);
             // FAT12/16 have no high cluster word, so those bytes are ignored.
             if (_fatBits != 32)
             {
-                clus &= 0xFFFF;
+                cluster &= 0xFFFF;
             }
 
             bool dir = (attr & 0x10) != 0;
             uint size = BinaryPrimitives.ReadUInt32LittleEndian(ent[28..]);
-            var fileSystemEntry = new FsEntry()
+            var entry = new FsEntry()
             {
                 Id = _nextId++,
                 Name = name,
@@ -378,73 +378,72 @@ public sealed class FatFileSystem : IFileSystem
                 Modified = DosDateTime(BinaryPrimitives.ReadUInt16LittleEndian(ent[24..]), BinaryPrimitives.ReadUInt16LittleEndian(ent[22..])),
                 Accessed = DosDateTime(BinaryPrimitives.ReadUInt16LittleEndian(ent[18..]), 0),
             };
-            var cur = fileSystemEntry;
-            parent.Children.Add(cur);
+            parent.Children.Add(entry);
 
             if (dir)
             {
-                if (!IsValidCluster(clus))
+                if (!IsValidCluster(cluster))
                 {
                     continue;
                 }
 
                 // A deleted directory has no chain in the FAT, so only its first cluster is read
                 // directly.
-                var data = !deletedDir ? ReadChain(clus) : Volume.Read(ClusterOffset(clus), (int)ClusterSize);
+                var data = !deletedDir ? ReadChain(cluster) : Volume.Read(ClusterOffset(cluster), (int)ClusterSize);
                 if (deletedDir)
                 {
                     // A surviving directory starts with a '.' entry whose attribute marks it as a
                     // directory.
                     if (data[0] != '.' || data[11] is not (0x10 or 0x30))
                     {
-                        cur.Chance = RecoveryChance.Overwritten;
-                        cur.Note = "The beginning of the directory was overwritten; part of its content is probably not recoverable.";
+                        entry.Chance = RecoveryChance.Overwritten;
+                        entry.Note = "The beginning of the directory was overwritten; part of its content is probably not recoverable.";
                         continue;
                     }
 
                     // The chain is gone: extend over the following free clusters that still look like directory data
-                    for (long n = clus + 1; IsValidCluster(n) && n < clus + 64 && (n >= _fat.Length || _fat[n] == 0); n++)
+                    for (long n = cluster + 1; IsValidCluster(n) && n < cluster + 64 && (n >= _fat.Length || _fat[n] == 0); n++)
                     {
-                        var r = Volume.Read(ClusterOffset(n), (int)ClusterSize);
-                        if (!LooksLikeDirectory(r))
+                        var next = Volume.Read(ClusterOffset(n), (int)ClusterSize);
+                        if (!LooksLikeDirectory(next))
                         {
                             break;
                         }
 
-                        data = [..data, ..r];
+                        data = [..data, ..next];
                     }
                 }
 
-                ScanDirectory(cur, data, deletedDir, depth + 1, ct);
+                ScanDirectory(entry, data, deletedDir, depth + 1, ct);
             }
             else if (size > 0)
             {
                 // This is the cluster count rounded up: 5000 bytes with 4096-byte clusters gives
                 // 2.
                 long want = (size + ClusterSize - 1) / ClusterSize;
-                if (!IsValidCluster(clus))
+                if (!IsValidCluster(cluster))
                 {
-                    cur.Chance = RecoveryChance.Unsupported;
-                    cur.Note = "The first cluster was overwritten and recovery is not possible.";
+                    entry.Chance = RecoveryChance.Unsupported;
+                    entry.Note = "The first cluster was overwritten and recovery is not possible.";
                     continue;
                 }
 
                 if (!deletedDir)
                 {
-                    foreach (long n in GetChain(clus, want))
+                    foreach (long n in GetChain(cluster, want))
                     {
-                        cur.Extents.Add(new Extent(ClusterOffset(n), ClusterSize, false));
+                        entry.Extents.Add(new Extent(ClusterOffset(n), ClusterSize, false));
                     }
 
-                    MergeExtents(cur.Extents);
+                    MergeExtents(entry.Extents);
                     continue;
                 }
 
                 // Deleted files are assumed to be contiguous from the first cluster, because their
                 // FAT chain has been zeroed.
-                cur.Extents.Add(new Extent(ClusterOffset(clus), want * ClusterSize, false));
+                entry.Extents.Add(new Extent(ClusterOffset(cluster), want * ClusterSize, false));
                 long overwritten = 0;
-                for (long n = clus; n < clus + want; n++)
+                for (long n = cluster; n < cluster + want; n++)
                 {
                     // A cluster that is allocated again now, or lies outside the volume, counts as
                     // reused.
@@ -456,25 +455,25 @@ public sealed class FatFileSystem : IFileSystem
 
                 if (overwritten > 0)
                 {
-                    cur.Chance = overwritten == want ? RecoveryChance.Overwritten : RecoveryChance.Partial;
-                    cur.Note =
+                    entry.Chance = overwritten == want ? RecoveryChance.Overwritten : RecoveryChance.Partial;
+                    entry.Note =
                         $"{100.0 * overwritten / want:F0}% of the file's clusters have been reused.";
                 }
             }
         }
     }
 
-    private static bool LooksLikeDirectory(byte[] d)
+    private static bool LooksLikeDirectory(byte[] data)
     {
-        for (int p = 0; p + 32 <= d.Length; p += 32)
+        for (int p = 0; p + 32 <= data.Length; p += 32)
         {
-            if (d[p] == 0)
+            if (data[p] == 0)
             {
                 // An end marker in the first slot means the cluster holds no entries at all.
                 return p > 0;
             }
 
-            byte attr = d[p + 11];
+            byte attr = data[p + 11];
             // Attribute bits 0x40 and 0x80 are never set in valid short entries.
             if (attr != 0x0F && (attr & 0xC0) != 0)
             {
@@ -485,16 +484,16 @@ public sealed class FatFileSystem : IFileSystem
         return true;
     }
 
-    internal static void MergeExtents(List<Extent> d)
+    internal static void MergeExtents(List<Extent> extents)
     {
-        for (int i = d.Count - 1; i > 0; i--)
+        for (int i = extents.Count - 1; i > 0; i--)
         {
             // Only adjacent non-sparse extents are merged. The loop runs backwards so that
             // RemoveAt does not shift indexes still to be checked.
-            if (d[i - 1].Offset + d[i - 1].Length == d[i].Offset && d[i].Sparse == d[i - 1].Sparse && !d[i].Sparse)
+            if (extents[i - 1].Offset + extents[i - 1].Length == extents[i].Offset && extents[i].Sparse == extents[i - 1].Sparse && !extents[i].Sparse)
             {
-                d[i - 1] = new Extent(d[i - 1].Offset, d[i - 1].Length + d[i].Length, false);
-                d.RemoveAt(i);
+                extents[i - 1] = new Extent(extents[i - 1].Offset, extents[i - 1].Length + extents[i].Length, false);
+                extents.RemoveAt(i);
             }
         }
     }

@@ -51,6 +51,6 @@ public static class FileSystemDetector
             "NTFS" => NtfsFileSystem.Open(vol, progress, ct),
             "exFAT" => ExFatFileSystem.Open(vol, progress, ct),
             "FAT" => FatFileSystem.Open(vol, progress, ct),
-            _ => throw new System.IO.InvalidDataException("Unknown file system (not NTFS, exFAT or FAT)."),
+            _ => throw new InvalidDataException("Unknown file system (not NTFS, exFAT or FAT)."),
         };
 }

@@ -9,7 +9,7 @@ using System;
 
 namespace AldeRex.FileSystems;
 
-/// <summary>Adapters to the storage layer [§2.5–§2.6].</summary>
+/// <summary>Adapters to the storage layer.</summary>
 public static class FileSystemExtensions
 {
     public static IEnumerable<FsEntry> AllEntries(this IFileSystem fs) => fs.Root.Descendants().Concat(fs.LostFiles.Descendants());
@@ -27,23 +27,23 @@ public static class FileSystemExtensions
 
     sealed class CapStream : Stream
     {
-        readonly byte[] _b;
-        int _n;
-        public CapStream(int max) => _b = new byte[max];
-        public byte[] ToArray() => _b.AsSpan(0, _n).ToArray();
+        readonly byte[] _buffer;
+        int _count;
+        public CapStream(int max) => _buffer = new byte[max];
+        public byte[] ToArray() => _buffer.AsSpan(0, _count).ToArray();
         public override void Write(byte[] buffer, int offset, int count) => Write(buffer.AsSpan(offset, count));
         public override void Write(ReadOnlySpan<byte> buffer)
         {
-            var c = Math.Min(_b.Length - _n, buffer.Length);
-            buffer[..c].CopyTo(_b.AsSpan(_n));
-            _n += c;
+            var c = Math.Min(_buffer.Length - _count, buffer.Length);
+            buffer[..c].CopyTo(_buffer.AsSpan(_count));
+            _count += c;
             // The throw ends the caller's copy as soon as max bytes are held, so no more is read
             // from disk.
-            if (_n >= _b.Length) throw new Done();
+            if (_count >= _buffer.Length) throw new Done();
         }
         public sealed class Done : Exception { }
         public override bool CanRead => false; public override bool CanSeek => false; public override bool CanWrite => true;
-        public override long Length => _n; public override long Position { get => _n; set => throw new NotSupportedException(); }
+        public override long Length => _count; public override long Position { get => _count; set => throw new NotSupportedException(); }
         public override void Flush() { }
         public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
@@ -56,7 +56,7 @@ public static class FileSystemExtensions
     public static long CopyExtents(this IBlockSource vol, IEnumerable<Extent> extents, long size, Stream dest, CancellationToken ct)
     {
         var buf = new byte[1 << 20];
-        long left = size, recovered = 0;
+        long left = size, unreadable = 0;
         foreach (var (off, len, sparse) in extents)
         {
             var n = Math.Min(len, left);
@@ -70,9 +70,9 @@ public static class FileSystemExtensions
                 if (sparse || off + done >= vol.Length)
                 {
                     buf.AsSpan(0, c).Clear();
-                    if (!sparse) recovered += c;
+                    if (!sparse) unreadable += c;
                 }
-                else recovered += vol.ReadTolerant(off + done, buf.AsSpan(0, c));
+                else unreadable += vol.ReadTolerant(off + done, buf.AsSpan(0, c));
                 dest.Write(buf, 0, c);
                 done += c;
             }
@@ -85,10 +85,10 @@ public static class FileSystemExtensions
         // unreadable so the output always has the stated length.
         if (left > 0)
         {
-            recovered += left;
-            var z = new byte[Math.Min(left, buf.Length)];
-            for (; left > 0; left -= z.Length) dest.Write(z, 0, (int)Math.Min(z.Length, left));
+            unreadable += left;
+            var zeros = new byte[Math.Min(left, buf.Length)];
+            for (; left > 0; left -= zeros.Length) dest.Write(zeros, 0, (int)Math.Min(zeros.Length, left));
         }
-        return recovered;
+        return unreadable;
     }
 }

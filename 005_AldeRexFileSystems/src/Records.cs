@@ -3,11 +3,11 @@ using AldeRex.Disk;
 
 namespace AldeRex.FileSystems;
 
-/// <summary>A physical byte range [§8]. A sparse extent (<see cref="Sparse"/>) is a hole in the
+/// <summary>A physical byte range. A sparse extent (<see cref="Sparse"/>) is a hole in the
 /// file: it has length, but the bytes read as zeros.</summary>
 public readonly record struct Extent(long Offset, long Length, bool Sparse = false);
 
-/// <summary>Common view over a disk object [§1-AB].</summary>
+/// <summary>Common view over a disk object.</summary>
 public sealed class FsEntry
 {
     public long Id { get; init; }
