@@ -178,8 +178,8 @@ public static class Cloner
     {
         var ranges = map?.Ranges(Area.Finished) ?? [(0, size)];
         using var sha = map is null ? IncrementalHash.CreateHash(HashAlgorithmName.SHA256) : null;
-        var a = new byte[Block];
-        var b = new byte[Block];
+        var sourceBuffer = new byte[Block];
+        var copyBuffer = new byte[Block];
         var mismatches = new List<long>();
         long compared = 0;
         var clock = Stopwatch.StartNew();
@@ -189,11 +189,11 @@ public static class Cloner
             {
                 if (ct.IsCancellationRequested) return new VerifyResult { Stopped = true, Compared = compared, Skipped = size - compared, Mismatches = mismatches };
                 var n = (int)Math.Min(Block, end - at);
-                var unreadable = source.ReadTolerant(at, a.AsSpan(0, n)) + copy.ReadTolerant(at, b.AsSpan(0, n));
-                sha?.AppendData(a, 0, n);
-                if (unreadable > 0 || !a.AsSpan(0, n).SequenceEqual(b.AsSpan(0, n)))
+                var unreadable = source.ReadTolerant(at, sourceBuffer.AsSpan(0, n)) + copy.ReadTolerant(at, copyBuffer.AsSpan(0, n));
+                sha?.AppendData(sourceBuffer, 0, n);
+                if (unreadable > 0 || !sourceBuffer.AsSpan(0, n).SequenceEqual(copyBuffer.AsSpan(0, n)))
                     for (var s = 0; s < n; s += 512)
-                        if (!a.AsSpan(s, Math.Min(512, n - s)).SequenceEqual(b.AsSpan(s, Math.Min(512, n - s)))) mismatches.Add(at + s);
+                        if (!sourceBuffer.AsSpan(s, Math.Min(512, n - s)).SequenceEqual(copyBuffer.AsSpan(s, Math.Min(512, n - s)))) mismatches.Add(at + s);
                 at += n;
                 compared += n;
                 progress?.Report(new CloneProgress

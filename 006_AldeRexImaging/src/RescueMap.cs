@@ -45,7 +45,7 @@ public sealed class RescueMap
         int to = from;
         while (to < starts.Count && starts[to] < end) to++;
 
-        var pieces = new List<(long S, long E, Area St)>();
+        var pieces = new List<(long Start, long End, Area State)>();
         if (starts[from] < start) pieces.Add((starts[from], start, states[from]));
         pieces.Add((start, end, state));
         // The range at to - 1 is the last one overlapping [start, end); the part of it past end
@@ -55,12 +55,12 @@ public sealed class RescueMap
         starts.RemoveRange(from, to - from);
         ends.RemoveRange(from, to - from);
         states.RemoveRange(from, to - from);
-        starts.InsertRange(from, pieces.Select(p => p.S));
-        ends.InsertRange(from, pieces.Select(p => p.E));
-        states.InsertRange(from, pieces.Select(p => p.St));
+        starts.InsertRange(from, pieces.Select(p => p.Start));
+        ends.InsertRange(from, pieces.Select(p => p.End));
+        states.InsertRange(from, pieces.Select(p => p.State));
 
         // Benachbarte Bereiche mit gleichem Zustand wieder zusammenfassen
-        int i = from + (pieces[0].S < start ? 1 : 0);
+        int i = from + (pieces[0].Start < start ? 1 : 0);
         // Merging with the right neighbour first keeps index i pointing at the new range, so the
         // left merge after it still sees the right entry.
         if (i + 1 < starts.Count && states[i + 1] == states[i]) { ends[i] = ends[i + 1]; Remove(i + 1); }
@@ -124,7 +124,7 @@ public sealed class RescueMap
     {
         var model = new RescueMapState
         {
-            Version = 1, Source = source, Destination = destination, Size2 = Size,
+            Version = 1, Source = source, Destination = destination, Size = Size,
             Intervals = Enumerable.Range(0, starts.Count).Select(i => new[] { starts[i], ends[i], (int)states[i] }).ToList()
         };
         // The map is written to a temp file and moved over the old one, so a crash mid-write
@@ -142,7 +142,7 @@ public sealed class RescueMap
         RescueMapState? model;
         try { model = JsonSerializer.Deserialize<RescueMapState>(File.ReadAllText(path)); }
         catch (JsonException) { return null; }
-        if (model is not { Version: 1 } || model.Source != sourceId || model.Size2 != size) return null;
+        if (model is not { Version: 1 } || model.Source != sourceId || model.Size != size) return null;
         var map = new RescueMap(size);
         foreach (var i in model.Intervals.Where(i => i.Length == 3)) map.Set(i[0], i[1], (Area)i[2]);
         return map;
@@ -153,7 +153,7 @@ public sealed class RescueMap
         [JsonPropertyName("version")] public int Version { get; set; }
         [JsonPropertyName("source")] public string Source { get; set; } = "";
         [JsonPropertyName("destination")] public string Destination { get; set; } = "";
-        [JsonPropertyName("size")] public long Size2 { get; set; }
+        [JsonPropertyName("size")] public long Size { get; set; }
         [JsonPropertyName("intervals")] public List<long[]> Intervals { get; set; } = [];
     }
 }
