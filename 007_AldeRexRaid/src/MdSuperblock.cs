@@ -35,28 +35,28 @@ public sealed record MdSuperblock(Guid ArrayUuid, int Level, int Layout,
             int chunk = (int)BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(88)) * 512;   // chunk_size in sectors
             uint rawDisks = BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(92));
             if (rawDisks > 0xFFFE) continue;                                                  // roles are 16-bit; 0xFFFE/0xFFFF are reserved
-            int mdisks = (int)rawDisks;
+            int raidDisks = (int)rawDisks;
             long dataOffset = (long)BinaryPrimitives.ReadUInt64LittleEndian(sb.AsSpan(128)) * 512; // data_offset (sectors)
-            uint rooloff = BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(160));               // index into dev_roles
-            long roleAt = at + 256 + (long)rooloff * 2;                                             // this member's dev_roles entry
+            uint roleIndex = BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(160));               // index into dev_roles
+            long roleAt = at + 256 + (long)roleIndex * 2;                                             // this member's dev_roles entry
             if (roleAt + 2 > d.Length) continue;
             byte[] roleBytes = d.Read(roleAt, 2);
             if (roleBytes.Length < 2) continue;
             int role = BinaryPrimitives.ReadUInt16LittleEndian(roleBytes);
-            return new MdSuperblock(uuid, level, layout, chunk, mdisks, dataOffset, role);
+            return new MdSuperblock(uuid, level, layout, chunk, raidDisks, dataOffset, role);
         }
         return null;
     }
 
     /// <summary>Build a <see cref="RaidLayout"/> from a set of (possibly unordered) carved superblocks, keyed by role.</summary>
-    /// <param name="sbs">One <see cref="MdSuperblock"/> per member file, <c>null</c> where none was read. The array slot each
+    /// <param name="superblocks">One <see cref="MdSuperblock"/> per member file, <c>null</c> where none was read. The array slot each
     /// member belongs to comes from its superblock <c>Role</c>, not from its position in this list.</param>
     /// <param name="members">Number of member files.</param>
     /// <returns><c>null</c> when the level code isn't one we model.</returns>
-    public static RaidLayout? ToLayout(List<MdSuperblock?> sbs, int members)
+    public static RaidLayout? ToLayout(List<MdSuperblock?> superblocks, int members)
     {
-        var any = sbs.First(c => c is not null)!;
-        RaidLevel? level = any.Level switch
+        var first = superblocks.First(c => c is not null)!;
+        RaidLevel? level = first.Level switch
         {
             0 => RaidLevel.Raid0, 1 => RaidLevel.Raid1, 5 => RaidLevel.Raid5,
             6 => RaidLevel.Raid6, 10 => RaidLevel.Raid10, -1 => RaidLevel.Jbod, _ => null,
@@ -65,13 +65,13 @@ public sealed record MdSuperblock(Guid ArrayUuid, int Level, int Layout,
 
         // Place each member in the array slot its superblock's role says it occupies. A spare (role 0xFFFF) is dropped -
         // it isn't part of the array's data layout.
-        int[] order = Enumerable.Repeat(-1, any.RaidDisks).ToArray();
-        for (int i = 0; i < sbs.Count; i++)
+        int[] order = Enumerable.Repeat(-1, first.RaidDisks).ToArray();
+        for (int i = 0; i < superblocks.Count; i++)
         {
-            var sb = sbs[i];
+            var sb = superblocks[i];
             if (sb is not null && sb.Role < order.Length) order[sb.Role] = i;
         }
-        var parity = any.Layout switch
+        var parity = first.Layout switch
         {
             0 => ParityLayout.LeftAsymmetric, 1 => ParityLayout.RightAsymmetric, 3 => ParityLayout.RightSymmetric,
             _ => ParityLayout.LeftSymmetric,                                                        // 2: left-symmetric
@@ -79,10 +79,10 @@ public sealed record MdSuperblock(Guid ArrayUuid, int Level, int Layout,
         return new RaidLayout
         {
             Level = level.Value,
-            StripeSize = Math.Max(any.ChunkBytes, 4096),
+            StripeSize = Math.Max(first.ChunkBytes, 4096),
             Parity = parity,
             Order = order,
-            DataOffset = any.DataOffset,
+            DataOffset = first.DataOffset,
         };
     }
 }

@@ -25,10 +25,10 @@ public static class RaidDetector
     /// </summary>
     public static RaidDetection Detect(IReadOnlyList<IBlockSource> members, int missing, Action<string> log, CancellationToken ct = default)
     {
-        var det = new RaidDetection();
-        void Log(string line) { det.Log.Add(line); log(line); }
+        var detection = new RaidDetection();
+        void Log(string line) { detection.Log.Add(line); log(line); }
         int n = members.Count;
-        if (n == 0) { Log("No members."); return det; }
+        if (n == 0) { Log("No members."); return detection; }
 
         var superblocks = members.Select(m => { try { return MdSuperblock.Read(m); } catch (IOException) { return null; } }).ToList();
         if (superblocks.Any(s => s is not null) && MdSuperblock.ToLayout(superblocks, n) is { } md)
@@ -37,24 +37,24 @@ public static class RaidDetector
             try
             {
                 using var _ = new RaidSource(members, md);
-                det.Candidates.Add(new RaidCandidate(md with { Verified = true, Evidence = "md superblock" }, 1, "md superblock"));
-                return det;
+                detection.Candidates.Add(new RaidCandidate(md with { Verified = true, Evidence = "md superblock" }, 1, "md superblock"));
+                return detection;
             }
             catch (InvalidDataException e) { Log(e.Message); }
         }
 
         // Which members agree on their sampled blocks: all of them make a mirror, pairs a RAID10.
-        var c = missing == 0 ? Compatibility(members) : null;
-        if (n >= 2 && c is not null && Enumerable.Range(0, n).All(i => Enumerable.Range(0, n).All(j => i == j || c[i][j])))
+        var compatible = missing == 0 ? Compatibility(members) : null;
+        if (n >= 2 && compatible is not null && Enumerable.Range(0, n).All(i => Enumerable.Range(0, n).All(j => i == j || compatible[i][j])))
         {
             Log("Every member holds the same data: a mirror.");
-            det.Candidates.Add(new RaidCandidate(new RaidLayout
+            detection.Candidates.Add(new RaidCandidate(new RaidLayout
             {
                 Level = RaidLevel.Raid1, Order = Enumerable.Range(0, n).ToArray(), Verified = true, Evidence = "identical members",
             }, 1, "identical members"));
-            return det;
+            return detection;
         }
-        var pairs = c is null ? null : FindPairs(c, n);
+        var pairs = compatible is null ? null : FindPairs(compatible, n);
         var parity = missing == 0 && XorIsZero(members);
         Log((pairs is null ? "No mirror pairs" : $"Mirror pairs: {string.Join(" ", pairs.Select(p => $"{p.Item1 + 1}+{p.Item2 + 1}"))}")
             + (parity ? "; the members XOR to zero (parity)." : "."));
@@ -95,13 +95,13 @@ public static class RaidDetector
         // Only a layout alone at the top count is verified; layouts that tie there are not told apart.
         var alone = ranked.Count(r => r.InPlace == most) == 1;
         foreach (var (cand, inPlace, fit, structure) in ranked)
-            det.Candidates.Add(new RaidCandidate(
+            detection.Candidates.Add(new RaidCandidate(
                 cand.Layout with { Verified = alone && inPlace == most, Evidence = $"{cand.Why}; {inPlace} records in place; fit {fit:P0}" },
                 2.0 * inPlace / most + fit + structure,
                 $"{inPlace} records in place, fit {fit:P0}, structure {structure:0.0}"));
-        det.Candidates.Sort((a, b) => b.Score.CompareTo(a.Score));
-        Log(det.Best is { } best ? $"Best: {best.Describe()}." : "No layout found.");
-        return det;
+        detection.Candidates.Sort((a, b) => b.Score.CompareTo(a.Score));
+        Log(detection.Best is { } best ? $"Best: {best.Describe()}." : "No layout found.");
+        return detection;
     }
 
     public static readonly int[] StripeSizes = [4096, 8192, 16384, 32768, 65536, 131072, 262144, 524288, 1048576, 2097152];
@@ -122,12 +122,12 @@ public static class RaidDetector
     public readonly record struct Chunk(int Disk, long Row, long Start, long End);
 
     /// <summary>
-    /// C[i][j]: 非ゼロのサンプル位置すべてでディスクiとディスクjの中身が一致したか。
+    /// compatible[i][j]: 非ゼロのサンプル位置すべてでディスクiとディスクjの中身が一致したか。
     /// 非ゼロのサンプルが一つも無ければ全てfalse。
     /// </summary>
     static bool[][] Compatibility(IReadOnlyList<IBlockSource> disks)
     {
-        var C = Enumerable.Range(0, disks.Count).Select(_ => Enumerable.Repeat(true, disks.Count).ToArray()).ToArray();
+        var compatible = Enumerable.Range(0, disks.Count).Select(_ => Enumerable.Repeat(true, disks.Count).ToArray()).ToArray();
         var block = disks.Select(_ => new byte[4096]).ToArray();
         int done = 0;
         // Keeps each 4 KiB read inside the shortest member, so all disks are compared at the same
@@ -144,17 +144,17 @@ public static class RaidDetector
                 for (int i = 0; i < disks.Count; i++)
                     for (int j = 0; j < disks.Count; j++)
                         if (i != j && !block[i].AsSpan().SequenceEqual(block[j]))
-                            C[i][j] = false;
+                            compatible[i][j] = false;
             }
         }
         // With no non-zero sample there is no evidence, so every pair is marked incompatible
         // rather than left as vacuously equal.
-        if (done == 0) foreach (var r in C) Array.Fill(r, false);
-        return C;
+        if (done == 0) foreach (var r in compatible) Array.Fill(r, false);
+        return compatible;
     }
 
     /// <summary>一致行列から先頭から順にミラーの組を作る。4台以上の偶数台で全員が組になれなければnull。</summary>
-    static List<(int, int)>? FindPairs(bool[][] C, int n)
+    static List<(int, int)>? FindPairs(bool[][] compatible, int n)
     {
         if (n < 4 || n % 2 != 0) return null;
         var pairs = new List<(int, int)>();
@@ -164,7 +164,7 @@ public static class RaidDetector
             if (used[i]) continue;
             // Greedy pairing takes the lowest-numbered free compatible partner, so member i is
             // always the first element of its pair.
-            int j = Enumerable.Range(i + 1, n - i - 1).FirstOrDefault(k => !used[k] && C[i][k], -1);
+            int j = Enumerable.Range(i + 1, n - i - 1).FirstOrDefault(k => !used[k] && compatible[i][k], -1);
             if (j < 0) return null;
             used[i] = used[j] = true;
             pairs.Add((i, j));
@@ -228,15 +228,15 @@ public static class RaidDetector
             }
         }
         // 同じ（オフセット, レコード番号）が複数ディスクに見えるものはミラーのコピーなので除去
-        var dup = obs.PerDisk.SelectMany((l, d) => l.Select(x => (x.Item1, x.Item2, d)))
+        var shared = obs.PerDisk.SelectMany((l, d) => l.Select(x => (x.Item1, x.Item2, d)))
             .GroupBy(x => (x.Item1, x.Item2)).Where(g => g.Select(x => x.Item3).Distinct().Count() > 1)
             .Select(g => g.Key).ToHashSet();
         // With useAnchor false, shared records are kept, so mirror copies count once per disk.
-        if (!useAnchor) dup.Clear();
-        if (dup.Count > 0)
-            for (int i = 0; i < obs.PerDisk.Length; i++) obs.PerDisk[i] = obs.PerDisk[i].Where(x => !dup.Contains(x)).ToList();
+        if (!useAnchor) shared.Clear();
+        if (shared.Count > 0)
+            for (int i = 0; i < obs.PerDisk.Length; i++) obs.PerDisk[i] = obs.PerDisk[i].Where(x => !shared.Contains(x)).ToList();
         log("FILE records: " + string.Join(", ", obs.PerDisk.Select((p, i) => $"#{i + 1}={p.Count:N0}"))
-            + (dup.Count <= 0 ? "" : $" ({dup.Count} shared record(s) removed)") + ".");
+            + (shared.Count <= 0 ? "" : $" ({shared.Count} shared record(s) removed)") + ".");
         return obs;
     }
 
@@ -259,19 +259,19 @@ public static class RaidDetector
     internal static int Infer(RecordObs o)
     {
         var tables = o.PerDisk.Select(p => p.ToDictionary(x => x.Item1, x => x.Item2)).ToArray();
-        foreach (int S in StripeSizes)
+        foreach (int size in StripeSizes)
         {
-            int ok = 0, broken = 0;
+            int straddling = 0, broken = 0;
             foreach (var t in tables)
-                foreach (var (oo, rn) in t)
-                    if (oo % S == 0 && oo != 0 && t.TryGetValue(oo - 1024, out var prev))
+                foreach (var (offset, number) in t)
+                    if (offset % size == 0 && offset != 0 && t.TryGetValue(offset - 1024, out var prev))
                     {
-                        ok++;
-                        if (rn != prev + 1) broken++;
+                        straddling++;
+                        if (number != prev + 1) broken++;
                     }
             // A size is taken when at least 3 pairs straddle its boundaries and at least 90% of
             // them break numbering, e.g. 10 pairs with 9 breaks.
-            if (ok >= 3 && broken >= ok * 0.9) return S;
+            if (straddling >= 3 && broken >= straddling * 0.9) return size;
         }
         long best = 0;
         foreach (var p in o.PerDisk)
@@ -300,28 +300,28 @@ public static class RaidDetector
             foreach (var (off, rec) in o.PerDisk[d]) map[off] = rec;
             foreach (long row in o.PerDisk[d].Select(x => x.Item1 / stripeBytes).Distinct())
             {
-                long a = row * stripeBytes, z = a + stripeBytes - 1024;
-                if (map.TryGetValue(a, out long ra) && map.TryGetValue(z, out long rz)
-                    && rz - ra == stripeBytes / 1024 - 1) chunks.Add(new(d, row, ra, rz));
+                long first = row * stripeBytes, last = first + stripeBytes - 1024;
+                if (map.TryGetValue(first, out long firstRecord) && map.TryGetValue(last, out long lastRecord)
+                    && lastRecord - firstRecord == stripeBytes / 1024 - 1) chunks.Add(new(d, row, firstRecord, lastRecord));
             }
         }
         return chunks;
     }
 
     /// <summary>レコード番号で続くchunkの組のうち、レイアウト上の論理位置も隣り合う割合。</summary>
-    public static double Fit(RaidLayout lay, List<Chunk> chunks, int recordsPerBlock)
+    public static double Fit(RaidLayout layout, List<Chunk> chunks, int recordsPerBlock)
     {
-        int data = lay.DataDisks;
+        int data = layout.DataDisks;
         var pos = new Dictionary<int, int>();
-        for (int s = 0; s < lay.Order.Length; s++) if (lay.Order[s] >= 0) pos[lay.Order[s]] = s;
+        for (int s = 0; s < layout.Order.Length; s++) if (layout.Order[s] >= 0) pos[layout.Order[s]] = s;
         // Outside RAID 10, a start number seen in more than one chunk is ambiguous and is dropped;
         // RAID 10 keeps the first, since mirror copies are expected.
-        var byStart = chunks.GroupBy(c => c.Start).Where(g => lay.Level == RaidLevel.Raid10 || g.Count() == 1)
+        var byStart = chunks.GroupBy(c => c.Start).Where(g => layout.Level == RaidLevel.Raid10 || g.Count() == 1)
             .ToDictionary(g => g.Key, g => g.First());
         long? PosOf(Chunk x)
         {
             if (!pos.TryGetValue(x.Disk, out int slot)) return null;
-            switch (lay.Level)
+            switch (layout.Level)
             {
                 case RaidLevel.Raid0: return x.Row * data + slot;
                 // Both members of a mirror pair sit in adjacent slots, so slot/2 gives the data
@@ -331,7 +331,7 @@ public static class RaidDetector
                     // Parity levels map a physical slot back to its data column by searching the
                     // row's data slots.
                     for (int j = 0; j < data; j++)
-                        if (lay.DataSlot(x.Row, j) == slot) return x.Row * data + j;
+                        if (layout.DataSlot(x.Row, j) == slot) return x.Row * data + j;
                     return null;
             }
         }
@@ -383,23 +383,23 @@ public static class RaidDetector
 
     /// <summary>レベル・ストライプ長・parity配置・列順序を総当たりし、MftRunが最大のレイアウトを集める。</summary>
     static List<RaidCandidate> EnumerateCandidates(IReadOnlyList<IBlockSource> disks, IEnumerable<RaidLevel> levels,
-        int data, List<(int, int)> pairs, int[] strides, CancellationToken ct)
+        int missing, List<(int, int)> pairs, int[] strides, CancellationToken ct)
     {
         var results = new List<RaidCandidate>();
         int n = disks.Count, best = 0;
         foreach (var level in levels)
-        foreach (int S in strides)
+        foreach (int stripe in strides)
         {
-            // For non-RAID 0 levels the width is the members plus the data argument, giving slots
-            // for absent members.
-            int disksCount = level == RaidLevel.Raid0 ? n : n + data;
-            var layouts = level is RaidLevel.Raid5 or RaidLevel.Raid6
+            // For non-RAID 0 levels the width is the members plus the missing ones, giving slots for
+            // absent members.
+            int width = level == RaidLevel.Raid0 ? n : n + missing;
+            var parities = level is RaidLevel.Raid5 or RaidLevel.Raid6
                 ? Enum.GetValues<ParityLayout>() : [default(ParityLayout)];
-            foreach (var lay in layouts)
-            foreach (var order in Orders(n, disksCount, level == RaidLevel.Raid10 ? pairs : null))
+            foreach (var parity in parities)
+            foreach (var order in Orders(n, width, level == RaidLevel.Raid10 ? pairs : null))
             {
                 ct.ThrowIfCancellationRequested();
-                var layout = new RaidLayout { Level = level, StripeSize = S, Parity = lay, Order = order };
+                var layout = new RaidLayout { Level = level, StripeSize = stripe, Parity = parity, Order = order };
                 int score;
                 try { using var src = new RaidSource(disks, layout); score = MftRun(src); }
                 catch (InvalidDataException) { continue; }
@@ -428,11 +428,11 @@ public static class RaidDetector
             }
             vbr = src.Read(part, 512);
             if (!vbr.AsSpan(3, 8).SequenceEqual("NTFS    "u8)) return 0;
-            int bps = BinaryPrimitives.ReadUInt16LittleEndian(vbr.AsSpan(11));
+            int bytesPerSector = BinaryPrimitives.ReadUInt16LittleEndian(vbr.AsSpan(11));
             // Values above 128 in this byte are a negative power of two, e.g. 0xF6 gives 1<<10 =
             // 1024.
-            int cpr = vbr[13] <= 128 ? vbr[13] : 1 << (256 - vbr[13]);
-            long mftOff = part + (long)BinaryPrimitives.ReadUInt64LittleEndian(vbr.AsSpan(48)) * bps * cpr;
+            int sectorsPerCluster = vbr[13] <= 128 ? vbr[13] : 1 << (256 - vbr[13]);
+            long mftOff = part + (long)BinaryPrimitives.ReadUInt64LittleEndian(vbr.AsSpan(48)) * bytesPerSector * sectorsPerCluster;
             // At most max records are read, limited to what fits in the source.
             int want = (int)Math.Min(max, (src.Length - mftOff) / 1024);
             if (want <= 0) return 0;
@@ -442,9 +442,9 @@ public static class RaidDetector
             {
                 var r = buf.AsSpan(i * 1024, 1024);
                 if (!r.Slice(0, 4).SequenceEqual("FILE"u8)) break;
-                var seq = BinaryPrimitives.ReadUInt32LittleEndian(r.Slice(0x2c));
+                var number = BinaryPrimitives.ReadUInt32LittleEndian(r.Slice(0x2c));
                 // The run stops at the first record whose number is not its index.
-                if (seq != i) break;
+                if (number != i) break;
                 n++;
             }
             return n;
@@ -487,9 +487,9 @@ public static class RaidDetector
             var vbr = src.Read(p.Offset, 512);
             if (!vbr.AsSpan(3, 8).SequenceEqual("NTFS    "u8)) continue;
             score += 0.3;
-            int bps = BinaryPrimitives.ReadUInt16LittleEndian(vbr.AsSpan(11));
-            int cpr = vbr[13] <= 128 ? vbr[13] : 1 << (256 - vbr[13]);
-            long mftOff = p.Offset + (long)BinaryPrimitives.ReadUInt64LittleEndian(vbr.AsSpan(48)) * bps * cpr;
+            int bytesPerSector = BinaryPrimitives.ReadUInt16LittleEndian(vbr.AsSpan(11));
+            int sectorsPerCluster = vbr[13] <= 128 ? vbr[13] : 1 << (256 - vbr[13]);
+            long mftOff = p.Offset + (long)BinaryPrimitives.ReadUInt64LittleEndian(vbr.AsSpan(48)) * bytesPerSector * sectorsPerCluster;
             // The $MFT check needs four whole records inside the source; if they are not there,
             // scanning stops and the score so far is kept.
             if (mftOff + 4096 > src.Length) break;

@@ -46,17 +46,17 @@ public sealed record RaidLayout
     /// <summary>One-line human description.</summary>
     public string Describe()
     {
-        string lvl = Level switch
+        string level = Level switch
         {
             RaidLevel.Raid0 => $"RAID0 of {Slots} × {StripeSize / 1024} KiB",
             RaidLevel.Raid1 => $"RAID1 of {Slots} slots",
-            RaidLevel.Raid5 => $"RAID5 {Slots} slots{(Missing > 0 ? $" ({Missing} missing)" : "")} × {StripeSize / 1024} KiB · {RaidLayout.Name(Parity)}",
-            RaidLevel.Raid6 => $"RAID6 {Slots} slots{(Missing > 0 ? $" ({Missing} missing)" : "")} × {StripeSize / 1024} KiB · {RaidLayout.Name(Parity)}",
+            RaidLevel.Raid5 => $"RAID5 {Slots} slots{(Missing > 0 ? $" ({Missing} missing)" : "")} × {StripeSize / 1024} KiB · {Name(Parity)}",
+            RaidLevel.Raid6 => $"RAID6 {Slots} slots{(Missing > 0 ? $" ({Missing} missing)" : "")} × {StripeSize / 1024} KiB · {Name(Parity)}",
             RaidLevel.Raid10 => $"RAID10 of {Slots} × {StripeSize / 1024} KiB",
             _ => $"JBOD of {Slots} slots",
         };
         string offsetSummary = DataOffset > 0 ? $" · data-offset {DataOffset / 1024} KiB" : "";
-        return lvl + offsetSummary;
+        return level + offsetSummary;
     }
 
     /// <summary>Short label for a parity rotation.</summary>
