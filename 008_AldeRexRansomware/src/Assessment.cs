@@ -30,19 +30,19 @@ public static class Assessment
         // Level3.
         if (flagged.Count == 0 && r.Databases.Any(h => h.Encrypted > 0))
         {
-            double m = r.Databases.Max(h => h.EncryptedPercent) / 100;
-            r.Level = m >= 0.95 ? EncryptionLevel.Level4 : m >= 0.6 ? EncryptionLevel.Level3 : m >= 0.1 ? EncryptionLevel.Level2 : EncryptionLevel.Level1;
+            double worst = r.Databases.Max(h => h.EncryptedPercent) / 100;
+            r.Level = worst >= 0.95 ? EncryptionLevel.Level4 : worst >= 0.6 ? EncryptionLevel.Level3 : worst >= 0.1 ? EncryptionLevel.Level2 : EncryptionLevel.Level1;
         }
 
         var renamed = r.Files.Where(h => h.Name.AppendedPart.Count(c => c == '.') >= 2 && h.Name.Pattern == Strings.DoubleExtensionPattern()).ToList();
-        var dupFamilies = r.Candidates.Where(h => h.Confidence >= ConfidenceLevel.Moderate).Select(h => h.FamilyId).Distinct().ToList();
+        var confidentFamilies = r.Candidates.Where(h => h.Confidence >= ConfidenceLevel.Moderate).Select(h => h.FamilyId).Distinct().ToList();
         // Level5 overrides any level set above. It needs at least three files renamed with a
         // double-extension pattern, or two distinct families with at least moderate confidence.
-        if (renamed.Count >= 3 || dupFamilies.Count >= 2)
+        if (renamed.Count >= 3 || confidentFamilies.Count >= 2)
         {
             r.Level = EncryptionLevel.Level5;
             // The rename count is reported when it triggered; otherwise the family list is.
-            r.TypeEvidence.Add(renamed.Count >= 3 ? $"{renamed.Count}{Strings.RenamedEvidenceSuffix()}" : Strings.FamiliesEvidencePrefix() + string.Join(Strings.ListSeparator(), dupFamilies) + Strings.FamiliesEvidenceSuffix());
+            r.TypeEvidence.Add(renamed.Count >= 3 ? $"{renamed.Count}{Strings.RenamedEvidenceSuffix()}" : Strings.FamiliesEvidencePrefix() + string.Join(Strings.ListSeparator(), confidentFamilies) + Strings.FamiliesEvidenceSuffix());
         }
         r.LevelText = AnalysisResult.LevelName(r.Level);
         if (flagged.Count > 0) r.TypeEvidence.Add(Strings.LevelEvidencePrefix() + string.Join(Strings.ListSeparator(), flagged.GroupBy(h => h.Level).OrderBy(h => h.Key).Select(h => $"{h.Count()}{Strings.LevelCountSeparator()}{(int)h.Key}")) + Strings.LevelEvidenceFraction() + fraction.ToString(Strings.FractionFormat()) + Strings.LevelEvidenceSuffix());
@@ -57,7 +57,7 @@ public static class Assessment
             var run = flagged.Where(h => h.Map.Scope == EncryptionScope.Head).GroupBy(h => h.Map.HeadBytes).OrderByDescending(h => h.Count()).FirstOrDefault();
             r.EncryptionPattern = mode.Key switch
             {
-                EncryptionScope.Head when run is { } g2 && g2.Count() >= 2 => Strings.HeadRunPrefix() + g2.Key.ToString(Strings.IntegerFormat()) + Strings.HeadRunCount() + g2.Count() + Strings.HeadRunSuffix(),
+                EncryptionScope.Head when run is { } headRun && headRun.Count() >= 2 => Strings.HeadRunPrefix() + headRun.Key.ToString(Strings.IntegerFormat()) + Strings.HeadRunCount() + headRun.Count() + Strings.HeadRunSuffix(),
                 EncryptionScope.Head => Strings.HeadPattern(),
                 EncryptionScope.Full => Strings.FullPattern(),
                 EncryptionScope.Tail => Strings.TailPattern(),
@@ -138,9 +138,9 @@ public static class Assessment
         {
             // The valid page share decides the points: above 0.5 gives two, above 0.1 gives one,
             // and otherwise the database is listed as lost with no points.
-            double v = (double)db.Valid / Math.Max(1, db.Pages);
-            if (v > 0.5) { score += 2; recovery.Add(Path.GetFileName(db.Path) + Strings.LabelSeparator() + v.ToString(Strings.FractionFormat()) + Strings.DatabaseMostlyValid()); }
-            else if (v > 0.1) { score++; recovery.Add(Path.GetFileName(db.Path) + Strings.LabelSeparator() + v.ToString(Strings.FractionFormat()) + Strings.DatabasePartlyValid()); }
+            double validShare = (double)db.Valid / Math.Max(1, db.Pages);
+            if (validShare > 0.5) { score += 2; recovery.Add(Path.GetFileName(db.Path) + Strings.LabelSeparator() + validShare.ToString(Strings.FractionFormat()) + Strings.DatabaseMostlyValid()); }
+            else if (validShare > 0.1) { score++; recovery.Add(Path.GetFileName(db.Path) + Strings.LabelSeparator() + validShare.ToString(Strings.FractionFormat()) + Strings.DatabasePartlyValid()); }
             else recovery.Add(Path.GetFileName(db.Path) + Strings.DatabaseLost());
         }
         if (r.ReferenceComparison is not null) { score++; recovery.Add(Strings.ReferenceComparisonReason()); }

@@ -88,17 +88,17 @@ public static class FamilyScorer
             var noteNamed = false;
             foreach (var note in input.Notes)
             {
-                foreach (var np in fam.NoteNames)
+                foreach (var notePattern in fam.NoteNames)
                 {
                     // "<ext>" substitutes the dominant extension.
-                    var specific = np.Contains("<ext>");
+                    var specific = notePattern.Contains("<ext>");
                     // A note pattern that needs the dominant extension cannot apply without one,
                     // so it is skipped rather than matched against an empty substitution.
                     if (specific && input.DominantExtension is null) continue;
                     // The dominant extension is regex-escaped without its leading dot before
                     // substitution, so ".abc" makes "<ext>" match "abc" literally.
-                    var rx = specific ? np.Replace("<ext>", Regex.Escape(input.DominantExtension!.TrimStart('.'))) : np;
-                    if (Regex.IsMatch(note.FileName, rx, RegexOptions.IgnoreCase))
+                    var pattern = specific ? notePattern.Replace("<ext>", Regex.Escape(input.DominantExtension!.TrimStart('.'))) : notePattern;
+                    if (Regex.IsMatch(note.FileName, pattern, RegexOptions.IgnoreCase))
                     {
                         // The generic-name check compares the whole note file name
                         // case-insensitively against the set; any other non-specific match weighs

@@ -44,7 +44,7 @@ public static class Reports
     {
         // The same ordered key/value list feeds both the HTML and the PDF summary. The Html method
         // looks up two keys by their exact text to pick a colour.
-        var s = new List<(string, string)>
+        return new List<(string, string)>
         {
             ("Семейство", r.Family),
             ("Вариант", r.Variant),
@@ -69,7 +69,6 @@ public static class Reports
             ("Эталон", r.ReferenceState),
             ("Восстановление", r.Recovery.ToString().ToUpperInvariant()),
         };
-        return s;
     }
 
     public static string Html(RansomCase c, AnalysisResult r, ReportBrand b)

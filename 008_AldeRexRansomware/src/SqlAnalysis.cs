@@ -68,7 +68,7 @@ public static class SqlAnalysis
         // invalid record carries version 0 and compatibility 0, which callers must not read as
         // real values.
         if (page.Length < 512 || page[0] != 1 || page[1] != 13 || BinaryPrimitives.ReadUInt32LittleEndian(page[32..]) != 9) return new(false, 0, LangWords.lw.A(), LangWords.lw.A(), 0, 0);
-        int ver = BinaryPrimitives.ReadUInt16LittleEndian(page[100..]);
+        int version = BinaryPrimitives.ReadUInt16LittleEndian(page[100..]);
         var name = new StringBuilder();
         // The name is read as UTF-16 code units from offset 148 and stops at the first character
         // outside the allowed set, so any stray byte ends it and at most 128 characters are read.
@@ -80,7 +80,7 @@ public static class SqlAnalysis
         }
         // Version sits at offset 100; the two values at 408 and 410 fill the last two record
         // fields.
-        return new(true, ver, VersionName(ver), name.ToString().TrimEnd(), BinaryPrimitives.ReadUInt16LittleEndian(page[408..]), BinaryPrimitives.ReadUInt16LittleEndian(page[410..]));
+        return new(true, version, VersionName(version), name.ToString().TrimEnd(), BinaryPrimitives.ReadUInt16LittleEndian(page[408..]), BinaryPrimitives.ReadUInt16LittleEndian(page[410..]));
     }
 
     /// <summary>
@@ -113,7 +113,7 @@ public static class SqlAnalysis
                 {
                     r.Valid++;
                     state = LangWords.lw.jv();
-                    string pt = PageTypeName(p[1]); r.PageTypes[pt] = r.PageTypes.TryGetValue(pt, out var c) ? c + 1 : 1;
+                    string pageType = PageTypeName(p[1]); r.PageTypes[pageType] = r.PageTypes.TryGetValue(pageType, out var c) ? c + 1 : 1;
                     if (p[1] is 1 or 2) // data/index pages: allocation-unit coverage
                     {
                         // The key packs the 16-bit value at offset 6 above bit 48 and the 32-bit
@@ -206,19 +206,19 @@ public static class SqlAnalysis
             c.Findings.Add($"{LangWords.lw.KK()}{reference.Boot.Name}{LangWords.lw.jy()}{reference.Boot.VersionName}{LangWords.lw.ad()}");
         if (damagedPath != null && referencePath != null)
         {
-            using var da = new FileStream(damagedPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            using var re = new FileStream(referencePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            var a = new byte[PageSize]; var b = new byte[PageSize];
+            using var damagedFile = new FileStream(damagedPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var referenceFile = new FileStream(referencePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            var damagedPage = new byte[PageSize]; var referencePage = new byte[PageSize];
             // Only the first 64 pages are compared, and never beyond the shorter file. A page is
             // reported lost only when the reference page passes validation and the damaged page
             // does not.
             for (long p = 0; p < Math.Min(64, Math.Min(damaged.Pages, reference.Pages)); p++) // critical region only
             {
-                da.Position = re.Position = p * PageSize; da.ReadExactly(a); re.ReadExactly(b);
-                if (EncryptionMapper.ValidSqlPage(b, p) && !EncryptionMapper.ValidSqlPage(a, p))
+                damagedFile.Position = referenceFile.Position = p * PageSize; damagedFile.ReadExactly(damagedPage); referenceFile.ReadExactly(referencePage);
+                if (EncryptionMapper.ValidSqlPage(referencePage, p) && !EncryptionMapper.ValidSqlPage(damagedPage, p))
                 {
-                    var st = Randomness.Measure(a, 0);
-                    c.LostSystemPages.Add((p, PageTypeName(b[1]), st.Kind == BlockKind.Random ? LangWords.lw.jw() : st.Kind == BlockKind.Zero ? LangWords.lw.jW() : LangWords.lw.jX()));
+                    var stats = Randomness.Measure(damagedPage, 0);
+                    c.LostSystemPages.Add((p, PageTypeName(referencePage[1]), stats.Kind == BlockKind.Random ? LangWords.lw.jw() : stats.Kind == BlockKind.Zero ? LangWords.lw.jW() : LangWords.lw.jX()));
                 }
             }
             // The finding names at most 12 pages and adds a suffix when there are more.

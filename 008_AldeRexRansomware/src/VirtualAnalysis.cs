@@ -101,7 +101,7 @@ public static class VirtualAnalysis
     static uint Crc32C(ReadOnlySpan<byte> b)
     {
         uint crc = 0xFFFFFFFF;
-        foreach (var x in b) crc = System.Numerics.BitOperations.Crc32C(crc, x);
+        foreach (var x in b) crc = BitOperations.Crc32C(crc, x);
         return ~crc;
     }
 
@@ -114,15 +114,15 @@ public static class VirtualAnalysis
         var head = new byte[272];
         if (fs.Read(head) == head.Length)
         {
-            var m0 = BinaryPrimitives.ReadUInt32LittleEndian(head);
+            var version = BinaryPrimitives.ReadUInt32LittleEndian(head);
             // Block size is read at offset 267, which is unaligned; only 256 KiB, 512 KiB, 1 MiB,
             // 4 MiB and 8 MiB count as sane.
-            var bs = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(267));
-            r.StorageFormat = (int)(m0 & 0xFFFF);
+            var blockSize = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(267));
+            r.StorageFormat = (int)(version & 0xFFFF);
             r.HeaderSane = r.StorageFormat is >= 5 and <= 64
-                        && bs is 256 * 1024 or 512 * 1024 or 1024 * 1024 or 4096 * 1024 or 8192 * 1024;
+                        && blockSize is 256 * 1024 or 512 * 1024 or 1024 * 1024 or 4096 * 1024 or 8192 * 1024;
             r.Evidence.Add(r.HeaderSane
-                ? $"Заголовок Veeam: storageVersion={r.StorageFormat}, blockSize={bs / 1024}КБ — валидный."
+                ? $"Заголовок Veeam: storageVersion={r.StorageFormat}, blockSize={blockSize / 1024}КБ — валидный."
                 : "Заголовок Veeam не опознан.");
         }
 
@@ -130,33 +130,33 @@ public static class VirtualAnalysis
         long slot = 4096;
         for (int s = 0; s < 2; s++)
         {
-            var fh = new byte[124];
+            var slotHeader = new byte[124];
             fs.Position = slot;
-            if (fs.Read(fh) < fh.Length) break;
-            uint spCrc = BinaryPrimitives.ReadUInt32LittleEndian(fh);
-            uint dm = BinaryPrimitives.ReadUInt32LittleEndian(fh.AsSpan(4));
-            uint nUuids = BinaryPrimitives.ReadUInt32LittleEndian(fh.AsSpan(116));
+            if (fs.Read(slotHeader) < slotHeader.Length) break;
+            uint spCrc = BinaryPrimitives.ReadUInt32LittleEndian(slotHeader);
+            uint dm = BinaryPrimitives.ReadUInt32LittleEndian(slotHeader.AsSpan(4));
+            uint nUuids = BinaryPrimitives.ReadUInt32LittleEndian(slotHeader.AsSpan(116));
             // The slot length uses the stored UUID count only when it is plausible; otherwise 2976
             // entries are assumed. Example: nUuids = 10 gives 116 + 160 = 276 bytes, padded to
             // 4096.
             long len = 116 + (dm == 1 && nUuids <= 32512 ? (int)nUuids : 2976) * 16;
-            bool fhver = false;
+            bool verified = false;
             if (dm == 1 && nUuids <= 32512)
             {
                 // The checksum covers everything after the CRC field: 120 header bytes plus 16
                 // bytes per UUID.
                 var tail = new byte[120 + (int)nUuids * 16];
                 fs.Position = slot + 4;
-                fhver = fs.Read(tail) == tail.Length && (Crc32(tail) == spCrc || Crc32C(tail) == spCrc);
+                verified = fs.Read(tail) == tail.Length && (Crc32(tail) == spCrc || Crc32C(tail) == spCrc);
             }
-            r.Slots.Add((slot, fhver, fhver ? "подтверждён" : dm == 1 && nUuids <= 32512 ? "структура ок, CRC не подтверждён" : "поврежден"));
+            r.Slots.Add((slot, verified, verified ? "подтверждён" : dm == 1 && nUuids <= 32512 ? "структура ок, CRC не подтверждён" : "поврежден"));
             // Slots are 4 KiB aligned, so the next slot starts at the rounded-up length.
             long pad = ((len + 4095) / 4096) * 4096;
             slot += pad;
         }
 
         // плотность сигнатур заголовков блоков по равномерным выборкам
-        var win = new byte[1 << 20];
+        var window = new byte[1 << 20];
         long blocks = 0;
         // One 1 MiB sample per MiB of file, capped at 256 and at least 1.
         int samples = (int)Math.Min(256, Math.Max(1, fs.Length / (1 << 20)));
@@ -165,11 +165,11 @@ public static class VirtualAnalysis
             ct.ThrowIfCancellationRequested();
             // Samples are spread evenly from offset 0 to the last full window. Files no larger
             // than the window are always read from 0.
-            fs.Position = fs.Length <= win.Length ? 0 : (fs.Length - win.Length) * i / Math.Max(1, samples - 1);
-            int rd = fs.Read(win);
+            fs.Position = fs.Length <= window.Length ? 0 : (fs.Length - window.Length) * i / Math.Max(1, samples - 1);
+            int read = fs.Read(window);
             int hits = 0;
-            for (int j = 0; j + 4 <= rd; j++)
-                if (win[j] == 0x0F && win[j + 1] == 0 && win[j + 2] == 0 && win[j + 3] == 0xF8) hits++;
+            for (int j = 0; j + 4 <= read; j++)
+                if (window[j] == 0x0F && window[j + 1] == 0 && window[j + 2] == 0 && window[j + 3] == 0xF8) hits++;
             blocks += hits;
             if (hits > 0) r.SamplesWithBlocks++;
         }
