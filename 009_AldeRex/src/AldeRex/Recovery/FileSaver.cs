@@ -36,13 +36,13 @@ public static class FileSaver
             // Cancellation is checked between files; the token is also passed into each copy.
             ct.ThrowIfCancellationRequested();
             // 元の相対経路の下へ再現する（文書\契約\a.pdf → 〜\<保存先>\文書\契約\a.pdf）。
-            var delta = PathSafety.SafeCombine(destination, relative.Split('\\', StringSplitOptions.RemoveEmptyEntries)
+            var folder = PathSafety.SafeCombine(destination, relative.Split('\\', StringSplitOptions.RemoveEmptyEntries)
                 .Select(s => PathSafety.SanitizeFileName(s)!).ToArray());
             // Creates the whole relative folder chain before the file is opened inside it.
-            Directory.CreateDirectory(delta);
+            Directory.CreateDirectory(folder);
             // UniquePath keeps an existing file from blocking the write, because WriteOne opens
             // with CreateNew.
-            var outPath = PathSafety.UniquePath(Path.Combine(delta, PathSafety.SanitizeFileName(entry.Name)!));
+            var outPath = PathSafety.UniquePath(Path.Combine(folder, PathSafety.SanitizeFileName(entry.Name)!));
             progress?.Report(Strings.Saving + entry.Name);
             report.Items.Add(WriteOne(outPath,
                 stream => fs.CopyContent(entry, stream, ct),
@@ -57,9 +57,9 @@ public static class FileSaver
             ct.ThrowIfCancellationRequested();
             // Carved files have no original path, so they are grouped by media category under a
             // fixed folder.
-            var delta = Path.Combine(destination, "按文件整段找到", file.Media.Category);
-            Directory.CreateDirectory(delta);
-            var outPath = PathSafety.UniquePath(Path.Combine(delta, file.Name));
+            var folder = Path.Combine(destination, "按文件整段找到", file.Media.Category);
+            Directory.CreateDirectory(folder);
+            var outPath = PathSafety.UniquePath(Path.Combine(folder, file.Name));
             progress?.Report(Strings.Saving + file.Name);
             report.Items.Add(WriteOne(outPath,
                 stream => src.CopyExtents([new Extent(file.Media.Offset, file.Media.Length)], file.Media.Length, stream, ct),
@@ -77,9 +77,9 @@ public static class FileSaver
     }
 
     private static SaveItem WriteOne(string path, Func<Stream, long> copy, DateTime? stampTime,
-        string DestinationGuard)
+        string destination)
     {
-        var relative = Path.GetRelativePath(DestinationGuard, path);
+        var relative = Path.GetRelativePath(destination, path);
         try
         {
             // CreateNew throws IOException when the file exists, which becomes a failed row
@@ -88,7 +88,7 @@ public static class FileSaver
             using var sha = SHA256.Create();
             // Bytes are hashed as they pass through to the file, so the data is read only once.
             using var tee = new CryptoStream(stream, sha, CryptoStreamMode.Write);
-            var got = copy(tee);
+            var unreadable = copy(tee);
             // Hash stays null until the final block is flushed.
             tee.FlushFinalBlock();
             var sha256 = Convert.ToHexString(sha.Hash!).ToLowerInvariant();
@@ -100,7 +100,7 @@ public static class FileSaver
                 try { File.SetLastWriteTime(path, t); }
                 catch (IOException) { /* 時刻が付けられないのは小さなことだ。ファイルは取回せている */ }
             }
-            return new SaveItem(relative, size, sha256, got, got > 0 ? Strings.PartialStatus : Strings.CompleteStatus);
+            return new SaveItem(relative, size, sha256, unreadable, unreadable > 0 ? Strings.PartialStatus : Strings.CompleteStatus);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

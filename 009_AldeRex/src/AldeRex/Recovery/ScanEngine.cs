@@ -18,31 +18,31 @@ public static class ScanEngine
 
         // 1. Таблица разделов на корне
         res.Partitions.AddRange(Safe(() => PartitionTable.Read(src), new List<PartitionInfo>()));
-        var regions = res.Partitions.Select(p => (p.Offset, p.Length, Имя: $"P{p.Index}")).ToList();
+        var regions = res.Partitions.Select(p => (p.Offset, p.Length, Name: $"P{p.Index}")).ToList();
         if (regions.Count == 0)
             regions.Add((0, src.Length, src.Name)); // образ без таблицы — тома из boot sector
 
         // 2. Всё существующее ФС
-        foreach (var (offset, length, баг) in regions)
+        foreach (var (offset, length, name) in regions)
         {
             ct.ThrowIfCancellationRequested();
-            var sub = new SubSource(src, offset, length, баг);
+            var sub = new SubSource(src, offset, length, name);
             string? fsKind;
             try { fsKind = FileSystemDetector.Identify(sub); }
-            catch (IOException e) { res.Notes.Add($"{баг}: {Strings.Unreadable} - {e.Message}"); continue; }
+            catch (IOException e) { res.Notes.Add($"{name}: {Strings.Unreadable} - {e.Message}"); continue; }
             if (fsKind is null)
             {
-                if (res.Partitions.Count > 0) res.Notes.Add($"{баг}: {Strings.UnknownFs}");
+                if (res.Partitions.Count > 0) res.Notes.Add($"{name}: {Strings.UnknownFs}");
                 continue;
             }
             try
             {
                 var fs = FileSystemDetector.Open(sub, progress, ct);
-                res.Volumes.Add(new VolumeResult { Name = баг, FileSystem = fs, Origin = VolumeOrigin.Existing, Offset = offset, Length = length });
-                foreach (var n in fs.Notes) res.Notes.Add($"{баг}: {n}");
+                res.Volumes.Add(new VolumeResult { Name = name, FileSystem = fs, Origin = VolumeOrigin.Existing, Offset = offset, Length = length });
+                foreach (var n in fs.Notes) res.Notes.Add($"{name}: {n}");
             }
             catch (Exception e) when (e is InvalidDataException or IOException or ArgumentException or IndexOutOfRangeException)
-            { res.Notes.Add($"{баг}: {Strings.FsOpenError} {e.Message} {Strings.TryCarving}"); }
+            { res.Notes.Add($"{name}: {Strings.FsOpenError} {e.Message} {Strings.TryCarving}"); }
         }
 
         // 3. Ни одного тома не найдено — ищем потерянные тома
@@ -72,11 +72,11 @@ public static class ScanEngine
         var bootHits = new List<(long offset, string kind)>();                      // сигнатуры NTFS/exFAT/FAT в начале сектора
         var hitPositions = new List<long>();                                        // любой сектор с NTFS-сигнатурой FILE
 
-        var st = src.AsStream();
+        var stream = src.AsStream();
         var buf = new byte[8 * 1024 * 1024 + 64];
         long nextCarve = 0;
         int n = 0;
-        var lastReport2 = DateTime.UtcNow;
+        var started = DateTime.UtcNow;
         for (long pos = 0; pos < src.Length; pos += 8 * 1024 * 1024)
         {
             if (ct.IsCancellationRequested) { res.StoppedEarly = true; res.Notes.Add($"{Strings.Stopped} {pos / 1e9:0.0} {Strings.Of} {src.Length / 1e9:0.0} {Strings.GBytes}."); break; }
@@ -106,7 +106,7 @@ public static class ScanEngine
                 // carving: сектор похож на начало файла — пробуем определить файл; следующий поиск — после его конца
                 if (opt.CarveFiles && absOff >= nextCarve && i + 12 <= len && MediaCarver.LooksLikeStart(s[..12]))
                 {
-                    var m = MediaCarver.Probe(st, absOff, src.Length);
+                    var m = MediaCarver.Probe(stream, absOff, src.Length);
                     if (m is not null && (opt.CarveCategories.Count == 0 || opt.CarveCategories.Contains(m.Category)))
                     {
                         res.Carved.Add(new CarvedFile(m, ++n));
@@ -122,14 +122,13 @@ public static class ScanEngine
             res.BytesScanned = pos + iMax;
             double f = (double)(pos + iMax) / src.Length;
             fraction?.Report(f);
-            var elapsed2 = DateTime.UtcNow - lastReport2;
-            var elapsedS2 = elapsed2.TotalSeconds;
+            var elapsedSeconds = (DateTime.UtcNow - started).TotalSeconds;
             // A text report is sent only for every eighth 8 MiB chunk, which is every 64 MiB. The
             // fraction is reported for every chunk.
             if ((pos / (8L * 1024 * 1024)) % 8 == 0 && progress != null)
             {
                 progress.Report($"{Strings.Scanned} {(pos + iMax) / 1e9:0.0} {Strings.Of} {src.Length / 1e9:0.0} {Strings.GBytes} · {f:0.0%}"
-                                + (elapsedS2 > 5 && f > 0 ? $" · {Strings.RemainHours(TimeSpan.FromSeconds(elapsedS2 / f - elapsedS2))}" : "")
+                                + (elapsedSeconds > 5 && f > 0 ? $" · {Strings.RemainHours(TimeSpan.FromSeconds(elapsedSeconds / f - elapsedSeconds))}" : "")
                                 + $" · {res.Carved.Count} {Strings.CarvedSoFar}");
             }
         }
@@ -154,8 +153,8 @@ public static class ScanEngine
                     .Where(p => !ntfs.MftExtents.Any(e => !e.Sparse && p >= e.Offset && p < e.Offset + e.Length)).ToList();
                 // With fewer than 8 stray records, a rebuild is not attempted.
                 if (hits.Count < 8) continue;
-                var fs = NtfsFileSystem.ScanForRecords(v.FileSystem.Volume, ((NtfsFileSystem)v.FileSystem).ClusterSize,
-                    ((NtfsFileSystem)v.FileSystem).RecordSize, (NtfsFileSystem)v.FileSystem, progress, ct, hits);
+                var fs = NtfsFileSystem.ScanForRecords(v.FileSystem.Volume, ntfs.ClusterSize,
+                    ntfs.RecordSize, ntfs, progress, ct, hits);
                 if (fs.AllEntries().Any(e => !e.IsDirectory))
                     res.Volumes.Add(new VolumeResult { Name = v.Name, FileSystem = fs, Origin = VolumeOrigin.FormattedRecords, Offset = v.Offset, Length = v.Length });
             }
@@ -174,44 +173,44 @@ public static class ScanEngine
         HashSet<long> existingStarts, List<(long offset, string kind)> bootHits, IProgress<string>? progress, CancellationToken ct)
     {
         // длина тома; для NTFS найденный сектор может быть бэкапным — ищем настоящее начало тома
-        byte[] bs0;
-        try { bs0 = src.Read(offset, 512); }
+        byte[] boot;
+        try { boot = src.Read(offset, 512); }
         catch (IOException) { return false; }
         long length = 0;
         bool overlay = false;
         if (kind == Strings.NtfsBoot)
         {
-            int bps = BinaryPrimitives.ReadUInt16LittleEndian(bs0.AsSpan(11));
-            long sectorsTotal = (long)BinaryPrimitives.ReadUInt64LittleEndian(bs0.AsSpan(40)) * bps;
+            int bytesPerSector = BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(11));
+            long sectorsTotal = (long)BinaryPrimitives.ReadUInt64LittleEndian(boot.AsSpan(40)) * bytesPerSector;
             // The length also covers one extra sector beyond the sector count, because NTFS keeps
             // a backup boot sector at the very end of the volume.
-            length = sectorsTotal + bps;                                                            // + бэкап в последнем
-            long? vol = null;
+            length = sectorsTotal + bytesPerSector;                                                            // + бэкап в последнем
+            long? volumeStart = null;
             // A hit may be the backup boot sector at the end of a volume. In that case the volume
             // starts sectorsTotal bytes earlier, and the offset is accepted only if the MFT or its
             // mirror really starts with FILE there.
-            foreach (var off0 in new[] { offset, offset - sectorsTotal })
+            foreach (var start in new[] { offset, offset - sectorsTotal })
             {
-                if (off0 < 0 || !IsNtfsCore(src, off0, bs0)) continue;
-                vol = off0; break;
+                if (start < 0 || !IsNtfsCore(src, start, boot)) continue;
+                volumeStart = start; break;
             }
-            if (vol is null) return false;
+            if (volumeStart is null) return false;
             // If the volume start was found from a backup copy, its own boot sector may be
             // damaged. The found copy is then overlaid at the volume start.
-            overlay = vol.Value != offset;
-            offset = vol.Value;
+            overlay = volumeStart.Value != offset;
+            offset = volumeStart.Value;
         }
         else if (kind == Strings.ExFatBoot)
         {
             // The exFAT volume length is the sector count shifted left by the bytes-per-sector
             // exponent. For example, 2^20 sectors with an exponent of 9 give 512 MiB.
-            length = (long)BinaryPrimitives.ReadUInt64LittleEndian(bs0.AsSpan(72)) << bs0[108];
+            length = (long)BinaryPrimitives.ReadUInt64LittleEndian(boot.AsSpan(72)) << boot[108];
         }
         else // FAT: всего секторов (16- или 32-битное поле) × байт на сектор
         {
-            long total = BinaryPrimitives.ReadUInt16LittleEndian(bs0.AsSpan(19));
-            if (total == 0) total = BinaryPrimitives.ReadUInt32LittleEndian(bs0.AsSpan(32));
-            length = total * BinaryPrimitives.ReadUInt16LittleEndian(bs0.AsSpan(11));
+            long total = BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(19));
+            if (total == 0) total = BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(32));
+            length = total * BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(11));
         }
         // A volume is rejected if it starts where a volume is already known, has no size, or runs
         // past the end of the source by more than 4096 bytes of slack.
@@ -224,13 +223,13 @@ public static class ScanEngine
         if (overlay)
         {
             // в начале тома уже тот же загрузочный сектор — подмена не нужна
-            try { if (src.Read(offset, 512).AsSpan().SequenceEqual(bs0)) overlay = false; }
+            try { if (src.Read(offset, 512).AsSpan().SequenceEqual(boot)) overlay = false; }
             catch (IOException) { }
         }
 
-        IBlockSource vsrc = overlay ? new OverlaySource(src, offset, bs0) : src;
+        IBlockSource volumeSource = overlay ? new OverlaySource(src, offset, boot) : src;
         var label = overlay ? $"{Strings.NtfsAt} {offset / 1e6:0.0} {Strings.MBytes} (VolNNN+BAAD0000)" : $"{Strings.At} {offset / 1e6:0.0} {Strings.MBytes}";
-        var sub = new SubSource(vsrc, offset, Math.Min(length, src.Length - offset), label);
+        var sub = new SubSource(volumeSource, offset, Math.Min(length, src.Length - offset), label);
         try
         {
             var fs = FileSystemDetector.Open(sub, progress, ct);
@@ -309,19 +308,19 @@ public static class ScanEngine
     }
 
     /// <summary>Проверка: от указанного начала тома MFT или её зеркало начинается с записи FILE.</summary>
-    private static bool IsNtfsCore(IBlockSource src, long offset, byte[] bs0)
+    private static bool IsNtfsCore(IBlockSource src, long offset, byte[] boot)
     {
-        int bps = BinaryPrimitives.ReadUInt16LittleEndian(bs0.AsSpan(11));
+        int bytesPerSector = BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(11));
         // A sectors-per-cluster byte above 128 is read as a negative power of two. For example,
         // 0xF4 gives 1 << 12, which is 4096.
-        int cpc = bs0[13] <= 128 ? bs0[13] : 1 << (256 - bs0[13]);
+        int sectorsPerCluster = boot[13] <= 128 ? boot[13] : 1 << (256 - boot[13]);
         foreach (int field in new[] { 48, 56 })
         {
             // Fields 48 and 56 hold the starting clusters of the MFT and its mirror. Each is
             // converted to a byte offset using bytes per sector × sectors per cluster.
-            long cluster = offset + (long)BinaryPrimitives.ReadUInt64LittleEndian(bs0.AsSpan(field)) * bps * cpc;
-            if (cluster < 0 || cluster + 4 > src.Length) continue;
-            try { if (src.Read(cluster, 4).AsSpan().SequenceEqual("FILE"u8)) return true; } catch (IOException) { }
+            long at = offset + (long)BinaryPrimitives.ReadUInt64LittleEndian(boot.AsSpan(field)) * bytesPerSector * sectorsPerCluster;
+            if (at < 0 || at + 4 > src.Length) continue;
+            try { if (src.Read(at, 4).AsSpan().SequenceEqual("FILE"u8)) return true; } catch (IOException) { }
         }
         return false;
     }
