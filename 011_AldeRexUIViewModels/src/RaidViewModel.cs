@@ -78,10 +78,10 @@ public sealed class RaidViewModel : ObservableObject
         Log.Clear();
         Status = "Detecting…";
         var sources = Members.Select(m => m.Source).ToList();
-        var det = await Task.Run(() => RaidDetector.Detect(sources, Missing, _ => { }));
-        foreach (var line in det.Log) Log.Add(line);
-        foreach (var c in det.Candidates) Candidates.Add(new CandidateRow(c.Layout, c.Score, c.Why));
-        Status = det.Best is { } best ? "Best: " + best.Describe() : "No layout fits these members.";
+        var detection = await Task.Run(() => RaidDetector.Detect(sources, Missing, _ => { }));
+        foreach (var line in detection.Log) Log.Add(line);
+        foreach (var c in detection.Candidates) Candidates.Add(new CandidateRow(c.Layout, c.Score, c.Why));
+        Status = detection.Best is { } best ? "Best: " + best.Describe() : "No layout fits these members.";
         Selected = Candidates.FirstOrDefault();
     }
 

@@ -8,7 +8,7 @@ namespace AldeRex.UI.ViewModels;
 
 public sealed class RwFilesViewModel : ObservableObject, IRefreshable
 {
-    private readonly Session S;
+    private readonly Session session;
     private readonly ObservableCollection<RwFileRow> files = [];
     private readonly ObservableCollection<Line> facts = [];
     private readonly ObservableCollection<double> entropy = [];
@@ -25,7 +25,7 @@ public sealed class RwFilesViewModel : ObservableObject, IRefreshable
 
     public RwFilesViewModel(Session s)
     {
-        S = s;
+        session = s;
         // Clamped at 0 so a page step back from the first page never sets a negative stream
         // position.
         HexPrevCommand = new RelayCommand(() => ShowHex(Math.Max(0, hexOffset - 4096)));
@@ -35,7 +35,7 @@ public sealed class RwFilesViewModel : ObservableObject, IRefreshable
         // Jumps to the last full page, rounded down to a 16-byte row so row offsets stay aligned.
         // For a 10000-byte file this gives (10000 - 4096) / 16 * 16 = 5904; files under 4096 bytes
         // clamp to 0.
-        HexEndCommand = new RelayCommand(() => { if (selected != null) ShowHex(Math.Max(0, (selected.R.Facts.Size - 4096) / 16 * 16)); });
+        HexEndCommand = new RelayCommand(() => { if (selected != null) ShowHex(Math.Max(0, (selected.Result.Facts.Size - 4096) / 16 * 16)); });
         RwState.Current.Changed += RwChanged;
         Refresh();
     }
@@ -46,7 +46,7 @@ public sealed class RwFilesViewModel : ObservableObject, IRefreshable
         var analysis = RwState.Current.Result;
         if (analysis != null)
             foreach (var file in analysis.Files.OrderByDescending(f => f.Level).ThenBy(f => f.Facts.Name))
-                Files.Add(new RwFileRow { R = file });
+                Files.Add(new RwFileRow { Result = file });
         // Setting the property rather than the field runs ShowSelected, which also clears the
         // detail panes when the list is empty.
         SelectedFile = Files.FirstOrDefault();
@@ -55,7 +55,7 @@ public sealed class RwFilesViewModel : ObservableObject, IRefreshable
     public RwFileRow? SelectedFile { get => selected; set { Set(ref selected, value); ShowSelected(); } }
     public string[] Cells { get => cells; private set => Set(ref cells, value); }
     public string Hex { get => hex; private set => Set(ref hex, value); }
-    public string HexTitle => selected != null ? string.Format(Strings.RwHexTitle, hexOffset, hexOffset, selected.R.Facts.Size) : Strings.Empty;
+    public string HexTitle => selected != null ? string.Format(Strings.RwHexTitle, hexOffset, hexOffset, selected.Result.Facts.Size) : Strings.Empty;
     public string Pattern { get => pattern; private set => Set(ref pattern, value); }
 
     private void ShowSelected()
@@ -69,7 +69,7 @@ public sealed class RwFilesViewModel : ObservableObject, IRefreshable
             Pattern = Strings.Empty;
             return;
         }
-        var file = selected.R;
+        var file = selected.Result;
         Facts.Add(new Line(Strings.Path, file.Facts.Path));
         Facts.Add(new Line(Strings.Size, string.Format(Strings.UnitBytes, file.Facts.Size)));
         Facts.Add(new Line("SHA-256", file.Facts.Sha256.Length > 0 ? file.Facts.Sha256 : Strings.RwNotComputed));
@@ -119,7 +119,7 @@ public sealed class RwFilesViewModel : ObservableObject, IRefreshable
         {
             // Opened with FileShare.ReadWrite so a file still held open by another process can be
             // viewed; the stream is reopened for every page and closed before Hex is set.
-            using var stream = new FileStream(selected.R.Facts.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var stream = new FileStream(selected.Result.Facts.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             stream.Position = offset;
             var buffer = new byte[4096];
             // A single Read may return fewer than 4096 bytes; only the bytes actually read are
@@ -154,12 +154,12 @@ public sealed class RwFilesViewModel : ObservableObject, IRefreshable
     /// Changed may fire off the UI thread, so Refresh is marshalled through the session's UI
     /// dispatcher before it touches bound collections.
     /// </summary>
-    private void RwChanged() => S.Ui.OnUi(Refresh);
+    private void RwChanged() => session.Ui.OnUi(Refresh);
 }
 
 public sealed class RwNotesViewModel : ObservableObject, IRefreshable
 {
-    private readonly Session S;
+    private readonly Session session;
     private readonly ObservableCollection<RansomNote> notes = [];
     private readonly ObservableCollection<Line> indicators = [];
     private RansomNote? selected;
@@ -168,7 +168,7 @@ public sealed class RwNotesViewModel : ObservableObject, IRefreshable
 
     public RwNotesViewModel(Session s)
     {
-        S = s;
+        session = s;
         RwState.Current.Changed += RwChanged;
         Refresh();
     }
@@ -221,12 +221,12 @@ public sealed class RwNotesViewModel : ObservableObject, IRefreshable
             Indicators.Add(new Line(Strings.RwFamilyIndicators, string.Join(Crypto.E.Get(123), families) + Strings.RwNotMatch, Tone.Warn));
     }
 
-    private void RwChanged() => S.Ui.OnUi(Refresh);
+    private void RwChanged() => session.Ui.OnUi(Refresh);
 }
 
 public sealed class RwEncryptionViewModel : ObservableObject, IRefreshable
 {
-    private readonly Session S;
+    private readonly Session session;
     private readonly ObservableCollection<Line> summary = [];
     private readonly ObservableCollection<string> evidence = [];
     private readonly ObservableCollection<PairRowVm> pairs = [];
@@ -238,7 +238,7 @@ public sealed class RwEncryptionViewModel : ObservableObject, IRefreshable
 
     public RwEncryptionViewModel(Session s)
     {
-        S = s;
+        session = s;
         RwState.Current.Changed += RwChanged;
         Refresh();
     }
@@ -263,10 +263,10 @@ public sealed class RwEncryptionViewModel : ObservableObject, IRefreshable
                      .Where(f => f.Level > EncryptionLevel.None)
                      .OrderByDescending(f => f.Facts.Size)
                      .Take(40))
-            Files.Add(new RwFileRow { R = file });
+            Files.Add(new RwFileRow { Result = file });
     }
 
-    private void RwChanged() => S.Ui.OnUi(Refresh);
+    private void RwChanged() => session.Ui.OnUi(Refresh);
 }
 
 public sealed class PairRowVm(PairResult p)
@@ -282,7 +282,7 @@ public sealed class PairRowVm(PairResult p)
 
 public sealed class RwFamilyViewModel : ObservableObject, IRefreshable
 {
-    private readonly Session S;
+    private readonly Session session;
     private readonly ShellViewModel shell;
     private readonly ObservableCollection<CandidateSummary> candidates = [];
     private readonly ObservableCollection<string> unique = [];
@@ -292,7 +292,7 @@ public sealed class RwFamilyViewModel : ObservableObject, IRefreshable
 
     public RwFamilyViewModel(Session s, ShellViewModel shell)
     {
-        S = s;
+        session = s;
         this.shell = shell;
         CreateProfileCommand = new RelayCommand(() =>
         {
@@ -332,5 +332,5 @@ public sealed class RwFamilyViewModel : ObservableObject, IRefreshable
             Unique.Add(indicator);
     }
 
-    private void RwChanged() => S.Ui.OnUi(Refresh);
+    private void RwChanged() => session.Ui.OnUi(Refresh);
 }

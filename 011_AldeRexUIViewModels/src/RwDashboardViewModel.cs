@@ -6,18 +6,18 @@ namespace AldeRex.UI.ViewModels;
 /// <summary>The hero entry point: who the family is, what the analysis found, and the one button that ends every path here.</summary>
 public sealed class RwDashboardViewModel : ObservableObject, IRefreshable
 {
-    private readonly Session Session; private readonly ShellViewModel Shell;
+    private readonly Session session; private readonly ShellViewModel shell;
     private readonly ObservableCollection<Line> result = [], stats = [];
     public RwState State => RwState.Current;
 
     public RwDashboardViewModel(Session s, ShellViewModel shell)
     {
-        Session = s; Shell = shell;
+        session = s; this.shell = shell;
         GoCommand = new RelayCommand(Go);
         ReportCommand = new AsyncRelayCommand(Report, CanReport);
         // Changed can be raised on a worker thread, so the refresh is marshalled onto the UI
         // thread before the collections are touched.
-        State.Changed += () => Session.Ui.OnUi(Refresh);
+        State.Changed += () => session.Ui.OnUi(Refresh);
         Refresh();
     }
 
@@ -48,26 +48,26 @@ public sealed class RwDashboardViewModel : ObservableObject, IRefreshable
         stats.Add(new Line(Res.Text.RwColCustomer, c is null ? Res.Text.RwNoCase : $"{c.Customer}{(c.Company.Length > 0 ? " · " + c.Company : "")}"));
         stats.Add(new Line(Res.Text.RwColIncident, c?.IncidentDate?.ToString(RwPolicy.DateFormat) ?? Res.Text.RwNoCase));
 
-        var a = State.Result;
+        var analysis = State.Result;
         // Without a result, a single row says what to do next: open a case, add evidence, or run
         // the analysis. The result-only rows are skipped.
-        if (a is null) { stats.Add(new Line(Res.Text.RwColFiles, c is null ? Res.Text.RwOpenCaseFirst : c.Evidence.Count == 0 ? Res.Text.RwNoEvidence : Res.Text.RwHasEvidence)); return; }
-        stats.Add(new Line(Res.Text.RwColAnalyzed, $"{a.FilesAnalyzed.ToString(Res.Text.RwCountFormat)} / {a.FilesSeen.ToString(Res.Text.RwCountFormat)}"));
-        stats.Add(new Line(Res.Text.RwColEncrypted, a.EncryptedFiles.ToString(Res.Text.RwCountFormat)));
-        stats.Add(new Line(Res.Text.RwColNotes, $"{a.Notes.Count}"));
+        if (analysis is null) { stats.Add(new Line(Res.Text.RwColFiles, c is null ? Res.Text.RwOpenCaseFirst : c.Evidence.Count == 0 ? Res.Text.RwNoEvidence : Res.Text.RwHasEvidence)); return; }
+        stats.Add(new Line(Res.Text.RwColAnalyzed, $"{analysis.FilesAnalyzed.ToString(Res.Text.RwCountFormat)} / {analysis.FilesSeen.ToString(Res.Text.RwCountFormat)}"));
+        stats.Add(new Line(Res.Text.RwColEncrypted, analysis.EncryptedFiles.ToString(Res.Text.RwCountFormat)));
+        stats.Add(new Line(Res.Text.RwColNotes, $"{analysis.Notes.Count}"));
         // Only the four extensions appended most often are shown, joined by the separator. An
         // empty set shows the no-case text.
-        stats.Add(new Line(Res.Text.RwColAppended, a.AppendedExtensions.Count == 0 ? Res.Text.RwNoCase : string.Join(Res.Text.RwColSep, a.AppendedExtensions.OrderByDescending(kv => kv.Value).Take(4).Select(kv => kv.Key))));
-        stats.Add(new Line(Res.Text.RwColCandidates, $"{a.Candidates.Count}"));
-        stats.Add(new Line(Res.Text.RwColApproach, a.Stopped ? Res.Text.RwColApproachCancelled : string.Format(Res.Text.RwColApproachInFmt, a.Duration, Res.Text.RwColApproachElapsed), a.Stopped ? Res.Text.RwToneWarn : Res.Text.RwToneOk));
+        stats.Add(new Line(Res.Text.RwColAppended, analysis.AppendedExtensions.Count == 0 ? Res.Text.RwNoCase : string.Join(Res.Text.RwColSep, analysis.AppendedExtensions.OrderByDescending(kv => kv.Value).Take(4).Select(kv => kv.Key))));
+        stats.Add(new Line(Res.Text.RwColCandidates, $"{analysis.Candidates.Count}"));
+        stats.Add(new Line(Res.Text.RwColApproach, analysis.Stopped ? Res.Text.RwColApproachCancelled : string.Format(Res.Text.RwColApproachInFmt, analysis.Duration, Res.Text.RwColApproachElapsed), analysis.Stopped ? Res.Text.RwToneWarn : Res.Text.RwToneOk));
 
-        foreach (var (k, v) in Ransomware.Reports.Summary(a))
+        foreach (var (k, v) in Ransomware.Reports.Summary(analysis))
         {
             // Only the potential row gets its tone from the recovery outlook. The key-behaviour
             // row warns when no family was identified, and every other row uses the paper tone.
-            var tone = k == Res.Text.RwKeyPotential ? a.Recovery == RecoveryPotential.None ? Res.Text.RwToneDanger
-                      : a.Recovery == RecoveryPotential.Open ? Res.Text.RwToneWarn : a.Recovery == RecoveryPotential.StableShadow ? Res.Text.RwToneOk : Res.Text.RwMapUnknown
-                : k == Res.Text.RwKeyKeyBehavior && a.FamilyId is null ? Res.Text.RwToneWarn : Res.Text.RwTonePaper;
+            var tone = k == Res.Text.RwKeyPotential ? analysis.Recovery == RecoveryPotential.None ? Res.Text.RwToneDanger
+                      : analysis.Recovery == RecoveryPotential.Open ? Res.Text.RwToneWarn : analysis.Recovery == RecoveryPotential.StableShadow ? Res.Text.RwToneOk : Res.Text.RwMapUnknown
+                : k == Res.Text.RwKeyKeyBehavior && analysis.FamilyId is null ? Res.Text.RwToneWarn : Res.Text.RwTonePaper;
             Result.Add(new Line(k.ToUpperInvariant(), v, tone));
         }
     }
@@ -75,8 +75,8 @@ public sealed class RwDashboardViewModel : ObservableObject, IRefreshable
     /// <summary>
     /// Go falls back to the case page when the command parameter is not a string.
     /// </summary>
-    private void Go(object? p) => Shell.Navigate(p as string ?? RwPage.Case);
-    private Task Report() => RwReportsViewModel.Generate(Session);
+    private void Go(object? p) => shell.Navigate(p as string ?? RwPage.Case);
+    private Task Report() => RwReportsViewModel.Generate(session);
     private bool CanReport() => State.HasResult;
 }
 

@@ -146,16 +146,16 @@ public sealed class SaveViewModel : ObservableObject, IRefreshable {
         this.cancelSource = new CancellationTokenSource();
         // Progress objects are created on the calling thread, so their callbacks update Status and
         // Fraction there while Save runs on a worker.
-        var p1 = new Progress<string>(s => this.Status = s);
-        var p2 = new Progress<double>(f => this.Fraction = f);
+        var statusProgress = new Progress<string>(s => this.Status = s);
+        var fractionProgress = new Progress<double>(f => this.Fraction = f);
         try {
             CancellationToken token = this.cancelSource.Token;
             SaveReport result = await Task.Run(() => FileSaver.Save(
                 selection.Files,
                 selection.Carved.Select(c => (source!.Block, c)),
                 folderPath,
-                p1,
-                p2,
+                statusProgress,
+                fractionProgress,
                 token));
             this.session.LastSave = result;
             this.session.LastSaveFolder = folderPath;

@@ -129,7 +129,7 @@ public sealed class SourceViewModel : ObservableObject, IRefreshable {
     private void UseSelectedDisk() {
         PhysicalDiskInfo disk = SelectedDisk!;
         // Working on the system disk needs an explicit confirmation; declining does nothing.
-        if (disk.IsSystem && !_session.Ui.Confirm("System drive", AppText.Nx)) {
+        if (disk.IsSystem && !_session.Ui.Confirm("System drive", AppText.SystemDiskWarning)) {
             return;
         }
         Use(() => new RecoverySource {

@@ -14,7 +14,7 @@ internal static class Tone
 internal static class AppText
 {
     public const string Empty = "";
-    public const string Nx = "This is the system disk, the one Windows runs from. Reading it is safe, but recovered files must not be saved onto it. Continue?";
+    public const string SystemDiskWarning = "This is the system disk, the one Windows runs from. Reading it is safe, but recovered files must not be saved onto it. Continue?";
 }
 
 internal static class Strings

@@ -44,7 +44,7 @@ public class RansomwarePageTests(RansomCaseFixture fx) : IClassFixture<RansomCas
         Assert.Contains(dashboard.Stats, l => l.Value == ".xyz (1)" || l.Value.Contains(".xyz"));
 
         var files = p.Page<RwFilesViewModel>();
-        Assert.Contains(files.Files, f => f.R.Facts.Name == "report.pdf.xyz");
+        Assert.Contains(files.Files, f => f.Result.Facts.Name == "report.pdf.xyz");
         var pairs = p.Page<RwEncryptionViewModel>().Pairs;
         Assert.Equal(CipherClass.WeakXor, Assert.Single(pairs).P.Diff.Crypto.Cipher);
         var family = p.Page<RwFamilyViewModel>();

@@ -15,15 +15,15 @@ namespace AldeRex.UI.ViewModels;
 /// </summary>
 public sealed class RwCaseViewModel : ObservableObject, IRefreshable
 {
-    private readonly Session Sn;
-    private readonly ShellViewModel Sh;
-    private CancellationTokenSource? Sources;
+    private readonly Session session;
+    private readonly ShellViewModel shell;
+    private CancellationTokenSource? cancel;
 
     /// <summary>Creates the case screen over the shared session.</summary>
     public RwCaseViewModel(Session s, ShellViewModel shell)
     {
-        Sn = s;
-        Sh = shell;
+        session = s;
+        this.shell = shell;
         // Create is enabled only when the customer has non-blank text; a change of Customer
         // re-checks it.
         CreateCommand = new(New, () => Customer.Trim().Length > 0);
@@ -37,20 +37,20 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
         AnalyzeCommand = new(AnalyzeAsync, () => State.HasCase && State.Case!.Evidence.Count > 0 && !Busy);
         // Cancelling only asks the running analysis to stop; the run ends on its own and reports
         // whether it was stopped.
-        StopCommand = new(() => Sources?.Cancel(), () => Busy);
+        StopCommand = new(() => cancel?.Cancel(), () => Busy);
         Refresh();
     }
 
     /// <summary>The shared state.</summary>
     public RwState State { get => RwState.Current; }
-    private readonly ObservableCollection<RansomCase> Saved = [];
-    private readonly ObservableCollection<EvidenceRow> Rows = [];
+    private readonly ObservableCollection<RansomCase> cases = [];
+    private readonly ObservableCollection<EvidenceRow> evidence = [];
 
     /// <summary>The cases on the workstation.</summary>
-    public ObservableCollection<RansomCase> Cases { get => Saved; }
+    public ObservableCollection<RansomCase> Cases { get => cases; }
 
     /// <summary>The active case's evidence rows.</summary>
-    public ObservableCollection<EvidenceRow> Evidence { get => Rows; }
+    public ObservableCollection<EvidenceRow> Evidence { get => evidence; }
 
     /// <summary>The evidence role names.</summary>
     public IReadOnlyList<string> Roles { get; } = Enum.GetNames<EvidenceRole>();
@@ -78,64 +78,64 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
 
     /// <summary>Stops the running analysis.</summary>
     public RelayCommand StopCommand { get; }
-    private string Cust = Str.None;
+    private string customer = Str.None;
 
     /// <summary>Customer of the new case.</summary>
-    public string Customer { get => Cust; set { Set(ref Cust, value); CreateCommand.Refresh(); } }
-    private string Comp = Str.None;
+    public string Customer { get => customer; set { Set(ref customer, value); CreateCommand.Refresh(); } }
+    private string company = Str.None;
 
     /// <summary>Company of the new case.</summary>
-    public string Company { get => Comp; set => Comp = value; }
-    private string Anlyst = Str.None;
+    public string Company { get => company; set => company = value; }
+    private string analyst = Str.None;
 
     /// <summary>Analyst of the new case.</summary>
-    public string Analyst { get => Anlyst; set => Anlyst = value; }
-    private DateTime? Inc = DateTime.Today;
+    public string Analyst { get => analyst; set => analyst = value; }
+    private DateTime? incidentDate = DateTime.Today;
 
     /// <summary>Incident date of the new case.</summary>
-    public DateTime? IncidentDate { get => Inc; set => Inc = value; }
-    private string Nts = Str.None;
+    public DateTime? IncidentDate { get => incidentDate; set => incidentDate = value; }
+    private string caseNotes = Str.None;
 
     /// <summary>Notes of the new case.</summary>
-    public string CaseNotes { get => Nts; set => Nts = value; }
-    private RansomCase? Opened;
+    public string CaseNotes { get => caseNotes; set => caseNotes = value; }
+    private RansomCase? selectedCase;
 
     /// <summary>The selected case row.</summary>
-    public RansomCase? SelectedCase { get => Opened; set { Set(ref Opened, value); OpenCommand.Refresh(); DeleteCommand.Refresh(); } }
-    private EvidenceRow? Targall;
+    public RansomCase? SelectedCase { get => selectedCase; set { Set(ref selectedCase, value); OpenCommand.Refresh(); DeleteCommand.Refresh(); } }
+    private EvidenceRow? selectedEvidence;
 
     /// <summary>The selected evidence row.</summary>
-    public EvidenceRow? SelectedEvidence { get => Targall; set { Set(ref Targall, value); RemoveCommand.Refresh(); } }
-    private bool Bzy;
+    public EvidenceRow? SelectedEvidence { get => selectedEvidence; set { Set(ref selectedEvidence, value); RemoveCommand.Refresh(); } }
+    private bool busy;
 
     /// <summary>True while analysing.</summary>
     public bool Busy
     {
-        get => Bzy;
+        get => busy;
         // Every command whose enablement reads Busy is re-evaluated here.
-        private set { Set(ref Bzy, value); AnalyzeCommand.Refresh(); StopCommand.Refresh(); AddFilesCommand.Refresh(); AddFolderCommand.Refresh(); DeleteCommand.Refresh(); RemoveCommand.Refresh(); }
+        private set { Set(ref busy, value); AnalyzeCommand.Refresh(); StopCommand.Refresh(); AddFilesCommand.Refresh(); AddFolderCommand.Refresh(); DeleteCommand.Refresh(); RemoveCommand.Refresh(); }
     }
-    private double Frac;
+    private double fraction;
 
     /// <summary>Analysis progress.</summary>
-    public double Fraction { get => Frac; private set => Set(ref Frac, value); }
-    private string Stat = Str.Ready;
+    public double Fraction { get => fraction; private set => Set(ref fraction, value); }
+    private string status = Str.Ready;
 
     /// <summary>The status line.</summary>
-    public string Status { get => Stat; set => Set(ref Stat, value); }
+    public string Status { get => status; set => Set(ref status, value); }
 
     /// <summary>Reloads the case list and the active case's evidence.</summary>
     public void Refresh()
     {
         // Cases are filed under the cases root of the Settings page.
-        State.CasesRoot = Sn.Settings.CasesRoot;
-        Saved.Clear();
-        foreach (var c in CaseStore.List(State.CasesRoot)) Saved.Add(c);
+        State.CasesRoot = session.Settings.CasesRoot;
+        cases.Clear();
+        foreach (var c in CaseStore.List(State.CasesRoot)) cases.Add(c);
 
-        Rows.Clear();
+        evidence.Clear();
         if (State.Case != null)
         {
-            foreach (var r in State.Case.Evidence) Rows.Add(new EvidenceRow { Ref = r });
+            foreach (var r in State.Case.Evidence) evidence.Add(new EvidenceRow { Ref = r });
         }
         AnalyzeCommand.Refresh();
         AddFilesCommand.Refresh();
@@ -161,7 +161,7 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
     private void Delete()
     {
         var c = SelectedCase!;
-        if (!Sn.Ui.Confirm(Str.CaseDeleteTitle, Str.Delete + Str.Space + c.Id + Str.Question + c.Customer + Str.CaseDeleteTail)) return;
+        if (!session.Ui.Confirm(Str.CaseDeleteTitle, Str.Delete + Str.Space + c.Id + Str.Question + c.Customer + Str.CaseDeleteTail)) return;
         try
         {
             CaseStore.Delete(State.CasesRoot, c);
@@ -174,7 +174,7 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException)
         {
-            Sn.Ui.Error(Str.CaseDeleteTitle, ex.Message);
+            session.Ui.Error(Str.CaseDeleteTitle, ex.Message);
         }
     }
 
@@ -215,13 +215,13 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
 
     private void AddFiles()
     {
-        var f = Sn.Ui.PickFile(Str.PickEvidenceTitle, Str.PickEvidenceFilter);
+        var f = session.Ui.PickFile(Str.PickEvidenceTitle, Str.PickEvidenceFilter);
         if (f != null) Add(f, false);
     }
 
     private void AddReadableFolder()
     {
-        var d = Sn.Ui.PickFolder(Str.PickFolderAddTitle);
+        var d = session.Ui.PickFolder(Str.PickFolderAddTitle);
         if (d != null) Add(d, true);
     }
 
@@ -250,8 +250,8 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
         Busy = true;
         // A fresh source per run; it is cleared in the finally block so Stop has nothing to cancel
         // once the run ends.
-        Sources = new();
-        var ct = Sources.Token;
+        cancel = new();
+        var ct = cancel.Token;
         // Progress captures the UI context here, so reports from the worker thread update Status
         // and Fraction on the UI thread.
         IProgress<(string, double)> p = new Progress<(string, double)>(p => { Status = p.Item1; Fraction = p.Item2; });
@@ -270,9 +270,9 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
             Status = r.Stopped ? Str.Stopped : Str.Finished + r.Duration.ToString(Str.TimeFormat) + Str.Analysis + r.Family + Str.CaseOpenedTail2;
             // Only a completed run moves to the results screen; a stopped run stays here with its
             // status.
-            if (!r.Stopped) Sh.Navigate(Str.NavResults);
+            if (!r.Stopped) shell.Navigate(Str.NavResults);
         }
-        finally { Busy = false; Sources = null; }
+        finally { Busy = false; cancel = null; }
     }
 }
 
@@ -280,23 +280,23 @@ public sealed class RwCaseViewModel : ObservableObject, IRefreshable
 public sealed class RwFileRow
 {
     /// <summary>The result row.</summary>
-    public required FileResult R { get; init; }
+    public required FileResult Result { get; init; }
 
     /// <summary>File name.</summary>
-    public string Name { get => R.Facts.Name; }
+    public string Name { get => Result.Facts.Name; }
 
     /// <summary>Formatted size.</summary>
-    public string Size { get => RwState.Size(R.Facts.Size); }
+    public string Size { get => RwState.Size(Result.Facts.Size); }
 
     /// <summary>The verdict text.</summary>
-    public string Level { get => Str.LevelPrefix + (int)R.Level; }
+    public string Level { get => Str.LevelPrefix + (int)Result.Level; }
 
     /// <summary>The content state.</summary>
-    public string State { get => R.ContentState; }
+    public string State { get => Result.ContentState; }
 
     /// <summary>Grid foreground colour key.</summary>
-    public string Tone { get => R.Level == EncryptionLevel.None ? Str.ToneOk : ((int)R.Level < 3 ? Str.ToneYellow : Str.ToneRed); }
+    public string Tone { get => Result.Level == EncryptionLevel.None ? Str.ToneOk : ((int)Result.Level < 3 ? Str.ToneYellow : Str.ToneRed); }
 
     /// <summary>The 60-cell map as text colours.</summary>
-    public string[] Cells { get => RwState.MapCells(R.Map, 60); }
+    public string[] Cells { get => RwState.MapCells(Result.Map, 60); }
 }
